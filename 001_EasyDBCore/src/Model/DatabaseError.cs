@@ -52,7 +52,7 @@ public sealed record DatabaseError(
 }
 
 /// <summary>Thrown by adapters; carries structured diagnostics.</summary>
-public sealed class DatabaseException : Exception
+public sealed class DatabaseException(DatabaseError error) : Exception(error.Message)
 {
-    public DatabaseError Error { get; }
+    public DatabaseError Error { get; } = error;
 }

@@ -65,7 +65,7 @@ public static class ExplainPlan
         // product is null and the planner's Plan Rows estimate is used.
         var loops = Number(e, "Actual Loops") ?? 1;
         // Time is also multiplied by loops, so it is null unless the plan was analyzed.
-        return new PlanNode(name, string.Join("\n", details), Number(e, "Actual Rows") * loops ?? Number(e, "Plan Rows"), Number(e, "Total Cost"), Number(e, "Actual Total Time") * loops, Kids(e));
+        return new PlanNode(name, string.Join("\n", details), Number(e, "Actual Rows") * loops ?? Number(e, "Plan Rows"), Number(e, "Total Cost"), Number(e, "Actual Total Time") * loops, Kids(e).ToList());
     }
 
     private static PlanNode Mysql(string name, JsonElement e)

@@ -6,9 +6,16 @@ using MongoDB.Bson.IO;
 
 namespace EasyDB.Core.Model;
 
-/// <summary>A new row; untouched columns keep the table's DEFAULT.</summary>
+/// <summary>
+/// A new, not-yet-saved row in a data grid: values by column name plus a stable
+/// identity for binding. Untouched columns keep the table's DEFAULT.
+/// </summary>
 public sealed record InsertRow
 {
+    /// <summary>
+    /// A new identity per instance lets unsaved rows be told apart even when their values are
+    /// equal.
+    /// </summary>
     public Guid Id { get; init; } = Guid.NewGuid();
     public Dictionary<string, string?> Values { get; } = [];
 }
@@ -158,7 +165,7 @@ public sealed class PendingChanges
                 return Dialect.JsonString(value);
             try
             {
-                return Parsing.MongoCommand.Value(value).ToJson(new JsonWriterSettings { OutputMode = JsonOutputMode.Shell });
+                return MongoCommand.Value(value).ToJson(new JsonWriterSettings { OutputMode = JsonOutputMode.Shell });
             }
             catch (FormatException)
             {

@@ -5,8 +5,8 @@ namespace EasyDB.Core.Model;
 
 public sealed partial record TabKind(TableRef? Table, bool IsPad = false)
 {
-    public static readonly TabKind Query = new(null);
-    public static readonly TabKind Pad = new(null, true);
+    public static readonly TabKind Query = new((TableRef?)null);
+    public static readonly TabKind Pad = new((TableRef?)null, true);
     public static TabKind ForTable(TableRef t) => new(t);
 }
 

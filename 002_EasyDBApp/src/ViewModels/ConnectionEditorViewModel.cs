@@ -25,7 +25,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
     public SshConfig Ssh => Config.Ssh;
     public bool IsServer => Config.Kind.IsServer();
     public bool IsSqlite => Config.Kind == DatabaseKind.Sqlite;
-    public bool IsPostgres => Config.Kind == DatabaseKind.PostgreSql;
+    public bool IsPostgres => Config.Kind == DatabaseKind.Postgres;
     public bool IsSupabase
     {
         get => Config.Supabase is not null;
@@ -86,7 +86,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
         // edit.
         Config = Config.Clone();
     }
-    public bool IsSshKeyFile => SshAuthMode == SshAuth.KeyFile;
+    public bool IsSshKeyFile => SshAuthMode == SshAuth.Key;
     public bool IsSshPassword => SshAuthMode == SshAuth.Password;
     public bool IsSshAgent => SshAuthMode == SshAuth.Agent;
 
@@ -130,7 +130,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
         _useSsh = Config.Ssh is not null;
         // The tunnel object always exists while editing. UseSsh keeps the real on or off state,
         // and Effective drops the tunnel again when it is off.
-        Config.Ssh ??= new SshConfig { Auth = SshAuth.KeyFile };
+        Config.Ssh ??= new SshConfig { Auth = SshAuth.Key };
         _sshAuthMode = Config.Ssh.Auth;
         _password = app.Secrets.Get(SecretAccount.DbPassword(Config.Id)) ?? "";
         _sshPassword = app.Secrets.Get(SecretAccount.SshPassword(Config.Id)) ?? "";
@@ -191,7 +191,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
             if (string.IsNullOrWhiteSpace(Ssh.Host)) return "Enter the SSH host.";
             if (string.IsNullOrWhiteSpace(Ssh.User)) return "Enter the SSH user.";
             if (Ssh.Port is < 1 or > 65535) return "Enter an SSH port between 1 and 65535.";
-            if (Ssh.Auth == SshAuth.KeyFile && string.IsNullOrWhiteSpace(Ssh.KeyPath))
+            if (Ssh.Auth == SshAuth.Key && string.IsNullOrWhiteSpace(Ssh.KeyPath))
                 return "Choose an SSH private key.";
         }
         return null;
@@ -285,7 +285,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
     partial void OnKindChanged(DatabaseKind value)
     {
         Config.Kind = value;
-        if (value != DatabaseKind.PostgreSql) Config.Supabase = null;
+        if (value != DatabaseKind.Postgres) Config.Supabase = null;
         // The port follows the new kind only when it is zero or equals some kind's default. A
         // custom port such as 6543 stays, while 5432 switching to another server kind becomes that
         // kind's default.

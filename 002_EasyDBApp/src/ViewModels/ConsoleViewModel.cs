@@ -32,7 +32,7 @@ public sealed record RowUndoEntry(
     /// <summary>The `x = ... AND y = ...` predicate matching the row a key identifies.</summary>
     public static String Predicate(RowIdentifier identifier, RowKey key, SqlDialect dialect) => String.Join(
         " AND ",
-        identifier.Columns.Zip(key.Values, (name, value) => identifier.Kind == RowIdentifierKind.RowId
+        identifier.Columns.Zip(key.Values, (name, value) => identifier.Kind == RowIdentifierKind.Ctid
             ? "ctid = " + Dialect.QuoteLiteral(dialect, value!) + "::tid"
             : value is null
                 ? Dialect.QuoteIdentifier(dialect, name) + " IS NULL"
@@ -74,7 +74,7 @@ public sealed record RowUndoEntry(
             var inserted = change.Before!;
             // Lets PostgreSQL accept the original values for identity columns instead of rejecting
             // or regenerating them.
-            var overriding = dialect == SqlDialect.PostgreSql ? " OVERRIDING SYSTEM VALUE" : "";
+            var overriding = dialect == SqlDialect.Postgres ? " OVERRIDING SYSTEM VALUE" : "";
             var values = inserted.Values.Select(v => Literal(dialect, v));
             return $"INSERT{orAbort} INTO {target} ({String.Join(", ", names)}){overriding} VALUES ({String.Join(", ", values)})";
         }

@@ -19,9 +19,9 @@ public sealed partial class FilterBarViewModel : ObservableObject
     internal TabViewModel Tab => _tab;
 
     /// <summary>
-    /// Whether grouping is available. It is not offered for a tab opened on a CSV.
+    /// Whether grouping is available. It is not offered on MongoDB, which has no SQL to group with.
     /// </summary>
-    public bool SupportsGrouping => _tab.Session.Dialect != SqlDialect.Csv;
+    public bool SupportsGrouping => _tab.Session.Dialect != SqlDialect.Mongo;
 
     /// <summary>The filter groups. Empty means no structured filter (e.g. a raw filter or none).</summary>
     public ObservableCollection<FilterGroupViewModel> Groups { get; }

@@ -57,7 +57,7 @@ public sealed partial class SessionViewModel : ObservableObject
     /// For example, User "app", Host "db1" and Database "sales" give "app@db1/sales". An empty user
     /// drops the "app@" part.
     /// </summary>
-    public string ServerText => Config.Kind != DatabaseKind.SQLite
+    public string ServerText => Config.Kind != DatabaseKind.Sqlite
         ? (Config.User.Length > 0 ? Config.User + "@" : "") + Config.Host + "/" + Config.Database
         : Path.GetFileName(Config.FilePath);
 
@@ -80,7 +80,7 @@ public sealed partial class SessionViewModel : ObservableObject
             // When the server reports no version text, the database kind's title is used instead.
             var parts = new List<string> { Connection?.ServerInfo is { Length: > 0 } info ? info : Config.Kind.Title() };
             parts.Add(DisplayName);
-            if (Config.Kind == DatabaseKind.SQLite)
+            if (Config.Kind == DatabaseKind.Sqlite)
             {
                 if (Config.FilePath.Length > 0)
                     parts.Add(Path.GetFileName(Config.FilePath));
@@ -149,11 +149,11 @@ public sealed partial class SessionViewModel : ObservableObject
         SqlText.Tokens(sql).FirstOrDefault(t => t.Kind is not (SqlText.Kind.Whitespace or SqlText.Kind.Comment)).Text?.ToUpperInvariant() ?? "";
 
     /// <summary>
-    /// Any Word token anywhere in the statement counts, not just the leading keyword, so a
+    /// Any keyword token anywhere in the statement counts, not just the leading keyword, so a
     /// statement that only mentions one of these words still leads to a refresh.
     /// </summary>
     private static bool Mutates(string sql) =>
-        SqlText.Tokens(sql).Any(t => t.Kind == SqlText.Kind.Word &&
+        SqlText.Tokens(sql).Any(t => t.Kind == SqlText.Kind.Keyword &&
             t.Text.ToUpperInvariant() is "INSERT" or "UPDATE" or "DELETE" or "CREATE" or "ALTER" or "DROP" or "TRUNCATE" or "REPLACE");
 
     // ---- Connection --------------------------------------------------------
@@ -398,7 +398,7 @@ public sealed partial class SessionViewModel : ObservableObject
         {
             results = await RunCoreAsync(sql, rowLimit, record, ct);
             // A USE typed in a tab moves the MySQL session; follow the server's answer.
-            if (Dialect == SqlDialect.MySql && results.Any(r => r.Error is null && FirstWord(r.Statement) == "USE")
+            if (Dialect == SqlDialect.Mysql && results.Any(r => r.Error is null && FirstWord(r.Statement) == "USE")
                 && Connection is { } connection)
             {
                 var database = (await connection.ExecuteAsync("SELECT DATABASE()", 1, ct))
@@ -466,7 +466,7 @@ public sealed partial class SessionViewModel : ObservableObject
         var connection = Connection;
         if (connection is null || Config.ReadOnly)
             return new DatabaseError("This connection is read-only or disconnected.");
-        if (Dialect == SqlDialect.MongoDB)
+        if (Dialect == SqlDialect.Mongo)
         {
             // The commands must still equal what the tab would generate now. Edits made after
             // review are refused rather than sent unreviewed.
@@ -745,7 +745,7 @@ public sealed partial class SessionViewModel : ObservableObject
     // ---- Database picker (MySQL / MongoDB) — browsing UI ------------------
 
     /// <summary>Only MySQL and MongoDB have a server-wide database list.</summary>
-    public bool UsesDatabasePicker => Config.Kind is DatabaseKind.MySql or DatabaseKind.MongoDB;
+    public bool UsesDatabasePicker => Config.Kind is DatabaseKind.Mysql or DatabaseKind.Mongo;
 
     public bool HasDatabase => !UsesDatabasePicker || SelectedDatabase is not null;
 
@@ -758,7 +758,7 @@ public sealed partial class SessionViewModel : ObservableObject
     /// The schema assumed for names without one: the browsed database, otherwise
     /// "main" on SQLite and "public" elsewhere.
     /// </summary>
-    public string DefaultSchema => SelectedDatabase ?? (Dialect != SqlDialect.SQLite ? "public" : "main");
+    public string DefaultSchema => SelectedDatabase ?? (Dialect != SqlDialect.Sqlite ? "public" : "main");
 
     [RelayCommand]
     public void OpenDatabasePicker() => DatabasePickerRequested = true;
@@ -785,7 +785,7 @@ public sealed partial class SessionViewModel : ObservableObject
                 // reconnect may have happened while waiting.
                 if (InTransaction || ChangingRows || Connection != connection)
                     throw new InvalidOperationException("The connection changed. Try opening the database again.");
-                if (Dialect == SqlDialect.MySql)
+                if (Dialect == SqlDialect.Mysql)
                 {
                     // MongoDB selection is only recorded on the client. Only MySQL moves the
                     // server session, and a failed USE leaves SelectedDatabase unchanged.
@@ -899,7 +899,7 @@ public sealed partial class SessionViewModel : ObservableObject
     /// <summary>Executes as one committed unit or rolls back; restricted to direct SQL connections.</summary>
     public async Task<IReadOnlyList<QueryResult>> ExecuteAtomicAsync(string sql, bool record = true, CancellationToken ct = default)
     {
-        if (Config.ReadOnly || InTransaction || HasActiveWork || Dialect == SqlDialect.MongoDB)
+        if (Config.ReadOnly || InTransaction || HasActiveWork || Dialect == SqlDialect.Mongo)
             throw new InvalidOperationException("Finish the current operation and use a writable SQL connection with no open transaction.");
         // BEGIN, COMMIT, ROLLBACK or USE inside the batch would end or move the transaction opened
         // below, so such batches are refused.
@@ -986,11 +986,11 @@ public sealed partial class SessionViewModel : ObservableObject
     /// through the ordinary result-set path, while MongoDB's command result is reshaped to match.</summary>
     public async Task<IReadOnlyList<QueryResult>> ServerActivityAsync() => Dialect switch
     {
-        SqlDialect.PostgreSQL => await RunAsync(
+        SqlDialect.Postgres => await RunAsync(
             "SELECT pid,usename AS \"user\",application_name AS app,client_addr::text AS client,state,to_char(now()-query_start,'HH24:MI:SS') AS duration,wait_event_type AS wait,left(query,300) AS query FROM pg_stat_activity WHERE datname=current_database() AND pid<>pg_backend_pid() ORDER BY query_start NULLS LAST", null, false),
-        SqlDialect.MySql => await RunAsync(
+        SqlDialect.Mysql => await RunAsync(
             "SELECT id AS pid,user,'' AS app,host AS client,command AS state,SEC_TO_TIME(time) AS duration,state AS wait,LEFT(COALESCE(info,''),300) AS query FROM information_schema.processlist WHERE id<>CONNECTION_ID() ORDER BY time DESC", null, false),
-        SqlDialect.MongoDB => await MongoServerActivityAsync(),
+        SqlDialect.Mongo => await MongoServerActivityAsync(),
         _ => throw new InvalidOperationException("SQLite has no server sessions.")
     };
 
@@ -1026,9 +1026,9 @@ public sealed partial class SessionViewModel : ObservableObject
         if (!long.TryParse(pid, out var id) || id <= 0) throw new ArgumentException("Select a valid server session.");
         var sql = Dialect switch
         {
-            SqlDialect.PostgreSQL => $"SELECT pg_{(terminate ? "terminate" : "cancel")}_backend({id})",
-            SqlDialect.MySql => $"KILL {(terminate ? "" : "QUERY ")}{id}",
-            SqlDialect.MongoDB => $"db.getSiblingDB(\"admin\").runCommand({{\"killOp\":1,\"op\":{id}}})",
+            SqlDialect.Postgres => $"SELECT pg_{(terminate ? "terminate" : "cancel")}_backend({id})",
+            SqlDialect.Mysql => $"KILL {(terminate ? "" : "QUERY ")}{id}",
+            SqlDialect.Mongo => $"db.getSiblingDB(\"admin\").runCommand({{\"killOp\":1,\"op\":{id}}})",
             _ => throw new InvalidOperationException("SQLite has no server sessions.")
         };
         var error = (await RunAsync(sql, null, record: false)).FirstOrDefault(r => r.Error is not null)?.Error;
@@ -1066,7 +1066,7 @@ public sealed partial class SessionViewModel : ObservableObject
             var reviewedSql = string.Join(";\n", tab.ApplySql());
             // On SQLite, BEGIN IMMEDIATE takes the write lock at once, so no other writer can slip
             // in between the snapshots and the changes.
-            await ExecuteChecked(connection, Dialect == SqlDialect.SQLite ? "BEGIN IMMEDIATE" : "BEGIN");
+            await ExecuteChecked(connection, Dialect == SqlDialect.Sqlite ? "BEGIN IMMEDIATE" : "BEGIN");
             await LockUndoTable(table, connection);
             var entry = new RowUndoEntry(table, tab.Identifier, await UndoColumns(table, connection), await connection.TableDdlAsync(table), new List<RowChange>());
             var batch = new List<(RowKey? key, PendingChanges pending)>();
@@ -1091,7 +1091,7 @@ public sealed partial class SessionViewModel : ObservableObject
                 if (key is not null && before is null) throw new InvalidOperationException("A row no longer exists. Refresh the table before applying changes.");
                 var sql = pending.Sql(table, tab.Identifier, Dialect)[0];
                 // SQLite: state the ABORT conflict resolution explicitly.
-                if (Dialect == SqlDialect.SQLite && (sql.StartsWith("INSERT ") || sql.StartsWith("UPDATE "))) sql = sql[..6] + " OR ABORT" + sql[6..];
+                if (Dialect == SqlDialect.Sqlite && (sql.StartsWith("INSERT ") || sql.StartsWith("UPDATE "))) sql = sql[..6] + " OR ABORT" + sql[6..];
                 // RETURNING yields the identifier of the changed row. For an insert, or an update
                 // that changes the key, that is the only way to know which row to snapshot
                 // afterwards.
@@ -1134,7 +1134,7 @@ public sealed partial class SessionViewModel : ObservableObject
         ChangingRows = true;
         try
         {
-            await ExecuteChecked(connection, Dialect == SqlDialect.SQLite ? "BEGIN IMMEDIATE" : "BEGIN");
+            await ExecuteChecked(connection, Dialect == SqlDialect.Sqlite ? "BEGIN IMMEDIATE" : "BEGIN");
             await LockUndoTable(entry.Table, connection);
             // An undo is refused when the restorable columns or the table DDL differ from what was
             // recorded at apply time, because the stored value images would no longer line up with
@@ -1175,7 +1175,7 @@ public sealed partial class SessionViewModel : ObservableObject
             // entries for the same table still point at the old ids, so each After key that
             // matches an old id is moved to the id the restore produced. Otherwise a later undo of
             // those entries would look for rows that no longer carry that id.
-            if (entry.Identifier.Kind == RowIdentifierKind.PhysicalRowId)
+            if (entry.Identifier.Kind == RowIdentifierKind.Ctid)
                 foreach (var prior in RowUndoHistory.Where(h => h.Table == entry.Table))
                     for (int i = 0; i < prior.Changes.Count; i++)
                         foreach (var (oldKey, newKey) in restored)
@@ -1197,7 +1197,7 @@ public sealed partial class SessionViewModel : ObservableObject
     /// snapshots taken at undo time. The lock keeps other writers off the table until COMMIT or
     /// ROLLBACK, and the 3-second lock_timeout turns a long wait into an error.
     /// </summary>
-    private Task LockUndoTable(TableRef table, IDatabaseConnection connection) => Dialect == SqlDialect.PostgreSQL
+    private Task LockUndoTable(TableRef table, IDatabaseConnection connection) => Dialect == SqlDialect.Postgres
         ? ExecuteChecked(connection, "SET LOCAL lock_timeout = '3s'; SET LOCAL extra_float_digits = 3; SET LOCAL DateStyle = 'ISO, YMD'; SET LOCAL IntervalStyle = 'postgres'; SET LOCAL bytea_output = 'hex'; LOCK TABLE " + Dialect.Qualified(table) + " IN SHARE ROW EXCLUSIVE MODE")
         : Task.CompletedTask;
     private async Task<List<string>> UndoColumns(TableRef table, IDatabaseConnection connection)
@@ -1207,20 +1207,20 @@ public sealed partial class SessionViewModel : ObservableObject
         // Replaying the value image through an UPDATE cannot reproduce an operation
         // that a writable trigger, FK action, partition/child, or row-level rule could
         // alter or veto, so such tables are refused rather than promising a faithful undo.
-        var hazard = Dialect == SqlDialect.SQLite
+        var hazard = Dialect == SqlDialect.Sqlite
             ? $"SELECT 1 FROM sqlite_schema WHERE tbl_name = {name} COLLATE NOCASE AND (type = 'trigger' OR sql LIKE 'CREATE VIRTUAL%')\r\nUNION ALL SELECT 1 FROM sqlite_temp_schema WHERE tbl_name = {name} COLLATE NOCASE AND type = 'trigger'\r\nUNION ALL SELECT 1 FROM sqlite_schema s JOIN pragma_foreign_key_list(s.name) f\r\n  WHERE s.type = 'table' AND f.\"table\" = {name} COLLATE NOCASE AND (f.on_update NOT IN ('NO ACTION','RESTRICT') OR f.on_delete NOT IN ('NO ACTION','RESTRICT')) LIMIT 1"
             : $"SELECT 1 FROM pg_trigger WHERE tgrelid = {reg} AND NOT tgisinternal\r\nUNION ALL SELECT 1 FROM pg_constraint WHERE confrelid = {reg} AND contype = 'f' AND (confupdtype IN ('c','n','d') OR confdeltype IN ('c','n','d'))\r\nUNION ALL SELECT 1 FROM pg_class WHERE oid = {reg} AND (relkind <> 'r' OR relhassubclass OR relrowsecurity OR relhasrules) LIMIT 1";
         // Any hit from the hazard query refuses undo for the whole table before anything is
         // recorded.
         if ((await ExecuteChecked(connection, hazard)).Rows.Count > 0) throw new InvalidOperationException("Safe row undo is unavailable for tables with triggers, cascading relationships, or special table rules. Use a SQL transaction and Rollback, or explicitly apply without undo.");
-        var sql = Dialect == SqlDialect.SQLite
+        var sql = Dialect == SqlDialect.Sqlite
             ? "SELECT name FROM pragma_table_xinfo(" + name + ") WHERE hidden = 0 ORDER BY cid"
             : "SELECT attname FROM pg_attribute WHERE attrelid = " + reg + " AND attnum > 0 AND NOT attisdropped AND attgenerated = '' ORDER BY attnum";
         var result = await ExecuteChecked(connection, sql);
         var columns = result.Rows.Select(r => r.Values[0]).ToList();
         // A SQLite table keyed by its implicit rowid has no visible column for that key, so rowid
         // is added so snapshots and restores can reach it.
-        if (Dialect == SqlDialect.SQLite && (await connection.RowIdentifierAsync(table)).Kind == RowIdentifierKind.ImplicitRowId && !columns.Contains("rowid")) columns.Add("rowid");
+        if (Dialect == SqlDialect.Sqlite && (await connection.RowIdentifierAsync(table)).Kind == RowIdentifierKind.RowId && !columns.Contains("rowid")) columns.Add("rowid");
         if (columns.Count == 0) throw new InvalidOperationException("No restorable columns were found.");
         return columns;
     }
@@ -1230,7 +1230,7 @@ public sealed partial class SessionViewModel : ObservableObject
         string Image(string column)
         {
             var quoted = Dialect.QuoteIdentifier(column);
-            if (Dialect == SqlDialect.PostgreSQL) return "quote_nullable(" + quoted + ")";
+            if (Dialect == SqlDialect.Postgres) return "quote_nullable(" + quoted + ")";
             // SQLite's quote() output is a SQL literal for the value. Text containing a NUL
             // character is instead written as a hex blob cast back to TEXT, so the whole value
             // survives in the snapshot. PostgreSQL's quote_nullable already yields a literal or

@@ -85,9 +85,9 @@ public static class Converters
     public static readonly FuncValueConverter<DatabaseKind, string> KindBadge =
         new(k => k switch
         {
-            DatabaseKind.PostgreSql => "PG",
-            DatabaseKind.MySql      => "My",
-            DatabaseKind.SqlServer  => "SQ",
+            DatabaseKind.Postgres => "PG",
+            DatabaseKind.Mysql      => "My",
+            DatabaseKind.Sqlite     => "SQ",
             _                       => "Mo",   // MongoDb
         });
 
@@ -197,7 +197,7 @@ public static class Converters
     public static readonly FuncValueConverter<SupabaseMode, string> SupabaseModeTitle = new(m => m switch
     {
         SupabaseMode.Direct        => "Direct (IPv6 only, port 5432)",
-        SupabaseMode.SessionPooler => "Session pooler (IPv4, port 5432) — recommended",
+        SupabaseMode.Session => "Session pooler (IPv4, port 5432) — recommended",
         _                          => "Transaction pooler (IPv4, port 6543)",
     });
 

@@ -73,7 +73,7 @@ public sealed class ResultPane : UserControl
             {
                 // Copy needs both a tab and a clipboard; without either the click is ignored.
                 if (Tab is { } t && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
-                    await clipboard.SetTextAsync(Exporters.Text(ExportFormat.Delimited, result.Columns, result.Rows, t.TableRef, t.Session.Dialect, includeHeader: true));
+                    await clipboard.SetTextAsync(Exporters.Text(ExportFormat.Tsv, result.Columns, result.Rows, t.TableRef, t.Session.Dialect, includeHeader: true));
             };
             meta.Children.Add(copy);
         }

@@ -249,7 +249,7 @@ public partial class TableTabView : UserControl
         menu.Items.Add(new FluentAvalonia.UI.Controls.FAMenuFlyoutItem
             { Text = "Copy Row as JSON", Command = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(() => CopyRowsAsync(ExportFormat.Json)) });
         menu.Items.Add(new FluentAvalonia.UI.Controls.FAMenuFlyoutItem
-            { Text = "Copy Row as INSERT", Command = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(() => CopyRowsAsync(ExportFormat.InsertStatements)) });
+            { Text = "Copy Row as INSERT", Command = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(() => CopyRowsAsync(ExportFormat.Insert)) });
         menu.Items.Add(new FluentAvalonia.UI.Controls.FAMenuFlyoutSeparator());
         menu.Items.Add(new FluentAvalonia.UI.Controls.FAMenuFlyoutItem
         {

@@ -52,7 +52,7 @@ public static class ApplyChangesDialog
         var panel = new StackPanel { Spacing = 12, MaxWidth = 600 };
         panel.Children.Add(new TextBlock
         {
-            Text = tab.Session.Dialect == EasyDB.Core.Model.SqlDialect.MongoDb
+            Text = tab.Session.Dialect == EasyDB.Core.Model.SqlDialect.Mongo
                 ? "MongoDB commands run in order without a transaction. Earlier commands may succeed if a later command fails. Review the collection before retrying."
                 : "Runs in one transaction. If anything fails, your edits are kept.",
             TextWrapping = TextWrapping.Wrap

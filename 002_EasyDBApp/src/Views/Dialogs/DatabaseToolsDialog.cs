@@ -133,7 +133,7 @@ public static class DatabaseToolsDialog
                         ? ".sqlite"
                         : session.Dialect == SqlDialect.Postgres
                             ? ".dump"
-                            : session.Dialect == SqlDialect.MongoDb
+                            : session.Dialect == SqlDialect.Mongo
                                 ? ".archive"
                                 : ".sql"));
                 pathLabel.Text = path ?? "No file chosen.";
@@ -247,7 +247,7 @@ public static class DatabaseToolsDialog
                 else
                 {
                     bool pg = session.Dialect == SqlDialect.Postgres;
-                    bool mongo = session.Dialect == SqlDialect.MongoDb;
+                    bool mongo = session.Dialect == SqlDialect.Mongo;
                     // A PostgreSQL restore from a ".sql" file runs psql. Any other extension goes
                     // to pg_restore, which reads the custom-format ".dump" files that backups here
                     // produce.
@@ -293,9 +293,9 @@ public static class DatabaseToolsDialog
                         info.Environment["PGPASSWORD"] = password;
                         info.Environment["PGSSLMODE"] = config.SslMode switch
                         {
-                            SslMode.Disabled => "disable",
-                            SslMode.Preferred => "prefer",
-                            SslMode.Required => "require",
+                            SslMode.Disable => "disable",
+                            SslMode.Prefer => "prefer",
+                            SslMode.Require => "require",
                             _ => "verify-full"
                         };
                         if (config.SslRootCert.Length > 0)
@@ -395,13 +395,13 @@ public static class DatabaseToolsDialog
                         bool mariaDb = Path.GetFileName(tool)
                             .StartsWith("mariadb",
                                 StringComparison.OrdinalIgnoreCase);
-                        // MariaDB with SslMode.Preferred adds no SSL flag at all.
+                        // MariaDB with SslMode.Prefer adds no SSL flag at all.
                         if (mariaDb)
                         {
                             // MariaDB uses older spellings.
-                            if (config.SslMode == SslMode.Disabled)
+                            if (config.SslMode == SslMode.Disable)
                                 Arg("--skip-ssl");
-                            else if (config.SslMode is SslMode.Required
+                            else if (config.SslMode is SslMode.Require
                                 or SslMode.VerifyFull)
                             {
                                 Arg("--ssl");
@@ -411,9 +411,9 @@ public static class DatabaseToolsDialog
                         }
                         else Arg("--ssl-mode=" + config.SslMode switch
                         {
-                            SslMode.Disabled => "DISABLED",
-                            SslMode.Preferred => "PREFERRED",
-                            SslMode.Required => "REQUIRED",
+                            SslMode.Disable => "DISABLED",
+                            SslMode.Prefer => "PREFERRED",
+                            SslMode.Require => "REQUIRED",
                             _ => "VERIFY_IDENTITY"
                         });
                         if (config.SslRootCert.Length > 0)
@@ -580,7 +580,7 @@ public static class DatabaseToolsDialog
             return;
         }
         // MongoDB sessions only allow chart, backup and restore. Every other tool builds SQL.
-        if (session.Dialect == SqlDialect.MongoDb && tool is not "chart"
+        if (session.Dialect == SqlDialect.Mongo && tool is not "chart"
             and not "backup" and not "restore")
         {
             await Message(owner, "This tool requires a SQL connection.");
@@ -790,12 +790,12 @@ public static class DatabaseToolsDialog
         // becomes [CREATE] then [INSERT, INSERT]. Leading spaces and comments are skipped when
         // finding a statement's first word. When the first statement is already a write (index 0)
         // or there is none (-1), everything runs as one batch below.
-        if (session.Dialect == SqlDialect.MySql)
+        if (session.Dialect == SqlDialect.Mysql)
         {
             var statements = SqlText.Statements(sql);
             var firstWrite = statements.ToList().FindIndex(s =>
                 SqlText.Tokens(s.Sql).FirstOrDefault(t => t.Kind
-                    is not SqlText.Kind.Space and not SqlText.Kind.Comment)
+                    is not SqlText.Kind.Whitespace and not SqlText.Kind.Comment)
                     .Text?.ToUpperInvariant() is "INSERT" or "UPDATE"
                     or "DELETE" or "REPLACE");
             if (firstWrite > 0)
@@ -958,7 +958,7 @@ public static class DatabaseToolsDialog
                 {
                     Name = "id",
                     Type = session.Dialect == SqlDialect.Sqlite ? "INTEGER"
-                        : session.Dialect == SqlDialect.MySql ? "BIGINT AUTO_INCREMENT" : "BIGSERIAL",
+                        : session.Dialect == SqlDialect.Mysql ? "BIGINT AUTO_INCREMENT" : "BIGSERIAL",
                     PrimaryKey = true,
                     Nullable = false,
                 });
@@ -973,7 +973,7 @@ public static class DatabaseToolsDialog
                 if (empty.IsChecked == true && value.Length == 0) return null;
                 // For MySQL BOOLEAN columns, true and false in any case become 1 and 0. Other
                 // values pass through unchanged.
-                return session.Dialect == SqlDialect.MySql
+                return session.Dialect == SqlDialect.Mysql
                     && m.Type.Equals("BOOLEAN", StringComparison.OrdinalIgnoreCase)
                     ? value.Equals("true", StringComparison.OrdinalIgnoreCase) ? "1"
                     : value.Equals("false", StringComparison.OrdinalIgnoreCase) ? "0" : value
@@ -1065,7 +1065,7 @@ public static class DatabaseToolsDialog
                 preview.IsVisible = true;
                 preview.Text = sqlText;
                 var applied = await Apply(window, session, "Import data",
-                    sqlText, session.Dialect == SqlDialect.MySql
+                    sqlText, session.Dialect == SqlDialect.Mysql
                     && mode.SelectedIndex == 0
                     ? "MySQL CREATE TABLE commits implicitly. If inserts fail, the new empty table may remain. Rows import in a transaction."
                     : null);
@@ -1263,7 +1263,7 @@ public static class DatabaseToolsDialog
                 var sqlText = Sql();
                 preview.Text = sqlText;
                 var applied = await Apply(window, session, "Apply table design",
-                    sqlText, session.Dialect == SqlDialect.MySql
+                    sqlText, session.Dialect == SqlDialect.Mysql
                         ? "MySQL DDL commits implicitly. Earlier successful changes remain if a later statement fails. Review each statement." : null);
                 status.Text = applied
                     ? "Table design applied. Reload before making further changes."
@@ -1451,7 +1451,7 @@ public static class DatabaseToolsDialog
                 try
                 {
                     var dialect = tab.Session.Dialect;
-                    var textType = dialect == SqlDialect.MySql ? "CHAR" : "TEXT";
+                    var textType = dialect == SqlDialect.Mysql ? "CHAR" : "TEXT";
                     // The search matches the referenced column's text form, case-insensitively.
                     // "!" escapes LIKE wildcards, so "50%_x" becomes the pattern "%50!%!_x%" and
                     // matches literally.
@@ -1523,7 +1523,7 @@ public static class DatabaseToolsDialog
         var form = Form();
         var window = ToolWindow(owner, "Transfer " + table.DisplayName, form, 680, 500);
         var sessions = source.App.Sessions
-            .Where(s => s.Dialect != SqlDialect.MongoDb && !s.Config.ReadOnly).ToList();
+            .Where(s => s.Dialect != SqlDialect.Mongo && !s.Config.ReadOnly).ToList();
         var target = new ComboBox
         {
             ItemsSource = sessions.Select(s => s.DisplayName).ToList(),
@@ -1659,7 +1659,7 @@ public static class DatabaseToolsDialog
                         targetTable, names, rows);
                 var applied = await Apply(window, destination, "Transfer table data",
                     sqlText, "Source data was read in pages; concurrent source writes may affect the copy. " +
-                    (destination.Dialect == SqlDialect.MySql
+                    (destination.Dialect == SqlDialect.Mysql
                         && create.IsChecked == true
                         ? "MySQL table creation commits separately. A failed row transfer may leave an empty table."
                         : "Destination writes run in a transaction."), cts.Token);

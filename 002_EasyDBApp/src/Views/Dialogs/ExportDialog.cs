@@ -209,6 +209,6 @@ public static class ExportDialog
 
     private static readonly Dictionary<ExportFormat, string> Extensions = new()
     {
-        [ExportFormat.Csv] = "csv", [ExportFormat.Tsv] = "tsv", [ExportFormat.Json] = "json", [ExportFormat.Markdown] = "md", [ExportFormat.Sql] = "sql",
+        [ExportFormat.Csv] = "csv", [ExportFormat.Tsv] = "tsv", [ExportFormat.Json] = "json", [ExportFormat.Markdown] = "md", [ExportFormat.Insert] = "sql",
     };
 }

@@ -14,10 +14,10 @@ public static class TableActionsDialog
     /// PostgreSQL; SQLite empties a table with DELETE because it has no TRUNCATE.
     /// </summary>
     public static string OperationSql(SqlDialect dialect, TableRef table, bool drop, bool cascade) => drop
-        ? $"DROP {(table.IsView ? "VIEW" : "TABLE")} {Dialect.Qualified(dialect, table)}{(cascade && dialect == SqlDialect.PostgreSql ? " CASCADE" : "")};"
+        ? $"DROP {(table.IsView ? "VIEW" : "TABLE")} {Dialect.Qualified(dialect, table)}{(cascade && dialect == SqlDialect.Postgres ? " CASCADE" : "")};"
         : dialect == SqlDialect.Sqlite
         ? $"DELETE FROM {Dialect.Qualified(dialect, table)};"
-        : $"TRUNCATE TABLE {Dialect.Qualified(dialect, table)}{(cascade && dialect == SqlDialect.PostgreSql ? " CASCADE" : "")};";
+        : $"TRUNCATE TABLE {Dialect.Qualified(dialect, table)}{(cascade && dialect == SqlDialect.Postgres ? " CASCADE" : "")};";
 
     public static async Task ChangeAsync(Window owner, SessionViewModel session, TableRef table, bool drop)
     {
@@ -31,7 +31,7 @@ public static class TableActionsDialog
         }
         // CASCADE is offered only on PostgreSQL, matching the only dialect where the statement
         // builder emits it.
-        var cascade = new CheckBox { Content = drop ? "CASCADE — also drop dependent objects" : "CASCADE — also empty referencing tables", IsChecked = false, IsVisible = session.Dialect == SqlDialect.PostgreSql };
+        var cascade = new CheckBox { Content = drop ? "CASCADE — also drop dependent objects" : "CASCADE — also empty referencing tables", IsChecked = false, IsVisible = session.Dialect == SqlDialect.Postgres };
         var preview = new TextBox { IsReadOnly = true, AcceptsReturn = true, MinHeight = 90, MaxHeight = 180, FontFamily = new Avalonia.Media.FontFamily("Cascadia Code,Consolas,monospace") };
         void Update() => preview.Text = OperationSql(session.Dialect, table, drop, cascade.IsChecked == true);
         cascade.IsCheckedChanged += (_, _) => Update();
@@ -89,14 +89,14 @@ public static class TableActionsDialog
         var schemaLiteral = Dialect.QuoteLiteral(dialect, table.Schema ?? session.Config.Database);
         // SQLite sums dbstat pages for the table and every object whose tbl_name is the table,
         // which covers its indexes.
-        var objectSql = dialect == SqlDialect.PostgreSql
+        var objectSql = dialect == SqlDialect.Postgres
             ? "SELECT pg_total_relation_size(" + Dialect.QuoteLiteral(dialect, Dialect.Qualified(dialect, table)) + "::regclass)"
             : dialect == SqlDialect.Sqlite
             ? $"SELECT sum(pgsize) FROM dbstat WHERE name = {qualified} OR name IN (SELECT name FROM sqlite_schema WHERE tbl_name = {qualified})"
             : "SELECT data_length + index_length FROM information_schema.tables WHERE table_schema = " + schemaLiteral + " AND table_name = " + qualified;
         var databaseSql = dialect switch
         {
-            SqlDialect.PostgreSql => "SELECT pg_database_size(current_database())",
+            SqlDialect.Postgres => "SELECT pg_database_size(current_database())",
             SqlDialect.Sqlite => "SELECT page_count * page_size FROM pragma_page_count(), pragma_page_size()",
             _ => "SELECT SUM(data_length + index_length) FROM information_schema.tables WHERE table_schema = DATABASE()",
         };

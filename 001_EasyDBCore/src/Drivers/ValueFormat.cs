@@ -1,0 +1,38 @@
+using System.Collections;
+using System.Globalization;
+using EasyDB.Core.Model;
+
+namespace EasyDB.Core.Drivers;
+
+/// <summary>
+/// The text a grid cell shows for a non-NULL value. It is also what edits, exports and plans read
+/// back, so it is written the way the engine reads it as a literal.
+/// </summary>
+public static class ValueFormat
+{
+    public static string Format(object value, DatabaseKind kind) => value switch
+    {
+        string s => s,
+        // PostgreSQL reads 'true'/'false'; MySQL and SQLite store booleans as 1 and 0.
+        bool b => kind == DatabaseKind.Postgres ? (b ? "true" : "false") : (b ? "1" : "0"),
+        // A zero fraction is left out together with its decimal point.
+        DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
+        DateTimeOffset d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", CultureInfo.InvariantCulture),
+        DateOnly d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        TimeOnly t => t.ToString("HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
+        TimeSpan t => t.ToString("c", CultureInfo.InvariantCulture),
+        double v => v.ToString("R", CultureInfo.InvariantCulture),
+        float v => v.ToString("R", CultureInfo.InvariantCulture),
+        // PostgreSQL's bytea hex form; the other engines take 0x… as a blob literal.
+        byte[] bytes => (kind == DatabaseKind.Postgres ? "\\x" : "0x") + Convert.ToHexString(bytes).ToLowerInvariant(),
+        // PostgreSQL arrays in their literal form, e.g. {1,2,3}.
+        IEnumerable items and not IDictionary => "{" + string.Join(",", items.Cast<object?>().Select(i =>
+            i is null or DBNull ? "NULL" : Element(Format(i, kind)))) + "}",
+        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString() ?? "",
+    };
+
+    private static string Element(string s) =>
+        s.Length > 0 && s.IndexOfAny([',', '"', '\\', '{', '}', ' ']) < 0 && !s.Equals("NULL", StringComparison.OrdinalIgnoreCase)
+            ? s : "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+}
