@@ -1,4 +1,3 @@
-using EasyDB.Core.Models;
 using EasyDB.App.Services;
 using Avalonia;
 using Avalonia.Controls;

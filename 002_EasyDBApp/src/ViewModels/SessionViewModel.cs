@@ -1369,8 +1369,3 @@ public sealed partial class SessionViewModel : ObservableObject
     }
 }
 
-/// <summary>
-/// Failed differs from Disconnected: auto-connect starts only from Disconnected, while ConnectAsync
-/// accepts both.
-/// </summary>
-public enum SessionState { Disconnected, Connecting, Connected, Failed }

@@ -11,15 +11,8 @@ using EasyDB.App.Views.Dialogs;
 
 namespace EasyDB.App.Views;
 
-public class FilterBar : UserControl
+public partial class FilterBar : UserControl
 {
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal ItemsControl GroupList;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal TextBox RawWhereBox;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal Button GroupQueryButton;
-
     public FilterBar()
     {
         InitializeComponent();
@@ -46,20 +39,5 @@ public class FilterBar : UserControl
         if (DataContext is FilterBarViewModel vm) vm.ShowRaw = true;   // make the editor visible
         RawWhereBox.Focus();
         RawWhereBox.CaretIndex = RawWhereBox.Text?.Length ?? 0;
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(
-        bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        GroupList = nameScope?.Find<ItemsControl>("GroupList");
-        RawWhereBox = nameScope?.Find<TextBox>("RawWhereBox");
-        GroupQueryButton = nameScope?.Find<Button>("GroupQueryButton");
     }
 }
