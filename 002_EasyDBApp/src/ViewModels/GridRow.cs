@@ -18,6 +18,8 @@ public sealed partial class GridRow : ObservableObject
     public RowKey? Key { get; }
     /// <summary>Client-generated identity for an inserted row. Null for existing rows.</summary>
     public Guid? InsertId { get; }
+    /// <summary>True for a row added in the grid and not yet inserted.</summary>
+    public bool IsInsert => InsertId is not null;
     public string?[] Cells { get; private set; }
     public string?[] Original { get; }
     public bool[] Edited { get; private set; }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Input.Platform;
 using Avalonia.VisualTree;
 using EasyDB.App.Controls;
 using EasyDB.App.ViewModels;
@@ -73,7 +74,7 @@ public sealed class ResultPane : UserControl
             {
                 // Copy needs both a tab and a clipboard; without either the click is ignored.
                 if (Tab is { } t && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
-                    await clipboard.SetTextAsync(Exporters.Text(ExportFormat.Tsv, result.Columns, result.Rows, t.TableRef, t.Session.Dialect, includeHeader: true));
+                    await clipboard.SetTextAsync(Exporters.Text(ExportFormat.Tsv, result.Columns, result.Rows, t.TableRef, t.Session.Dialect, header: true));
             };
             meta.Children.Add(copy);
         }

@@ -233,7 +233,7 @@ public partial class TableTabView : UserControl
         var ok = await ConfirmSqlDialog.ShowAsync(TopLevel.GetTopLevel(this) as Window,
             "Undo changes to " + last.Table.DisplayName,
             "Restores the original values. If a row has changed since, nothing is undone.",
-            last.Sql(tab.Session.Dialect));
+            last.Sql(tab.Session.Dialect), false);
         // A cancelled dialog leaves Error unchanged; otherwise the call's result replaces it, so a
         // null clears the bar.
         if (ok) tab.Error = await tab.Session.UndoLastRowChangeAsync();
