@@ -26,7 +26,7 @@ public abstract class DbConnectionBase : IDatabaseConnection
 
     protected List<string> Notices { get; } = [];
 
-    public async Task<IReadOnlyList<QueryResult>> ExecuteAsync(string script, int? rowLimit, CancellationToken ct)
+    public async Task<IReadOnlyList<QueryResult>> ExecuteAsync(string script, int? rowLimit = null, CancellationToken ct = default)
     {
         var results = new List<QueryResult>();
         // A second script waits here until the running one finishes; cancelling ct while waiting

@@ -42,9 +42,9 @@ public sealed class ErDiagram:Control{
  private static double BoxHeight(ErTable t)=>HeaderHeight+Math.Min(14,t.Columns.Count)*RowHeight+(t.Columns.Count>14?22:8);
  public override void Render(DrawingContext context){
   base.Render(context);var dark=ActualThemeVariant==ThemeVariant.Dark;
-  var box=dark?new SolidColorBrush(Color.Parse("#202020")):Brushes.White;
+  IBrush box=dark?new SolidColorBrush(Color.Parse("#202020")):Brushes.White;
   var ink=dark?Brushes.White:Brushes.Black;
-  var head=dark?new SolidColorBrush(Color.Parse("#303030")):Brushes.WhiteSmoke;
+  IBrush head=dark?new SolidColorBrush(Color.Parse("#303030")):Brushes.WhiteSmoke;
   context.DrawRectangle(box,null,new Rect(Bounds.Size));
   var transform=context.PushTransform(Matrix.CreateScale(Zoom,Zoom));
   try{

@@ -79,6 +79,26 @@ public sealed partial class AppViewModel : ObservableObject
         if (AutoConnect && session is not null && session.State == SessionState.Disconnected) session.StartAutoConnect();
     }
 
+    /// <summary>Forgets a connection: it is disconnected, then its session, stored config,
+    /// workspace and saved passwords are removed.</summary>
+    public void DeleteSession(SessionViewModel session)
+    {
+        if (session.State != SessionState.Disconnected) session.Disconnect();
+        Store.Delete(session.Id);
+        Sessions.Remove(session);
+        if (SelectedSession == session || SelectedSession is null) SelectedSession = Sessions.FirstOrDefault();
+    }
+
+    /// <summary>Moves a connection up or down the list and stores the new order.</summary>
+    public void MoveSession(SessionViewModel session, int by)
+    {
+        var from = Sessions.IndexOf(session);
+        var to = Math.Clamp(from + by, 0, Sessions.Count - 1);
+        if (from < 0 || from == to) return;
+        Sessions.Move(from, to);
+        Store.SaveOrder(Sessions.Select(s => s.Id));
+    }
+
     public void Log(string text, bool isError = false)
     {
         // With no session selected, lines go to the file log, errors prefixed with "ERROR ".

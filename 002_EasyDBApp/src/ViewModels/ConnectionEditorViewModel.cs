@@ -207,7 +207,7 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
         var secrets = new TransientSecrets(config.Id, Password, SshPassword, SshPassphrase);
         try
         {
-            await using var opened = await ConnectionFactory.OpenAsync(config, secrets, _app.KnownHosts);
+            await using var opened = await ConnectionFactory.OpenAsync(config, secrets, _app.KnownHosts, default);
             TestOk = true;
             TestMessage = "Connected to " + opened.Connection.ServerInfo;
         }

@@ -21,7 +21,7 @@ public sealed partial class FilterBarViewModel : ObservableObject
     /// <summary>
     /// Whether grouping is available. It is not offered on MongoDB, which has no SQL to group with.
     /// </summary>
-    public bool SupportsGrouping => _tab.Session.Dialect != SqlDialect.Mongo;
+    public bool CanGroup => _tab.Session.Dialect != SqlDialect.Mongo;
 
     /// <summary>The filter groups. Empty means no structured filter (e.g. a raw filter or none).</summary>
     public ObservableCollection<FilterGroupViewModel> Groups { get; }

@@ -310,7 +310,7 @@ public sealed partial class SessionViewModel : ObservableObject
     {
         // Captured once: FailFromLostConnection below clears _opened.
         var connection = Connection
-            ?? throw new DatabaseException(new DatabaseError("Not connected", Serious: false));
+            ?? throw new DatabaseException(new DatabaseError("Not connected"));
 
         var started = DateTimeOffset.Now;
         IReadOnlyList<QueryResult> results;
@@ -328,7 +328,7 @@ public sealed partial class SessionViewModel : ObservableObject
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // RunAsync promises DatabaseException, which is what the grid catches.
-            var wrapped = new DatabaseException(new DatabaseError(ex.Message, Serious: false));
+            var wrapped = new DatabaseException(new DatabaseError(ex.Message));
             if (State == SessionState.Connected && _opened?.Connection == connection)
                 FailFromLostConnection(sql, started, record, wrapped);
             throw wrapped;
@@ -385,7 +385,7 @@ public sealed partial class SessionViewModel : ObservableObject
     /// notices to the log. Transaction keywords that succeed update the banner, so BEGIN
     /// can be typed as SQL instead of a toolbar button.
     /// </summary>
-    public async Task<IReadOnlyList<QueryResult>> RunAsync(string sql, int? rowLimit, bool record,
+    public async Task<IReadOnlyList<QueryResult>> RunAsync(string sql, int? rowLimit = null, bool record = false,
         CancellationToken ct = default)
     {
         // This is checked before waiting on the gate, so a statement fails at once during a
@@ -774,8 +774,8 @@ public sealed partial class SessionViewModel : ObservableObject
             // Pages still on screen belong to the previous database. SwitchingDatabase,
             // raised first and held across all of this, keeps a new page from starting
             // against it.
-            foreach (var tab in Tabs)
-                tab.Deactivate();
+            foreach (var open in Tabs)
+                open.Deactivate();
             // The gate is awaited only after the tabs are deactivated. The flag set above already
             // refuses new RunAsync calls while this waits.
             await _operationGate.WaitAsync(ct);
@@ -1283,7 +1283,7 @@ public sealed partial class SessionViewModel : ObservableObject
             // shown schema is expanded.
             if (tables.Count > 0 || filter.Length == 0)
                 TreeNodes.Add(new SchemaNode(schema.Name, tables,
-                    expanded: filter.Length > 0 || !_collapsedSchemas.Contains(schema.Name), SchemaExpansionChanged));
+                    isExpanded: filter.Length > 0 || !_collapsedSchemas.Contains(schema.Name), SchemaExpansionChanged));
         }
         OnPropertyChanged(nameof(IsSingleSchema));
         SyncSelectionFromTab();

@@ -21,7 +21,7 @@ public partial class Sidebar : UserControl
             // The dialog needs an owning window, so editing is skipped while detached.
             if (owner == null) return;
             try { await Dialogs.ConnectionDialog.ShowAsync(owner, App, c); }
-            catch (System.Exception ex) { App.Log("Connection editor failed: " + ex.Message, error: true); }
+            catch (System.Exception ex) { App.Log("Connection editor failed: " + ex.Message, isError: true); }
         };
     }
 }

@@ -193,7 +193,7 @@ public static class DatabaseToolsDialog
                     {
                         var result = (await connection.ExecuteAsync(
                                 "PRAGMA quick_check",
-                                cancellationToken: cts.Token)).FirstOrDefault();
+                                ct: cts.Token)).FirstOrDefault();
                         if (result?.Error is { } quickCheckFailure)
                             throw new DatabaseException(quickCheckFailure);
                         // A passing quick_check returns a single row whose first value is "ok". An
@@ -232,7 +232,7 @@ public static class DatabaseToolsDialog
                     var backup = await session.RunAsync(
                         "VACUUM INTO " + Dialect.QuoteLiteral(
                             session.Dialect, temporary),
-                        exclusive: true, cancellationToken: cts.Token);
+                        ct: cts.Token);
                     if (backup.FirstOrDefault()?.Error is { } backupFailure)
                         throw new DatabaseException(backupFailure);
                     // A cancel that arrives while VACUUM INTO is finishing still discards the copy
@@ -1176,7 +1176,7 @@ public static class DatabaseToolsDialog
             Name = c.Name,
             Type = c.Type,
             Nullable = c.Nullable,
-            Default = c.Default,
+            Default = c.DefaultValue,
             PrimaryKey = c.PkPosition is > 0,
         }));
         if (columns.Count == 0) columns.Add(new DesignColumn
@@ -1463,8 +1463,8 @@ public static class DatabaseToolsDialog
                     // Rows are sorted by the referenced column, 100 per page, with offset page ×
                     // 100.
                     var sql = Dialect.PageSql(dialect, fk.RefTable,
-                        metadata.Select(c => c.Name).ToList(), searchVisible: searchSql,
-                        sorts: [(fk.RefColumn, true)], limit: 100, offset: page * 100);
+                        metadata.Select(c => c.Name).ToList(), whereClause: searchSql,
+                        orderBy: [(fk.RefColumn, true)], limit: 100, offset: page * 100);
                     current = (await tab.Session.RunAsync(sql)).First();
                     if (current.Error is { } error) throw new DatabaseException(error);
                     grid.SetColumns(current.Columns, new HashSet<string>(), false, current.Rows, null);
@@ -1608,9 +1608,9 @@ public static class DatabaseToolsDialog
                 for (var page = 0;; page++)
                 {
                     var result = (await source.RunAsync(Dialect.PageSql(
-                        source.Dialect, table, names, sorts: ordered,
+                        source.Dialect, table, names, orderBy: ordered,
                         limit: 5000, offset: page * 5000),
-                        cancellationToken: cts.Token)).FirstOrDefault()
+                        ct: cts.Token)).FirstOrDefault()
                         ?? throw new InvalidOperationException(
                             "The source returned no result.");
                     if (result.Error is { } sourceFailure)

@@ -142,7 +142,7 @@ public static class ExportDialog
                         if (all)
                         {
                             var pageResult = await tab.Session.RunAsync(Dialect.PageSql(tab.Session.Dialect, table, columns,
-                                null, where, sort, 5_000, checked(page * 5_000)), cancellationToken: cancellation.Token);
+                                null, where, sort, 5_000, checked(page * 5_000)), ct: cancellation.Token);
                             result = pageResult.FirstOrDefault() ?? throw new InvalidOperationException("The database returned no result.");
                         }
                         else
