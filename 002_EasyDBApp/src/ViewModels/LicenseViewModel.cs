@@ -37,7 +37,7 @@ public sealed partial class LicenseViewModel : ObservableObject
 
     public LicenseViewModel()
     {
-        _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EasyDB", "license-v1.dat");
+        _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "EasyDB", "license-v1.dat");
         _now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         _trial = TrialRecord.Fresh(_now);
         if (File.Exists(_path))
