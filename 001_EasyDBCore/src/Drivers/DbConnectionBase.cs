@@ -109,14 +109,15 @@ public abstract class DbConnectionBase : IDatabaseConnection
             }
             catch (DbException) when (truncated) { }
             catch (OperationCanceledException) when (truncated) { }
+            // Affected rows are reported only for statements without columns; a negative count
+            // means the provider doesn't know, and it is left null.
+            // They are read before the follow-up below, whose own commands reset the count.
+            if (columns.Count == 0 && reader.RecordsAffected >= 0)
+                affected = reader.RecordsAffected;
             // A provider's follow-up after the statement; its failure doesn't fail the statement.
             try { await AfterStatementAsync(ct); }
             catch (DbException) { }
             catch (OperationCanceledException) { }
-            // Affected rows are reported only for statements without columns; a negative count
-            // means the provider doesn't know, and it is left null.
-            if (columns.Count == 0 && reader.RecordsAffected >= 0)
-                affected = reader.RecordsAffected;
 
             return new QueryResult
             {

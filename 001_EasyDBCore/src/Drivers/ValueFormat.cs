@@ -15,12 +15,16 @@ public static class ValueFormat
         string s => s,
         // PostgreSQL reads 'true'/'false'; MySQL and SQLite store booleans as 1 and 0.
         bool b => kind == DatabaseKind.Postgres ? (b ? "true" : "false") : (b ? "1" : "0"),
-        // A zero fraction is left out together with its decimal point.
-        DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
+        // A zero fraction is left out together with its decimal point. A UTC instant (PostgreSQL's
+        // timestamptz) carries its offset, so it reads back as the same instant in any time zone.
+        DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + (d.Kind == DateTimeKind.Utc ? "+00" : ""),
         DateTimeOffset d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", CultureInfo.InvariantCulture),
         DateOnly d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
         TimeOnly t => t.ToString("HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
-        TimeSpan t => t.ToString("c", CultureInfo.InvariantCulture),
+        // In whole hours, e.g. 26:00:00 or -00:00:01.5, which PostgreSQL's interval and MySQL's TIME
+        // both read back as the same span.
+        TimeSpan t => (t < TimeSpan.Zero ? "-" : "") + (t.Duration().Ticks / TimeSpan.TicksPerHour).ToString("00", CultureInfo.InvariantCulture)
+            + t.Duration().ToString(@"\:mm\:ss\.FFFFFFF", CultureInfo.InvariantCulture).TrimEnd('.'),
         double v => v.ToString("R", CultureInfo.InvariantCulture),
         float v => v.ToString("R", CultureInfo.InvariantCulture),
         // PostgreSQL's bytea hex form; the other engines take 0x… as a blob literal.
