@@ -57,7 +57,7 @@ public static class ConnectionFactory
                 DatabaseKind.Postgres => await PostgresDbConnection.OpenAsync(c, host, port, password, ct),
                 DatabaseKind.Mysql => await MySqlDbConnection.OpenAsync(c, host, port, password, ct),
                 DatabaseKind.Sqlite => await SqliteDbConnection.OpenAsync(c, ct),
-                // Step 4 brings MongoDbConnection: DatabaseKind.Mongo => await MongoDbConnection.OpenAsync(c, host, port, password, ct),
+                DatabaseKind.Mongo => await MongoDbConnection.OpenAsync(c, host, port, password, ct),
                 _ => throw new NotSupportedException("Unknown database engine."),
             };
             return new OpenedConnection(connection, tunnel);
