@@ -41,10 +41,10 @@ public static class SettingsDialog
             panel.Children.Add(check);
         }
         Section("Queries");
-        Number("Default rows per table page", app.PageSize, 10, 10000, 10, v => app.PageSize = v);
+        Number("Default rows per table page", app.PageSize, 1, 5000, 10, v => app.PageSize = v);
         Check("Warn before DELETE/UPDATE without WHERE, DROP or TRUNCATE", app.WarnDestructive, v => app.WarnDestructive = v);
         Section("Editor and grids");
-        Number("SQL editor font size (pt)", app.EditorFontSize, 10, 22, 1, v => app.EditorFontSize = v);
+        Number("SQL editor font size (pt)", app.EditorFontSize, 10, 24, 1, v => app.EditorFontSize = v);
         Check("Show row numbers", app.ShowRowNumbers, v => app.ShowRowNumbers = v);
         // Only 22 and 36 map to their own entries; any other stored height, say 30, shows as
         // Regular and becomes 26 if the selection changes.
