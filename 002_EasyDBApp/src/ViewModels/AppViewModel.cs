@@ -11,10 +11,11 @@ namespace EasyDB.App.ViewModels;
 
 public sealed partial class AppViewModel : ObservableObject
 {
-    public static AppViewModel Load() => new(LocalStore.Open(AppPaths.StorePath)) { License = new LicenseViewModel() };
+    public static AppViewModel Load() => new(LocalStore.Open(AppPaths.StorePath));
 
     public ObservableCollection<SessionViewModel> Sessions { get; } = new();
-    public LicenseViewModel License { get; private set; } = null!;
+    /// <summary>The trial and licence every connect asks first, whichever way the app was built.</summary>
+    public LicenseViewModel License { get; } = new();
     public LocalStore Store { get; }
     public SecretStore Secrets { get; }
     public KnownHosts KnownHosts { get; }
