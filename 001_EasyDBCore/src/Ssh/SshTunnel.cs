@@ -1,6 +1,7 @@
 using EasyDB.Core.Model;
 using Renci.SshNet;
 using Renci.SshNet.Common;
+using SshNet.Agent;
 
 namespace EasyDB.Core.Ssh;
 
@@ -62,6 +63,16 @@ public sealed class SshTunnel : IDisposable
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), path.Length > 2 ? path[2..] : "")
             : path;
 
+    /// <summary>The keys held by the ssh-agent that SSH_AUTH_SOCK names (on Windows, OpenSSH's agent pipe).</summary>
+    private static SshAgentPrivateKey[] AgentKeys()
+    {
+        try { return new SshAgent().RequestIdentities(); }
+        catch (Exception ex) when (ex is SshAgentException or IOException or System.Net.Sockets.SocketException)
+        {
+            throw new SshAgentException("No SSH agent is reachable. Start ssh-agent, add your key with ssh-add, and make sure SSH_AUTH_SOCK is set.", ex);
+        }
+    }
+
     private static async Task<SshClient> ConnectAsync(SshConfig ssh, string? secret, KnownHosts? known, CancellationToken ct)
     {
         AuthenticationMethod auth = ssh.Auth switch
@@ -69,7 +80,7 @@ public sealed class SshTunnel : IDisposable
             SshAuth.Password => new PasswordAuthenticationMethod(ssh.User, secret ?? ""),
             SshAuth.Key => new PrivateKeyAuthenticationMethod(ssh.User,
                 string.IsNullOrEmpty(secret) ? new PrivateKeyFile(ExpandKeyPath(ssh.KeyPath)) : new PrivateKeyFile(ExpandKeyPath(ssh.KeyPath), secret)),
-            _ => throw new NotSupportedException("SSH agent authentication is not available in this build. Choose a private key file or a password."),
+            _ => new PrivateKeyAuthenticationMethod(ssh.User, AgentKeys()),
         };
         var client = new SshClient(new ConnectionInfo(ssh.Host, ssh.Port, ssh.User, auth) { Timeout = TimeSpan.FromSeconds(10) });
         string? refused = null;

@@ -267,7 +267,7 @@ public partial class ConnectionDialog : UserControl
         {
             Margin = new Thickness(150, 4, 0, 0),
             TextWrapping = TextWrapping.Wrap,
-            Text = "Uses Windows OpenSSH Client and the keys loaded into ssh-agent."
+            Text = "Uses the keys loaded into ssh-agent."
         };
         agentNote.Bind(IsVisibleProperty, new Binding("IsSshAgent"));
         sshFields.Children.Add(agentNote);

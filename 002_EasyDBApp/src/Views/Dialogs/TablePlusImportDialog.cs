@@ -105,7 +105,7 @@ public static class TablePlusImportDialog
                     if (detail is not null) item.Children.Add(new TextBlock { Text = detail, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Avalonia.Thickness(28, 0, 0, 0) });
                     candidatesPanel.Children.Add(item);
                 }
-                message.Text = candidates.Count == 0 ? "The export contains no connections." : $"{candidates.Count} connection(s) found. Secrets are saved with Windows credential protection.";
+                message.Text = candidates.Count == 0 ? "The export contains no connections." : $"{candidates.Count} connection(s) found." + (OperatingSystem.IsWindows() ? " Secrets are saved with Windows credential protection." : "");
                 dialog.IsPrimaryButtonEnabled = candidates.Any(c => c.Include);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or CryptographicException)
