@@ -74,10 +74,11 @@ public sealed class PostgresDbConnection : DbConnectionBase
 
     protected override DatabaseError MapError(DbException e)
     {
-        // The server's position is 1-based within the statement; 0 means it gave none.
+        // The server's position is 1-based within the statement (0 means it gave none), and
+        // DatabaseError.Position is a character index, so one is taken off.
         if (e is PostgresException p)
             return new DatabaseError(p.MessageText, p.Detail, p.Hint, p.SqlState,
-                p.Position > 0 ? p.Position : null, p.SqlState == PostgresErrorCodes.QueryCanceled);
+                p.Position > 0 ? p.Position - 1 : null, p.SqlState == PostgresErrorCodes.QueryCanceled);
         return new DatabaseError(e.Message);
     }
 

@@ -607,9 +607,18 @@ public sealed partial class TabViewModel : ObservableObject
 
     public Task RunScriptAsync() => RunTextAsync(Sql, 0);
 
+    /// <summary>Asks for the value of a query parameter (the view shows PromptDialog); null stops the run.</summary>
+    public Func<string, Task<string?>>? AskParameter { get; set; }
+
+    /// <summary>Shows the statements SqlText.IsUnsafe flags (the view shows ConfirmSqlDialog); true runs them anyway.</summary>
+    public Func<string, Task<bool>>? ConfirmUnsafe { get; set; }
+
     /// <summary>
     /// Runs text that starts at <paramref name="start"/> in the editor, with every row returned.
-    /// The first failing result is selected and its position becomes ErrorOffset.
+    /// Its :name and ${name} parameters are asked for and written in first (not on MongoDB, whose
+    /// documents use colons), and with WarnDestructive on an unsafe statement runs only once
+    /// confirmed. The first failing result is selected and its position becomes ErrorOffset, unless
+    /// parameters moved the text.
     /// </summary>
     private async Task RunTextAsync(string sql, int start)
     {
@@ -619,13 +628,27 @@ public sealed partial class TabViewModel : ObservableObject
         ErrorOffset = null;
         try
         {
-            await Session.PrepareQueryTransactionAsync(sql);
-            var results = await Session.RunAsync(sql, null, true);
+            var text = sql;
+            if (Session.Dialect != SqlDialect.Mongo)
+            {
+                var values = new Dictionary<string, string>();
+                foreach (var name in SqlText.Parameters(sql))
+                {
+                    if (AskParameter is null || await AskParameter(name) is not { } value) return;
+                    values[name] = value;
+                }
+                text = SqlText.Substitute(sql, name => values[name]);
+            }
+            var unsafeSql = SqlText.Statements(text).Where(s => SqlText.IsUnsafe(s.Sql)).Select(s => s.Sql).ToList();
+            if (Session.App.WarnDestructive && unsafeSql.Count > 0
+                && (ConfirmUnsafe is null || !await ConfirmUnsafe(string.Join(";\n", unsafeSql)))) return;
+            await Session.PrepareQueryTransactionAsync(text);
+            var results = await Session.RunAsync(text, null, true);
             ShowResults(results);
             if (results.FirstOrDefault(r => r.Error is not null) is { Error: { } error } failed)
             {
                 Error = error;
-                if (error.Position is { } position)
+                if (error.Position is { } position && text == sql)
                     ErrorOffset = Math.Min(Sql.Length, start + (failed.Range?.Start ?? 0) + position);
             }
         }

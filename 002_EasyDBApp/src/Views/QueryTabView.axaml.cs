@@ -123,6 +123,11 @@ public partial class QueryTabView : Avalonia.Controls.UserControl
         if (_bound is not null) _bound.PropertyChanged -= OnTabChanged;
         _bound = t;
         t.PropertyChanged += OnTabChanged;
+        // The run path asks through these, so the pad's double-click asks the same questions.
+        var owner = () => Avalonia.Controls.TopLevel.GetTopLevel(this) as Avalonia.Controls.Window;
+        t.AskParameter = name => PromptDialog.ShowAsync(owner(), "Value of " + name, "Written into the SQL as typed: quote text values");
+        t.ConfirmUnsafe = sql => ConfirmSqlDialog.ShowAsync(owner()!, "Run destructive statement?",
+            "This drops or truncates a table, or deletes or updates rows without a WHERE.", sql, true);
         // This handler is never removed, so a tab that was bound earlier still resizes the results
         // row when its own results change.
         t.Results.CollectionChanged += (_, _) =>
