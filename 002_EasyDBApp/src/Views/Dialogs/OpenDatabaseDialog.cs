@@ -100,6 +100,7 @@ public static class PromptDialog
             IsPrimaryButtonEnabled = initial.Trim().Length > 0
         };
         box.TextChanged += (_, _) => dialog.IsPrimaryButtonEnabled = (box.Text ?? "").Trim().Length > 0;
+        dialog.Opened += (_, _) => box.Focus();
         var result = owner is not null ? await dialog.ShowAsync(owner) : await dialog.ShowAsync();
         // Whitespace-only text cannot reach here through OK, since the button is disabled for it.
         return result == FAContentDialogResult.Primary ? box.Text?.Trim() : null;
