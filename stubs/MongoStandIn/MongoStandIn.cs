@@ -4,7 +4,8 @@
 // exactly the commands EasyDB's MongoDbConnection makes the driver send: hello/isMaster, buildInfo,
 // ping, listDatabases, listCollections, find/getMore/killCursors, explain of a find, aggregate as
 // countDocuments builds it, insert, update ($set, $unset), delete, listIndexes, currentOp, killOp
-// and endSessions.
+// and endSessions; and create and drop of a collection, which the mongorestore stand-in
+// (stubs/MongoTools) sends.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
@@ -328,6 +329,14 @@ public sealed class MongoStandIn : IDisposable
                 }
                 return Ok(new BsonDocument("n", n));
             }
+            case "create":
+                if (Collection(db, cmd[0].AsString, false) is not null) throw new CommandError(48, "NamespaceExists", "Collection already exists. NS: " + Ns());
+                Collection(db, cmd[0].AsString, true);
+                return Ok();
+            case "drop":
+                // Dropping a collection that does not exist succeeds, as on MongoDB 7.0.
+                _databases.GetValueOrDefault(db)?.Remove(cmd[0].AsString);
+                return Ok(new BsonDocument("ns", Ns()));
             case "currentOp":
                 return Ok(new BsonDocument("inprog", new BsonArray(_running.Values.OrderBy(r => r.Op["opid"].AsInt32).Select(r =>
                     r.Op.DeepClone().AsBsonDocument.Add("secs_running", (long)(DateTime.UtcNow - r.Started).TotalSeconds)))));

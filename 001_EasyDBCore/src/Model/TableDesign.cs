@@ -79,7 +79,9 @@ public static class TableDesign
             var cols = i.Columns.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
             if (cols.Count == 0 || cols.Any(n => !columns.Any(c => c.Name == n)))
                 throw new ArgumentException("Index columns must name columns in this table.");
-            return $"CREATE {(i.Unique ? "UNIQUE " : "")}INDEX {Dialect.QuoteIdentifier(d, i.Name.Length == 0 ? target.Name + "_" + string.Join("_", cols) + "_idx" : i.Name)} ON {Dialect.Qualified(d, target)} ({string.Join(", ", cols.Select(c => Dialect.QuoteIdentifier(d, c)))})";
+            // SQLite puts the schema on the index's name; its table must be named bare.
+            var sqlite = d == SqlDialect.Sqlite;
+            return $"CREATE {(i.Unique ? "UNIQUE " : "")}INDEX {Dialect.Qualified(d, new TableRef(sqlite ? target.Schema : null, i.Name.Length == 0 ? target.Name + "_" + string.Join("_", cols) + "_idx" : i.Name))} ON {(sqlite ? Dialect.QuoteIdentifier(d, target.Name) : Dialect.Qualified(d, target))} ({string.Join(", ", cols.Select(c => Dialect.QuoteIdentifier(d, c)))})";
         }
 
         if (original is null)
@@ -95,9 +97,9 @@ public static class TableDesign
         else
         {
             string oldTable = Dialect.Qualified(d, original.Value);
-            // Together these conditions reject any primary-key flag on an altered table, new or
-            // existing column alike.
-            if (columns.Any(c => c.Original is null && c.PrimaryKey) || columns.Any(c => c.Original is not null && c.PrimaryKey))
+            // Together these conditions reject a primary-key flag on a new column and a changed
+            // flag on an existing one.
+            if (columns.Any(c => c.Original is null && c.PrimaryKey) || columns.Any(c => c.Original is not null && c.PrimaryKey != c.Original.PkPosition is > 0))
                 throw new NotSupportedException("Changing an existing primary key requires reviewed SQL in a query tab.");
             foreach (var c in columns)
             {

@@ -1173,10 +1173,11 @@ public static class DatabaseToolsDialog
             ? await ForeignKeys(session, tKey) : [];
         var columns = new ObservableCollection<DesignColumn>(originalCols.Select(c => new DesignColumn
         {
+            Original = c,
             Name = c.Name,
             Type = c.Type,
             Nullable = c.Nullable,
-            Default = c.DefaultValue,
+            Default = c.DefaultValue ?? "",
             PrimaryKey = c.PkPosition is > 0,
         }));
         if (columns.Count == 0) columns.Add(new DesignColumn
