@@ -80,8 +80,8 @@ public sealed record RowUndoEntry(
         }
     }
 
-    private static String Literal(SqlDialect dialect, String? value) =>
-        value is null ? "NULL" : Dialect.QuoteLiteral(dialect, value);
+    /// <summary>Snapshot values are already SQL literals (quote_nullable / quote), so they go in as they are.</summary>
+    private static String Literal(SqlDialect dialect, String? value) => value ?? "NULL";
 
     /// <summary>The undo statements for every change in this entry, most recently saved first.</summary>
     public String Sql(SqlDialect dialect) => String.Join(";\n",

@@ -100,7 +100,7 @@ public sealed partial class TabViewModel : ObservableObject
     private bool _isStructureLoading;
 
     /// <summary>False until the current page was read on this connection; a false tab reloads when shown.</summary>
-    public bool HasLoaded { get; set; }
+    [ObservableProperty] private bool _hasLoaded;
 
     /// <summary>Set when a refresh was asked for during a load: the tab reloads once that load ends.</summary>
     public bool RefreshAfterLoad { get; set; }

@@ -36,13 +36,16 @@ public partial class TableTabView : UserControl
             Tab?.SetSelection(GridControl.SelectedRows, GridControl.CurrentColumnIndex);
         GridControl.CellPointerPressed += (_, e) =>
         {
-            // A right-click on an unselected row selects it first so the context menu acts on that
-            // row; right-clicking inside an existing multi-selection keeps the selection so copy
-            // and delete act on all selected rows.
+            // A right-click on an unselected row selects it first, and the clicked cell's column, so
+            // the context menu acts on that cell; right-clicking inside an existing multi-selection
+            // keeps the selection so copy and delete act on all selected rows.
             if (e.PointerPressedEventArgs.GetCurrentPoint(GridControl).Properties.IsRightButtonPressed
                 && (e.Row as StyledElement)?.DataContext is GridRow row
                 && !GridControl.SelectedItems.Contains(row))
+            {
                 GridControl.SelectedItem = row;
+                GridControl.CurrentColumn = e.Column;
+            }
         };
         GridControl.ContextFlyout = BuildCellMenu();
         GridControl.KeyDown += (_, e) =>
