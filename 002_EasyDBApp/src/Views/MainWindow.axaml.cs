@@ -344,7 +344,17 @@ public partial class MainWindow : Window
     {
         _layoutTab = _layoutSession?.SelectedTab;
         InspectorPane.Tab = _layoutTab;
+        // Posted, so a session's tabs are in the strip before its selected tab is marked there.
+        Dispatcher.UIThread.Post(() => TabStrip.SelectedItem = _layoutTab);
         ApplyPanels();
+    }
+
+    /// <summary>Picking a tab in the strip selects it in its session. The strip clears its selection
+    /// while it swaps one session's tabs for another's; that is not passed on.</summary>
+    private void TabStrip_SelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (TabStrip.SelectedItem is TabViewModel tab && tab.Session == App.SelectedSession)
+            tab.Session.SelectedTab = tab;
     }
 
     /// <summary>Commits the inspector field and every grid cell that is still being edited.</summary>
