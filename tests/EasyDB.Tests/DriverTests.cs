@@ -1,3 +1,4 @@
+using EasyDB.App.ViewModels;
 using EasyDB.Core.Drivers;
 using EasyDB.Core.Model;
 using EasyDB.Core.Secrets;
@@ -35,6 +36,17 @@ public class DriverTests : IDisposable
         var secrets = new SecretStore(store, _ => { });
         secrets.Set(SecretAccount.DbPassword(c.Id), "easydb");
         return (await ConnectionFactory.OpenAsync(c, secrets, null, default)).Connection;
+    }
+
+    /// <summary>A session as the window opens it: added to the app with its password saved, then connected.</summary>
+    internal static async Task<SessionViewModel> Connect(AppViewModel app, ConnectionConfig config)
+    {
+        app.Secrets.Set(SecretAccount.DbPassword(config.Id), "easydb");
+        var session = new SessionViewModel(config, app);
+        app.Sessions.Add(session);
+        await session.ConnectAsync();
+        Assert.True(session.IsConnected, session.Failure);
+        return session;
     }
 
     public static TheoryData<DatabaseKind> Engines => [DatabaseKind.Postgres, DatabaseKind.Mysql, DatabaseKind.Sqlite];

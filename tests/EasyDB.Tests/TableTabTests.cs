@@ -1,6 +1,5 @@
 using EasyDB.App.ViewModels;
 using EasyDB.Core.Model;
-using EasyDB.Core.Secrets;
 using EasyDB.Core.Store;
 using EasyDB.Stubs;
 
@@ -30,20 +29,10 @@ public sealed class TableTabTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    async Task<SessionViewModel> Connect(ConnectionConfig config)
-    {
-        _app.Secrets.Set(SecretAccount.DbPassword(config.Id), "easydb");
-        var session = new SessionViewModel(config, _app);
-        _app.Sessions.Add(session);
-        await session.ConnectAsync();
-        Assert.True(session.IsConnected, session.Failure);
-        return session;
-    }
-
     /// <summary>A table of 25 rows: id 1–25, name "n01"…, grp = id % 3.</summary>
     async Task<(SessionViewModel, TabViewModel)> Open(DatabaseKind kind)
     {
-        var session = await Connect(DriverTests.Config(kind, _dir));
+        var session = await DriverTests.Connect(_app, DriverTests.Config(kind, _dir));
         var key = kind == DatabaseKind.Mysql ? " PRIMARY KEY" : "";
         var rows = string.Join(", ", Enumerable.Range(1, 25).Select(i => $"({i}, 'n{i:00}', {i % 3})"));
         await Run(session, $"CREATE TABLE {_table} (id INT{key}, name VARCHAR(20) NOT NULL, grp INT); INSERT INTO {_table} VALUES {rows}");
@@ -181,7 +170,7 @@ public sealed class TableTabTests : IDisposable
         using var server = MongoStandIn.Start(0);
         var config = ConnectionConfig.Create(DatabaseKind.Mongo, "mongo");
         (config.Host, config.Port, config.Database) = ("127.0.0.1", server.Port, "shop");
-        var session = await Connect(config);
+        var session = await DriverTests.Connect(_app, config);
         await Run(session, "db.people.insertMany([" + string.Join(",", Enumerable.Range(1, 12).Select(i => $"{{\"_id\":{i},\"name\":\"p{i}\"}}")) + "])");
         await session.RefreshSchemaAsync();
         await session.SelectDatabaseAsync("shop");

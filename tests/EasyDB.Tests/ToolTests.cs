@@ -31,12 +31,7 @@ public sealed class ToolTests : IDisposable
     {
         var c = DriverTests.Config(kind, _dir);
         (c.Database, c.ReadOnly) = (database ?? c.Database, readOnly);
-        _app.Secrets.Set(SecretAccount.DbPassword(c.Id), "easydb");
-        var s = new SessionViewModel(c, _app);
-        _app.Sessions.Add(s);
-        await s.ConnectAsync();
-        Assert.True(s.IsConnected, s.Failure);
-        return s;
+        return await DriverTests.Connect(_app, c);
     }
 
     /// <summary>Runs a script; every statement must pass, and the last one's rows come back.</summary>

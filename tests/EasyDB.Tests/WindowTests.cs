@@ -92,11 +92,8 @@ public class WindowTests : IDisposable
     public async Task Server_activity_lists_another_backend_and_cancel_query_reaches_it()
     {
         var config = DriverTests.Config(DatabaseKind.Postgres, _dir);
-        _store.Save(config);
         var app = new AppViewModel(_store);
-        app.Secrets.Set(SecretAccount.DbPassword(config.Id), "easydb");
-        var session = app.Sessions.Single();
-        await session.ConnectAsync();
+        var session = await DriverTests.Connect(app, config);
         await using var other = (await ConnectionFactory.OpenAsync(config, app.Secrets, null, default)).Connection;
         var tag = "activity_" + Guid.NewGuid().ToString("N")[..8];
         var sleeping = other.ExecuteAsync($"SELECT pg_sleep(30) AS {tag}");
