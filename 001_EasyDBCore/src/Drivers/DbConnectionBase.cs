@@ -58,7 +58,7 @@ public abstract class DbConnectionBase : IDatabaseConnection
 
     protected virtual ValueTask AfterStatementAsync(CancellationToken ct) => ValueTask.CompletedTask;
 
-    protected async Task<QueryResult> RunStatementAsync(SqlText.Statement st, int? rowLimit, CancellationToken ct)
+    protected async Task<QueryResult> RunStatementAsync(SqlText.Statement st, int? rowLimit, CancellationToken ct, Dictionary<string, object>? values = null)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var truncated = false;
@@ -67,6 +67,12 @@ public abstract class DbConnectionBase : IDatabaseConnection
         {
             await using var cmd = Connection.CreateCommand();
             cmd.CommandText = st.Sql;
+            foreach (var (name, value) in values ?? [])
+            {
+                var p = cmd.CreateParameter();
+                (p.ParameterName, p.Value) = (name, value);
+                cmd.Parameters.Add(p);
+            }
             // Zero disables the provider's timeout, so a long query only ends through Cancel or
             // ct.
             cmd.CommandTimeout = 0; // the Cancel button is the whole story
@@ -167,6 +173,17 @@ public abstract class DbConnectionBase : IDatabaseConnection
         // Only the first statement's error is checked; the others' results are discarded.
         if (all[0].Error is { } e) throw new DatabaseException(e);
         return all[0];
+    }
+
+    /// <summary>The same for one statement, with the named values bound as its parameters.</summary>
+    protected async Task<QueryResult> QueryAsync(string sql, Dictionary<string, object> values, CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        QueryResult result;
+        try { result = await RunStatementAsync(new SqlText.Statement(sql, 0, sql.Length), null, ct, values); }
+        finally { _gate.Release(); }
+        if (result.Error is { } e) throw new DatabaseException(e);
+        return result;
     }
 
     public abstract Task<IReadOnlyList<SchemaInfo>> SchemaTreeAsync(CancellationToken ct);

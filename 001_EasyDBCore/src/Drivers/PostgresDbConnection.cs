@@ -104,8 +104,10 @@ public sealed class PostgresDbConnection : DbConnectionBase
                 long.TryParse(x.Values[3], out long n) ? n : null)).ToList())).ToList();
     }
 
-    /// <summary>The table as a regclass literal; without a schema the search path finds it.</summary>
-    private string RegClass(TableRef t) => Dialect.QuoteLiteral(Dialect.Qualified(t)) + "::regclass";
+    /// <summary>The table bound as @t, as a regclass; without a schema the search path finds it.</summary>
+    private const string RegClass = "@t::regclass";
+
+    private Dictionary<string, object> Table(TableRef t) => new() { ["t"] = Dialect.Qualified(t) };
 
     public override async Task<IReadOnlyList<ColumnInfo>> ColumnsAsync(TableRef t, CancellationToken ct)
     {
@@ -116,9 +118,9 @@ public sealed class PostgresDbConnection : DbConnectionBase
               (SELECT k.n FROM pg_index i, unnest(i.indkey) WITH ORDINALITY k(att, n) WHERE i.indrelid = a.attrelid AND i.indisprimary AND k.att = a.attnum),
               a.attnum
             FROM pg_attribute a LEFT JOIN pg_attrdef d ON d.adrelid = a.attrelid AND d.adnum = a.attnum
-            WHERE a.attrelid = {RegClass(t)} AND a.attnum > 0 AND NOT a.attisdropped
+            WHERE a.attrelid = {RegClass} AND a.attnum > 0 AND NOT a.attisdropped
             ORDER BY a.attnum
-            """, ct);
+            """, Table(t), ct);
         return result.Rows.Select(x => new ColumnInfo(
             x.Values[0]!,
             x.Values[1]!,
@@ -150,9 +152,9 @@ public sealed class PostgresDbConnection : DbConnectionBase
                 FROM generate_series(1, i.indnkeyatts) k LEFT JOIN pg_attribute a ON a.attrelid = i.indrelid AND a.attnum = i.indkey[k - 1]
                 ORDER BY k), E'\n')
             FROM pg_index i JOIN pg_class ic ON ic.oid = i.indexrelid
-            WHERE i.indrelid = {RegClass(t)}
+            WHERE i.indrelid = {RegClass}
             ORDER BY i.indisprimary DESC, ic.relname
-            """, ct);
+            """, Table(t), ct);
         return result.Rows.Select(x => new IndexInfo(
             x.Values[0]!,
             (x.Values[4] ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries),
@@ -169,7 +171,7 @@ public sealed class PostgresDbConnection : DbConnectionBase
     {
         string qualified = Dialect.Qualified(t);
         var head = await QueryAsync(
-            $"SELECT c.relkind, CASE WHEN c.relkind IN ('v', 'm') THEN pg_get_viewdef(c.oid, true) END FROM pg_class c WHERE c.oid = {RegClass(t)}", ct);
+            $"SELECT c.relkind, CASE WHEN c.relkind IN ('v', 'm') THEN pg_get_viewdef(c.oid, true) END FROM pg_class c WHERE c.oid = {RegClass}", Table(t), ct);
         var row = head.Rows.FirstOrDefault();
         if (row is null)
             return "";
@@ -186,12 +188,12 @@ public sealed class PostgresDbConnection : DbConnectionBase
                         WHEN d.adbin IS NOT NULL THEN ' DEFAULT ' || pg_get_expr(d.adbin, d.adrelid) ELSE '' END
                 || CASE WHEN a.attnotnull THEN ' NOT NULL' ELSE '' END AS line
               FROM pg_attribute a LEFT JOIN pg_attrdef d ON d.adrelid = a.attrelid AND d.adnum = a.attnum
-              WHERE a.attrelid = {RegClass(t)} AND a.attnum > 0 AND NOT a.attisdropped
+              WHERE a.attrelid = {RegClass} AND a.attnum > 0 AND NOT a.attisdropped
               UNION ALL
               SELECT CASE k.contype WHEN 'p' THEN 1 ELSE 2 END, 0, k.conname, 'CONSTRAINT ' || quote_ident(k.conname) || ' ' || pg_get_constraintdef(k.oid, true)
-              FROM pg_constraint k WHERE k.conrelid = {RegClass(t)} AND k.contype <> 'n'
+              FROM pg_constraint k WHERE k.conrelid = {RegClass} AND k.contype <> 'n'
             ) x ORDER BY part, pos, name
-            """, ct);
+            """, Table(t), ct);
         return $"CREATE TABLE {qualified} (\n    " + string.Join(",\n    ", lines.Rows.Select(r => r.Values[0])) + "\n);";
     }
 
@@ -237,18 +239,19 @@ public sealed class PostgresDbConnection : DbConnectionBase
 
     public override async Task<string> ObjectDdlAsync(DbObject o, CancellationToken ct)
     {
-        string sql = o.Kind switch
+        // @t is the function's signature, the trigger's table or the index; @n the trigger's name.
+        var (sql, target) = o.Kind switch
         {
-            ObjectKind.Function or ObjectKind.Procedure => $"SELECT pg_get_functiondef({Dialect.QuoteLiteral(o.Ref)}::regprocedure)",
-            ObjectKind.Trigger => "SELECT pg_get_triggerdef(t.oid, true) FROM pg_trigger t WHERE t.tgrelid = " +
-                                  RegClass(new TableRef(o.Schema, o.Detail)) + " AND t.tgname = " + Dialect.QuoteLiteral(o.Name),
-            ObjectKind.Index => $"SELECT pg_get_indexdef({RegClass(new TableRef(o.Schema, o.Name))})",
-            _ => "",
+            ObjectKind.Function or ObjectKind.Procedure => ("SELECT pg_get_functiondef(@t::regprocedure)", o.Ref),
+            ObjectKind.Trigger => ($"SELECT pg_get_triggerdef(t.oid, true) FROM pg_trigger t WHERE t.tgrelid = {RegClass} AND t.tgname = @n",
+                                  Dialect.Qualified(new TableRef(o.Schema, o.Detail))),
+            ObjectKind.Index => ($"SELECT pg_get_indexdef({RegClass})", Dialect.Qualified(new TableRef(o.Schema, o.Name))),
+            _ => ("", ""),
         };
         // Kinds PostgreSQL has no definition for here return an empty script without querying.
         if (sql.Length == 0)
             return "";
-        var row = (await QueryAsync(sql, ct)).Rows.FirstOrDefault();
+        var row = (await QueryAsync(sql, new() { ["t"] = target, ["n"] = o.Name }, ct)).Rows.FirstOrDefault();
         // The script ends with exactly one semicolon.
         return row?.Values[0] is { } ddl ? ddl.TrimEnd().TrimEnd(';') + ";" : "";
     }

@@ -70,6 +70,9 @@ public sealed class SqliteDbConnection : DbConnectionBase
     /// <summary>The schema's catalog table; "main" when the table names no schema.</summary>
     private string Master(string? schema) => Dialect.QuoteIdentifier(schema ?? "main") + ".sqlite_master";
 
+    /// <summary>The table's schema ("main" when it names none) and name, bound as @s and @n.</summary>
+    private static Dictionary<string, object> Names(TableRef t) => new() { ["s"] = t.Schema ?? "main", ["n"] = t.Name };
+
     // ---- Object tree ----
 
     public override async Task<IReadOnlyList<SchemaInfo>> SchemaTreeAsync(CancellationToken ct)
@@ -85,8 +88,7 @@ public sealed class SqliteDbConnection : DbConnectionBase
     {
         // table_info gives cid, name, type, notnull, dflt_value and pk, the column's 1-based place
         // within the primary key (0 outside it).
-        var result = await QueryAsync(
-            $"PRAGMA {Dialect.QuoteIdentifier(t.Schema ?? "main")}.table_info({Dialect.QuoteIdentifier(t.Name)})", ct);
+        var result = await QueryAsync("SELECT * FROM pragma_table_info(@n, @s)", Names(t), ct);
         return result.Rows.Select(x => new ColumnInfo(
             x.Values[1]!,
             x.Values[2] ?? "",
@@ -109,16 +111,15 @@ public sealed class SqliteDbConnection : DbConnectionBase
 
     public override async Task<IReadOnlyList<IndexInfo>> IndexesAsync(TableRef t, CancellationToken ct)
     {
-        string schema = Dialect.QuoteLiteral(t.Schema ?? "main");
         // Column names are newline-separated, since names may hold commas; an expression column
         // has no name and is left out. An INTEGER PRIMARY KEY is the rowid itself and has no index.
         var result = await QueryAsync(
             $"""
             SELECT il.name, il."unique", il.origin, m.sql,
-              (SELECT group_concat(ii.name, char(10) ORDER BY ii.seqno) FROM pragma_index_info(il.name, {schema}) ii)
-            FROM pragma_index_list({Dialect.QuoteLiteral(t.Name)}, {schema}) il LEFT JOIN {Master(t.Schema)} m ON m.type = 'index' AND m.name = il.name
+              (SELECT group_concat(ii.name, char(10) ORDER BY ii.seqno) FROM pragma_index_info(il.name, @s) ii)
+            FROM pragma_index_list(@n, @s) il LEFT JOIN {Master(t.Schema)} m ON m.type = 'index' AND m.name = il.name
             ORDER BY il.origin = 'pk' DESC, il.name
-            """, ct);
+            """, Names(t), ct);
         return result.Rows.Select(x =>
         {
             var cols = (x.Values[4] ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
@@ -133,7 +134,7 @@ public sealed class SqliteDbConnection : DbConnectionBase
     public override async Task<string> TableDdlAsync(TableRef t, CancellationToken ct)
     {
         var r = await QueryAsync(
-            $"SELECT sql FROM {Master(t.Schema)} WHERE type IN ('table', 'view') AND name = {Dialect.QuoteLiteral(t.Name)}", ct);
+            $"SELECT sql FROM {Master(t.Schema)} WHERE type IN ('table', 'view') AND name = @n", Names(t), ct);
         return r.Rows.FirstOrDefault()?.Values[0] is { } sql ? sql + ";" : "";
     }
 
@@ -156,7 +157,7 @@ public sealed class SqliteDbConnection : DbConnectionBase
         if (type.Length == 0)
             return "";
         var r = await QueryAsync(
-            $"SELECT sql FROM {Master(o.Schema)} WHERE type = '{type}' AND name = {Dialect.QuoteLiteral(o.Name)}", ct);
+            $"SELECT sql FROM {Master(o.Schema)} WHERE type = @type AND name = @n", new() { ["type"] = type, ["n"] = o.Name }, ct);
         return r.Rows.FirstOrDefault()?.Values[0] is { } sql ? sql + ";" : "";
     }
 }
