@@ -95,7 +95,10 @@ public class DriverTests : IDisposable
             Assert.Equal(["id"], indexes.Single(i => i.Primary).Columns);
             Assert.Equal(["v"], indexes.Single(i => i.Name == ix).Columns);
 
-            Assert.Contains("PRIMARY KEY", await db.TableDdlAsync(table));
+            var tableDdl = await db.TableDdlAsync(table);
+            Assert.Contains("PRIMARY KEY", tableDdl);
+            // PostgreSQL's DDL ends with the index that backs no constraint, and only that one.
+            if (kind == DatabaseKind.Postgres) Assert.EndsWith($");\nCREATE INDEX {ix} ON public.{t} USING btree (v);", tableDdl);
             Assert.Contains("SELECT", (await db.TableDdlAsync(new TableRef(Schema(kind), n + "_v", true))).ToUpperInvariant());
 
             var item = (await db.ObjectsAsync()).Single(o => o.Kind == objectKind && o.Name == (kind == DatabaseKind.Sqlite ? ix : extra));

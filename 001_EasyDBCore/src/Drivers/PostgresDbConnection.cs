@@ -164,8 +164,9 @@ public sealed class PostgresDbConnection : DbConnectionBase
     }
 
     /// <summary>
-    /// A view's definition, or a table's columns and constraints. Indexes that back no constraint,
-    /// and triggers, are separate objects (ObjectsAsync), so they are not repeated here.
+    /// A view's definition, or a table's columns and constraints followed by a CREATE INDEX for each
+    /// index that backs no constraint. Triggers are separate objects (ObjectsAsync), so they are not
+    /// repeated here.
     /// </summary>
     public override async Task<string> TableDdlAsync(TableRef t, CancellationToken ct)
     {
@@ -194,7 +195,15 @@ public sealed class PostgresDbConnection : DbConnectionBase
               FROM pg_constraint k WHERE k.conrelid = {RegClass} AND k.contype <> 'n'
             ) x ORDER BY part, pos, name
             """, Table(t), ct);
-        return $"CREATE TABLE {qualified} (\n    " + string.Join(",\n    ", lines.Rows.Select(r => r.Values[0])) + "\n);";
+        // Then each index that backs no constraint, by name.
+        var indexes = await QueryAsync(
+            $"""
+            SELECT pg_get_indexdef(i.indexrelid) FROM pg_index i JOIN pg_class ic ON ic.oid = i.indexrelid
+            WHERE i.indrelid = {RegClass} AND NOT EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = i.indexrelid AND k.conrelid = i.indrelid AND k.contype IN ('p', 'u', 'x'))
+            ORDER BY ic.relname
+            """, Table(t), ct);
+        return $"CREATE TABLE {qualified} (\n    " + string.Join(",\n    ", lines.Rows.Select(r => r.Values[0])) + "\n);"
+            + string.Concat(indexes.Rows.Select(r => "\n" + r.Values[0] + ";"));
     }
 
     // ---- DDL retrieval (functions, procedures, triggers, indexes) ----
