@@ -1,4 +1,5 @@
 using EasyDB.App.ViewModels;
+using EasyDB.App.Views.Dialogs;
 using EasyDB.Core.Model;
 using EasyDB.Core.Store;
 using EasyDB.Stubs;
@@ -171,7 +172,7 @@ public sealed class TableTabTests : IDisposable
         var config = ConnectionConfig.Create(DatabaseKind.Mongo, "mongo");
         (config.Host, config.Port, config.Database) = ("127.0.0.1", server.Port, "shop");
         var session = await DriverTests.Connect(_app, config);
-        await Run(session, "db.people.insertMany([" + string.Join(",", Enumerable.Range(1, 12).Select(i => $"{{\"_id\":{i},\"name\":\"p{i}\"}}")) + "])");
+        await Run(session, "db.people.insertMany([" + string.Join(",", Enumerable.Range(1, 12).Select(i => $"{{\"_id\":{i},\"name\":\"p{i}\",\"w\":0.3}}")) + "])");
         await session.RefreshSchemaAsync();
         await session.SelectDatabaseAsync("shop");
         var tab = session.OpenTable(session.FlatTables.Single().Ref);
@@ -188,6 +189,15 @@ public sealed class TableTabTests : IDisposable
         tab.OnCellEdited(tab.Rows[1], 1, "bee");
         Assert.True(await tab.ApplyAsync(tab.ApplySql(), keepUndo: false), tab.Error?.Message);
         Assert.Equal("bee", tab.Rows[1].Cells[1]);
+        // A double reads as the shortest text that round-trips.
+        Assert.Equal("0.3", tab.Rows[1].Cells[2]);
+
+        // Truncate, then drop, as the tree's menu runs them: the collection empties, then leaves the tree.
+        var people = tab.TableRef!.Value;
+        Assert.Null((await session.RunAsync(TableActionsDialog.OperationSql(session.Dialect, people, false, false), null, true)).Single().Error);
+        Assert.Equal("0", (await session.RunAsync(session.Dialect.CountSql(people))).Single().Rows[0].Values[0]);
+        Assert.Null((await session.RunAsync(TableActionsDialog.OperationSql(session.Dialect, people, true, false), null, true)).Single().Error);
+        Assert.Empty(session.FlatTables);
         session.Disconnect();
     }
 }

@@ -252,7 +252,9 @@ public sealed class MongoDbConnection : IDatabaseConnection
         BsonType.Null => null,
         BsonType.String => v.AsString,
         BsonType.Boolean => v.AsBoolean ? "true" : "false",
-        BsonType.Int32 or BsonType.Int64 or BsonType.Double or BsonType.Decimal128 => v.ToString(),
+        BsonType.Int32 or BsonType.Int64 or BsonType.Decimal128 => v.ToString(),
+        // The shortest text that reads back as the same double, as the other engines show theirs.
+        BsonType.Double => ValueFormat.Format(v.AsDouble, DatabaseKind.Mongo),
         BsonType.Document or BsonType.Array => v.ToJson(Relaxed),
         _ => v.ToJson(Shell),
     };

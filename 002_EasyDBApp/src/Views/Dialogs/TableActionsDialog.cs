@@ -11,9 +11,15 @@ public static class TableActionsDialog
 {
     /// <summary>
     /// Builds the statement shown in the preview and run as is. CASCADE is added only for
-    /// PostgreSQL; SQLite empties a table with DELETE because it has no TRUNCATE.
+    /// PostgreSQL; SQLite empties a table with DELETE because it has no TRUNCATE. MongoDB empties a
+    /// collection with deleteMany and removes it with the drop command in its own database; the
+    /// bare drop key is the keyword on which RunAsync refreshes the tree.
     /// </summary>
-    public static string OperationSql(SqlDialect dialect, TableRef table, bool drop, bool cascade) => drop
+    public static string OperationSql(SqlDialect dialect, TableRef table, bool drop, bool cascade) => dialect == SqlDialect.Mongo
+        ? drop
+            ? $"db{(table.Schema is null ? "" : $".getSiblingDB({Dialect.JsonString(table.Schema)})")}.runCommand({{drop: {Dialect.JsonString(table.Name)}}});"
+            : $"{Dialect.MongoCollection(dialect, table)}.deleteMany({{}});"
+        : drop
         ? $"DROP {(table.IsView ? "VIEW" : "TABLE")} {Dialect.Qualified(dialect, table)}{(cascade && dialect == SqlDialect.Postgres ? " CASCADE" : "")};"
         : dialect == SqlDialect.Sqlite
         ? $"DELETE FROM {Dialect.Qualified(dialect, table)};"
@@ -60,6 +66,9 @@ public static class TableActionsDialog
                 // After a successful drop, tabs on the table are unpinned first and then closed,
                 // because they would point at a removed object.
                 if (!e.Cancel && drop) foreach (var t in session.Tabs.Where(t => t.TableRef == table).ToList()) { t.IsPinned = false; session.CloseTab(t); }
+                // deleteMany carries no keyword on which RunAsync reloads the pages, so a MongoDB
+                // collection's open tabs are reloaded here.
+                if (!e.Cancel && !drop && session.Dialect == SqlDialect.Mongo) await session.RefreshTablePagesAsync();
             }
             catch (System.Exception ex) { e.Cancel = true; error.Message = ex.Message; error.IsOpen = true; }
             finally { deferral.Complete(); }
