@@ -4,7 +4,7 @@ using EasyDB.App.ViewModels;
 using EasyDB.Core.Model;
 using EasyDB.Core.Store;
 
-// Every connect asks the one licence file of the run, which the licence tests below rewrite, so
+// Every connect asks the one license file of the run, which the license tests below rewrite, so
 // tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -13,7 +13,7 @@ namespace EasyDB.Tests;
 /// <summary>The program's own view models as the main window joins them.</summary>
 public class AppTests : IDisposable
 {
-    /// <summary>The data folder and the licence file of this test run live in fresh temporary
+    /// <summary>The data folder and the license file of this test run live in fresh temporary
     /// folders, set before anything reads them.</summary>
     [ModuleInitializer]
     internal static void UseTemporaryDataFolders()
@@ -30,7 +30,7 @@ public class AppTests : IDisposable
         File.Delete(LicenseFile);
     }
 
-    /// <summary>The licence file of this run, where LicenseViewModel keeps the trial. The tests that
+    /// <summary>The license file of this run, where LicenseViewModel keeps the trial. The tests that
     /// read it are in this one class, so they never run at the same time.</summary>
     static readonly string LicenseFile = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "EasyDB", "license-v1.dat");
 

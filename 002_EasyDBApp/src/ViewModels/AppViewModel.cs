@@ -14,7 +14,7 @@ public sealed partial class AppViewModel : ObservableObject
     public static AppViewModel Load() => new(LocalStore.Open(AppPaths.StorePath));
 
     public ObservableCollection<SessionViewModel> Sessions { get; } = new();
-    /// <summary>The trial and licence every connect asks first, whichever way the app was built.</summary>
+    /// <summary>The trial and license every connect asks first, whichever way the app was built.</summary>
     public LicenseViewModel License { get; } = new();
     public LocalStore Store { get; }
     public SecretStore Secrets { get; }

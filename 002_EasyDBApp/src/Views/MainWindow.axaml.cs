@@ -400,8 +400,6 @@ public partial class MainWindow : Window
         };
         AssistantItem.Click += async (_, _) => await AIAssistantDialog.ShowAsync(this, App);
         SettingsItem.Click += async (_, _) => await SettingsDialog.ShowAsync(this, App);
-        foreach (var item in new[] { CompactRowsItem, RegularRowsItem, SpaciousRowsItem })
-            item.Click += (_, _) => App.RowHeight = int.Parse((string)item.Tag!, CultureInfo.InvariantCulture);
         UpdatesItem.Click += async (_, _) => await CheckUpdatesAsync();
         DiagnosticsItem.Click += async (_, _) => await AppDiagnostics.Shared.ExportAsync(this, App);
         LicenseItem.Click += (_, _) => _license?.ShowLicense();

@@ -9,11 +9,11 @@ using FluentAvalonia.UI.Controls;
 namespace EasyDB.App.Views.Dialogs;
 
 /// <summary>
-/// The licence: trial status, the key box and Activate, and Purchase in the system browser.
+/// The license: trial status, the key box and Activate, and Purchase in the system browser.
 /// </summary>
 public static class LicenseDialog
 {
-    /// <summary>The purchase page, on the host that activates licences.</summary>
+    /// <summary>The purchase page, on the host that activates licenses.</summary>
     private const string PurchasePage = "https://activation.example/purchase";
 
     /// <summary>Opens the purchase page in the system browser.</summary>
@@ -23,8 +23,8 @@ public static class LicenseDialog
         catch (Exception ex) { FileLog.Write($"Could not open {PurchasePage}: {ex.Message}"); }
     }
 
-    /// <summary>Shows the licence state and activates the key entered; the dialog closes once the
-    /// licence is active, and stays open with the error otherwise.</summary>
+    /// <summary>Shows the license state and activates the key entered; the dialog closes once the
+    /// license is active, and stays open with the error otherwise.</summary>
     public static async Task ShowAsync(Window owner, LicenseViewModel license)
     {
         var status = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
@@ -60,7 +60,7 @@ public static class LicenseDialog
             try
             {
                 await license.ActivateAsync(key.Text ?? "");
-                // The dialog stays open until the licence is active, so the error stays readable.
+                // The dialog stays open until the license is active, so the error stays readable.
                 args.Cancel = !license.Licensed;
             }
             finally { deferral.Complete(); }
