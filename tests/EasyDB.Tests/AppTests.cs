@@ -75,12 +75,14 @@ public class AppTests : IDisposable
     }
 
     [Fact]
-    public async Task A_clock_moved_back_does_not_lengthen_the_trial_and_an_empty_key_sends_nothing()
+    public async Task A_clock_moved_back_ends_the_trial_and_an_empty_key_sends_nothing()
     {
         // Ten days in, last seen "three days from now": the clock was turned back three days.
         WriteTrial(startedDaysAgo: 10, lastSeenDaysAgo: -3);
         var license = new LicenseViewModel();
-        Assert.False(license.DaysRemaining > 4);
+        Assert.Equal(0, license.DaysRemaining);
+        Assert.False(license.CanConnect);
+
         var activation = license.ActivateAsync("  ");
         Assert.True(activation.IsCompleted);
         await activation;

@@ -74,13 +74,10 @@ public class ConnectionTests : IDisposable
         e.SshAuthMode = SshAuth.Password;
         (e.Ssh.Host, e.Ssh.Port, e.Ssh.User, e.SshPassword) = ("127.0.0.1", DriverTests.Port("EASYDB_TEST_SSH_PORT", 52222), "easydbssh", "easydb-ssh");
         await e.TestAsync();
-        // The app's known_hosts is shared by the whole test run, so the key may be trusted already.
-        if (e.HostKeyPrompt is { } prompt)
-        {
-            Assert.StartsWith("SHA256:", prompt.Fingerprint);
-            Assert.False(e.TestOk);
-            await e.TrustAndTestAsync();
-        }
+        // The run's known_hosts starts empty and no other test trusts a key in it.
+        Assert.StartsWith("SHA256:", Assert.IsType<HostKeyPrompt>(e.HostKeyPrompt).Fingerprint);
+        Assert.False(e.TestOk);
+        await e.TrustAndTestAsync();
         Assert.True(e.TestOk, e.TestMessage);
         Assert.Null(e.HostKeyPrompt);
         await e.TestSshAsync();
@@ -105,29 +102,5 @@ public class ConnectionTests : IDisposable
         Assert.Equal(("aws-0-eu-west-2.pooler.supabase.com", 6543), (e.Config.Host, e.Config.Port));
         e.SupabaseMode = SupabaseMode.Direct;
         Assert.Equal(("db.abcdefghij.supabase.co", 5432, "postgres"), (e.Config.Host, e.Config.Port, e.Config.User));
-    }
-
-    /// <summary>
-    /// The import's saving lives in TablePlusImportDialog's button handler, so this runs the calls
-    /// that handler makes for each ticked candidate.
-    /// </summary>
-    [Fact]
-    public void Imported_candidates_become_sessions_with_their_passwords()
-    {
-        var path = StoreTests.WriteExport(_dir, StoreTests.ExportJson, "export-pw");
-        foreach (var c in TablePlusImport.Load(path, "export-pw").Where(c => c.Include))
-        {
-            _app.Secrets.Set(SecretAccount.DbPassword(c.Config.Id), c.DatabasePassword);
-            _app.Secrets.Set(SecretAccount.SshPassword(c.Config.Id), c.SshPassword);
-            _app.Secrets.Set(SecretAccount.SshPassphrase(c.Config.Id), c.SshPassphrase);
-            _app.Store.Save(c.Config);
-            _app.Sessions.Add(new SessionViewModel(c.Config, _app));
-        }
-
-        var reloaded = new AppViewModel(_store);
-        Assert.Equal(["prod pg", "local file", "docs"], reloaded.Sessions.Select(s => s.Config.Name));
-        Assert.Equal("s3cret", reloaded.Secrets.Get(SecretAccount.DbPassword(reloaded.Sessions[0].Id)));
-        // Previewing the file again finds every importable entry already saved, so the dialog unticks it.
-        Assert.Equal(3, TablePlusImport.Load(path, "export-pw").Count(c => _app.Sessions.Any(s => c.Matches(s.Config))));
     }
 }

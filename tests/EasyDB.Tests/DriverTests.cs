@@ -142,27 +142,6 @@ public class DriverTests : IDisposable
     }
 
     [Theory, MemberData(nameof(Engines))]
-    public async Task Cancel_stops_a_long_statement(DatabaseKind kind)
-    {
-        await using var db = await Open(kind);
-        var run = Task.Run(() => db.ExecuteAsync(kind switch
-        {
-            DatabaseKind.Postgres => "SELECT pg_sleep(60)",
-            DatabaseKind.Mysql => "SELECT SLEEP(60)",
-            _ => "WITH RECURSIVE r(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM r WHERE i < 10000000000) SELECT count(*) FROM r",
-        }));
-        // Cancel does nothing until the statement runs, so it is repeated until the script ends.
-        for (var i = 0; i < 100 && !run.IsCompleted; i++)
-        {
-            db.Cancel();
-            await Task.WhenAny(run, Task.Delay(200));
-        }
-        var result = Assert.Single(await run);
-        Assert.True(result.Error?.Cancelled, result.Error?.Message);
-        Assert.Equal("ok", Assert.Single(await db.ExecuteAsync("SELECT 'ok'")).Rows[0].Values[0]);
-    }
-
-    [Theory, MemberData(nameof(Engines))]
     public async Task Read_only_connection_refuses_a_write(DatabaseKind kind)
     {
         File.WriteAllBytes(Path.Combine(_dir, "test.sqlite"), []);

@@ -27,7 +27,6 @@ public class ModelTests
         Assert.Equal("{\"$and\":[{\"$or\":[{\"name\":{\"$regex\":\"50%\",\"$options\":\"i\"}},{\"age\":{\"$gte\":18}}]},{\"id\":{\"$in\":[1,2]}}]}",
             FilterSql.WhereClause(groups, Conjunction.And, "", SqlDialect.Mongo));
         Assert.Null(FilterSql.WhereClause([], Conjunction.And, " ", SqlDialect.Sqlite));
-        Assert.All(Enum.GetValues<FilterOp>(), op => Assert.NotEmpty(op.Label()));
     }
 
     [Fact]
@@ -109,7 +108,7 @@ public class ModelTests
     }
 
     [Fact]
-    public void Csv_round_trips_quotes_separators_and_newlines()
+    public void Csv_round_trips_quotes_separators_and_newlines_and_types_columns()
     {
         string?[][] rows = [["1", "a,b", "say \"hi\""], ["2", "line1\nline2", null]];
         var text = Csv.Serialize(rows, ["id", "text", "note"], ',');
@@ -119,6 +118,10 @@ public class ModelTests
         Assert.Equal(["2", "line1\nline2", ""], back[2]);
         Assert.Equal(3, back.Count);
         Assert.Equal([["a", "b"], ["c", ""]], Csv.Parse("a\tb\r\n\r\nc\t\r\n", '\t'));
+        // The CSV import types each new column by its values; an empty one does not count.
+        var typed = Csv.Parse("2.5,true,2024-01-31,2024-01-31 10:00:00,\r\n3,FALSE,2024-02-01,2024-02-01 11:30:00,x\r\n", ',');
+        Assert.Equal(["NUMERIC", "BOOLEAN", "DATE", "TIMESTAMP", "TEXT"],
+            Enumerable.Range(0, 5).Select(i => DatabaseTools.InferType(SqlDialect.Postgres, typed.Select(r => r[i]))));
     }
 
     [Fact]

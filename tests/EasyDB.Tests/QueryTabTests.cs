@@ -109,20 +109,16 @@ public class QueryTabTests : IAsyncLifetime
         while (!run.IsCompleted) { tab.Cancel(); await Task.Delay(100); }
         await run;
         Assert.Equal("Cancelled", tab.Result!.Summary);
+        Assert.Null((await tab.Session.RunAsync("SELECT 1")).Single().Error);
     }
 
     [Fact]
-    public async Task A_saved_query_and_the_pad_text_are_kept_in_the_store()
+    public async Task The_pad_text_is_kept_in_the_store_and_split_into_statements()
     {
         var tab = await Tab(DatabaseKind.Sqlite, "SELECT 1", connect: false);
-        // What QueryTabView.SaveQueryAsync does once PromptDialog gave the name.
-        _app!.Store.Save(new SavedQuery { ConnectionId = tab.Session.Id, Name = "One", Sql = tab.Sql });
-        tab.Session.RaiseSavedQueriesChanged();
-        Assert.Equal("SELECT 1", _app.Bottom.Saved.Single(q => q.Name == "One").Sql);
-
         var pad = tab.Session.OpenPad();
         pad.Sql = "SELECT 1;\nSELECT 2";
-        Assert.Equal(pad.Sql, _app.Store.Setting("queryPad"));
+        Assert.Equal(pad.Sql, _app!.Store.Setting("queryPad"));
         Assert.Equal([(1, "SELECT 1"), (2, "SELECT 2")], pad.PadStatements.Select(s => (s.Index, s.Preview)));
     }
 }

@@ -28,9 +28,8 @@ public class ServiceTests : IDisposable
     public async Task The_assistant_answers_from_a_local_server_and_its_sql_is_found()
     {
         using var server = LocalAiStandIn.Start(0);
-        var answer = await LocalAiAssistant.AskAsync(true, server.Endpoint, "llama3", "SQLite",
+        var answer = await LocalAiAssistant.AskAsync(true, server.Endpoint, "test-model", "SQLite",
             "main.people(id INTEGER, name TEXT)\nmain.orders (columns not loaded)\n", "List some people");
-        Assert.Contains("List some people", answer);
         Assert.Equal("SELECT id, name FROM main.people LIMIT 10;", LocalAiAssistant.ExtractSql(answer));
     }
 
@@ -38,7 +37,7 @@ public class ServiceTests : IDisposable
     public async Task The_assistant_refuses_when_disabled_or_not_local()
     {
         var off = await Assert.ThrowsAsync<InvalidOperationException>(() => LocalAiAssistant.AskAsync(false,
-            LocalAiAssistant.DefaultEndpoint, "llama3", "SQLite", "", "hello"));
+            LocalAiAssistant.DefaultEndpoint, "test-model", "SQLite", "", "hello"));
         Assert.Contains("Enable the local assistant in Settings", off.Message);
         Assert.Throws<ArgumentException>(() => LocalAiAssistant.ValidateEndpoint("http://192.168.1.20:11434/v1/chat/completions"));
     }

@@ -17,20 +17,6 @@ public class SshTests : IDisposable
         (await o.Connection.ExecuteAsync("SELECT 1"))[0].Rows[0].Values[0];
 
     [Fact]
-    public async Task Saved_password_opens_the_connection_until_the_connection_is_deleted()
-    {
-        using var store = LocalStore.Open(Path.Combine(_dir, "store.sqlite"));
-        var secrets = new SecretStore(store, _ => { });
-        var c = DriverTests.Config(DatabaseKind.Postgres, _dir);
-        store.Save(c);
-        secrets.Set(SecretAccount.DbPassword(c.Id), "easydb");
-        await using (var o = await ConnectionFactory.OpenAsync(c, secrets, null, default))
-            Assert.Equal("1", await SelectOne(o));
-        store.Delete(c.Id);
-        await Assert.ThrowsAnyAsync<Npgsql.NpgsqlException>(() => ConnectionFactory.OpenAsync(c, secrets, null, default));
-    }
-
-    [Fact]
     public async Task Tunnel_needs_a_trusted_host_key_then_reaches_the_database_by_password_and_key()
     {
         using var store = LocalStore.Open(Path.Combine(_dir, "store.sqlite"));

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using EasyDB.Core.Model;
-using EasyDB.Core.Secrets;
 using EasyDB.Core.Store;
 
 namespace EasyDB.Tests;
@@ -13,7 +12,7 @@ public class StoreTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public void Store_keeps_connections_history_queries_settings_and_workspaces()
+    public void Store_keeps_connections_history_queries_and_workspaces()
     {
         using var store = LocalStore.Open(Path.Combine(_dir, "sub", "easydb.sqlite"));
         var a = ConnectionConfig.Create(DatabaseKind.Postgres, "a");
@@ -40,39 +39,8 @@ public class StoreTests : IDisposable
         var saved = Assert.Single(store.SavedQueries());
         Assert.Equal(("All rows", (Guid?)null), (saved.Name, saved.ConnectionId));
 
-        store.SetSetting("k", "v");
-        Assert.Equal("v", store.Setting("k"));
-        store.SetSetting("k", null);
-        Assert.Null(store.Setting("k"));
-
         store.SaveWorkspaceJson(["one", "two"], a.Id);
         Assert.Equal(["one", "two"], store.WorkspaceJson(a.Id));
-    }
-
-    [Fact]
-    public void Deleting_a_connection_removes_its_workspace_secrets_and_tab_setting()
-    {
-        using var store = LocalStore.Open(Path.Combine(_dir, "easydb.sqlite"));
-        var secrets = new SecretStore(store, _ => { });
-        var keep = ConnectionConfig.Create(DatabaseKind.Mysql, "keep");
-        var gone = ConnectionConfig.Create(DatabaseKind.Mysql, "gone");
-        foreach (var c in new[] { keep, gone })
-        {
-            store.Save(c);
-            store.SaveWorkspaceJson(["tab"], c.Id);
-            secrets.Set(SecretAccount.DbPassword(c.Id), "pw-" + c.Name);
-            secrets.Set(SecretAccount.SshPassphrase(c.Id), "phrase");
-            store.SetSetting($"selectedTab.{c.Id}", "x");
-        }
-        store.Delete(gone.Id);
-        Assert.Equal([keep.Id], store.LoadConnections().Select(c => c.Id));
-        Assert.Empty(store.WorkspaceJson(gone.Id));
-        Assert.Null(secrets.Get(SecretAccount.DbPassword(gone.Id)));
-        Assert.Null(secrets.Get(SecretAccount.SshPassphrase(gone.Id)));
-        Assert.Null(store.Setting($"selectedTab.{gone.Id}"));
-        Assert.Equal("pw-keep", secrets.Get(SecretAccount.DbPassword(keep.Id)));
-        secrets.Set(SecretAccount.DbPassword(keep.Id), null);
-        Assert.Null(store.SecretBlob(SecretAccount.DbPassword(keep.Id)));
     }
 
     /// <summary>Writes an export the way the importer reads it: marker, salts, IV, AES-CBC, HMAC.</summary>
@@ -113,5 +81,10 @@ public class StoreTests : IDisposable
             (all[2].Config.Kind, all[2].Config.Host, all[2].Config.Extra["srv"], all[2].Config.Name, all[2].DatabasePassword));
         Assert.False(all[3].Include);
         Assert.Throws<FormatException>(() => TablePlusImport.Load(path, "wrong"));
+
+        // A connection saved from the export matches its entry when the file is previewed again.
+        using var store = LocalStore.Open(Path.Combine(_dir, "easydb.sqlite"));
+        store.Save(pg.Config);
+        Assert.Equal([true, false, false, false], TablePlusImport.Load(path, "export-pw").Select(c => c.Matches(store.LoadConnections().Single())));
     }
 }

@@ -185,9 +185,13 @@ public sealed class TableTabTests : IDisposable
         (filter.Column, filter.Op, filter.Value) = ("_id", FilterOp.Lte, "2");
         await tab.Filters.ApplyAsync();
         Assert.Equal(Strings(1, 2), Ids(tab));
-        tab.OnCellEdited(tab.Rows[1], 1, "bee");
+        tab.OnCellEdited(tab.Rows[1], 1, "42");
         Assert.True(await tab.ApplyAsync(tab.ApplySql(), keepUndo: false), tab.Error?.Message);
-        Assert.Equal("bee", tab.Rows[1].Cells[1]);
+        Assert.Equal("42", tab.Rows[1].Cells[1]);
+        // The "string" column kept "42" a string, so the number 42 finds nothing.
+        (filter.Column, filter.Op, filter.Value) = ("name", FilterOp.Eq, "42");
+        await tab.Filters.ApplyAsync();
+        Assert.Empty(tab.Rows);
         session.Disconnect();
     }
 }

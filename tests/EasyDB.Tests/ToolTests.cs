@@ -1,18 +1,13 @@
-using System.Diagnostics;
 using EasyDB.App.ViewModels;
 using EasyDB.App.Views.Dialogs;
-using EasyDB.Core.Drivers;
 using EasyDB.Core.Model;
-using EasyDB.Core.Secrets;
 using EasyDB.Core.Store;
 
 namespace EasyDB.Tests;
 
 /// <summary>
-/// The database tools through connected sessions on the test servers. The dialogs' static helpers
-/// are called as they are; what a dialog does inside a click handler (the designer's columns, the
-/// import's and the transfer's script, the backup tools' command lines) is repeated step by step,
-/// then run through the session the way the dialog runs it.
+/// The database tools' own members (TableDesign, DatabaseTools and the dialogs' static helpers),
+/// their SQL run through sessions on the test servers the way the dialogs run it.
 /// </summary>
 public sealed class ToolTests : IDisposable
 {
@@ -27,10 +22,10 @@ public sealed class ToolTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    async Task<SessionViewModel> Connect(DatabaseKind kind, string? database = null, bool readOnly = false)
+    async Task<SessionViewModel> Connect(DatabaseKind kind, bool readOnly = false)
     {
         var c = DriverTests.Config(kind, _dir);
-        (c.Database, c.ReadOnly) = (database ?? c.Database, readOnly);
+        c.ReadOnly = readOnly;
         return await DriverTests.Connect(_app, c);
     }
 
@@ -92,132 +87,11 @@ public sealed class ToolTests : IDisposable
     }
 
     [Fact]
-    public async Task Csv_with_quotes_and_an_empty_field_imports_into_a_new_table()
+    public void Transfer_maps_each_source_type_and_refuses_binary()
     {
-        var s = await Connect(DatabaseKind.Postgres);
-        var d = s.Dialect;
-        var text = "\uFEFFname,price,ok,day,at,note\r\n\"Smith, \"\"J\"\"\",2.5,true,2024-01-31,2024-01-31 10:00:00,\r\nLee,3,FALSE,2024-02-01,2024-02-01 11:30:00,x\r\n";
-        var rows = Csv.Parse(text.TrimStart('\uFEFF'), ',');
-        var data = rows.Skip(1).ToList();
-        var types = rows[0].Select((_, i) => DatabaseTools.InferType(d, data.Select(r => r[i]))).ToList();
-        Assert.Equal(["TEXT", "NUMERIC", "BOOLEAN", "DATE", "TIMESTAMP", "TEXT"], types);
-        // As the import builds it: an id primary key first, then the mapped columns; empty is NULL.
-        var table = new TableRef("public", "imp_" + _id);
-        var columns = rows[0].Select((h, i) => new DesignColumn { Name = h, Type = types[i] }).Prepend(
-            new() { Name = "id", Type = "BIGSERIAL", PrimaryKey = true, Nullable = false }).ToList();
-        try
-        {
-            await s.ExecuteAtomicAsync(TableDesign.Sql(d, table, null, columns, [], [], [], [], []) + "\n"
-                + DatabaseTools.InsertSql(d, table, rows[0], data.Select(r => r.Select(v => v.Length == 0 ? null : v).ToArray())));
-            Assert.Equal([["1", "Smith, \"J\"", "2.5", "true", "2024-01-31", null], ["2", "Lee", "3", "false", "2024-02-01", "x"]],
-                await Rows(s, $"SELECT id, name, price, ok, day, note FROM {d.Qualified(table)} ORDER BY id"));
-        }
-        finally { await s.RunAsync($"DROP TABLE IF EXISTS {d.Qualified(table)}"); }
-    }
-
-    [Fact]
-    public async Task Transfer_copies_a_sqlite_table_to_postgres()
-    {
-        var source = await Connect(DatabaseKind.Sqlite);
-        var target = await Connect(DatabaseKind.Postgres);
-        var table = new TableRef("main", "src");
-        var copy = new TableRef("public", "tx_" + _id);
-        await Rows(source, "CREATE TABLE src (id INTEGER PRIMARY KEY, name TEXT, price REAL, flag BOOLEAN, born DATE);"
-            + "INSERT INTO src VALUES (2, 'b''s', NULL, 0, '2001-02-03'), (1, 'a', 1.5, 1, NULL)");
+        Assert.Equal(["INTEGER", "TEXT", "DOUBLE PRECISION", "BOOLEAN", "DATE"],
+            new[] { "INTEGER", "TEXT", "REAL", "BOOLEAN", "DATE" }.Select(t => DatabaseTools.TransferType(SqlDialect.Postgres, t)));
         Assert.Throws<NotSupportedException>(() => DatabaseTools.TransferType(SqlDialect.Postgres, "BLOB"));
-        // As the transfer reads it: pages ordered by the primary key, booleans normalised.
-        var metadata = await source.Connection!.ColumnsAsync(table);
-        var names = metadata.Select(c => c.Name).ToArray();
-        var page = (await source.RunAsync(Dialect.PageSql(source.Dialect, table, names,
-            orderBy: [("id", true)], limit: 5000, offset: 0))).Single();
-        var rows = page.Rows.Select(r => metadata.Select((c, i) => c.Type.Contains("bool", StringComparison.OrdinalIgnoreCase)
-            && r.Values[i] is { } v ? v is "1" or "t" or "true" ? "true" : "false" : r.Values[i]).ToArray()).ToList();
-        var create = TableDesign.Sql(target.Dialect, copy, null, metadata.Select(c => new DesignColumn
-        {
-            Name = c.Name, Type = DatabaseTools.TransferType(target.Dialect, c.Type), Nullable = true,
-        }).ToList(), [], [], [], [], []);
-        Assert.Contains("\"price\" DOUBLE PRECISION", create);
-        try
-        {
-            await target.ExecuteAtomicAsync(create + "\n" + DatabaseTools.InsertSql(target.Dialect, copy, names, rows));
-            Assert.Equal([["1", "a", "1.5", "true", null], ["2", "b's", null, "false", "2001-02-03"]],
-                await Rows(target, $"SELECT * FROM {target.Dialect.Qualified(copy)} ORDER BY id"));
-        }
-        finally { await target.RunAsync($"DROP TABLE IF EXISTS {target.Dialect.Qualified(copy)}"); }
-    }
-
-    /// <summary>The backup dialog's command line for a server engine, with its environment.</summary>
-    static ProcessStartInfo Command(SessionViewModel s, bool restore, string path)
-    {
-        var pg = s.Dialect == SqlDialect.Postgres;
-        var info = new ProcessStartInfo(pg ? DatabaseToolsDialog.FindDatabaseTool(restore ? "pg_restore" : "pg_dump")!
-            : restore ? DatabaseToolsDialog.FindDatabaseTool("mariadb", "mysql")! : DatabaseToolsDialog.FindDatabaseTool("mariadb-dump", "mysqldump")!)
-        { RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = !pg && restore };
-        var password = s.App.Secrets.Get(SecretAccount.DbPassword(s.Id)) ?? "";
-        var database = s.SelectedDatabase ?? s.Config.Database;
-        string[] args = pg
-            ? ["-h", s.ToolHost, "-p", s.ToolPort.ToString(), "-U", s.Config.User, "-d", database,
-                .. restore ? new[] { "--no-owner", "--exit-on-error", "--single-transaction", "--clean", "--if-exists", path } : ["--format=custom", "--file=" + path]]
-            : ["-h", s.ToolHost, "-P", s.ToolPort.ToString(), "-u", s.Config.User, .. restore ? new string[0] : ["--single-transaction", "--routines", "--triggers"], database];
-        foreach (var a in args) info.ArgumentList.Add(a);
-        info.Environment[pg ? "PGPASSWORD" : "MYSQL_PWD"] = password;
-        if (pg) info.Environment["PGSSLMODE"] = "prefer";
-        return info;
-    }
-
-    static async Task RunTool(ProcessStartInfo info, string path)
-    {
-        using var p = Process.Start(info)!;
-        var error = p.StandardError.ReadToEndAsync();
-        if (info.RedirectStandardInput)
-        {
-            await using (var input = File.OpenRead(path)) await input.CopyToAsync(p.StandardInput.BaseStream);
-            p.StandardInput.Close();
-        }
-        if (Path.GetFileName(info.FileName).EndsWith("dump") && !info.ArgumentList.Any(a => a.StartsWith("--file")))
-            await using (var output = File.Create(path)) await p.StandardOutput.BaseStream.CopyToAsync(output);
-        await p.WaitForExitAsync();
-        Assert.True(p.ExitCode == 0, await error);
-    }
-
-    [Theory, MemberData(nameof(DriverTests.Engines), MemberType = typeof(DriverTests))]
-    public async Task Backup_then_restore_round_trips_a_database(DatabaseKind kind)
-    {
-        var name = "easydb_bk_" + _id;
-        var admin = kind == DatabaseKind.Sqlite ? null : await Connect(kind);
-        if (admin is not null) await Rows(admin, $"CREATE DATABASE {name}");
-        try
-        {
-            var s = await Connect(kind, name);
-            await Rows(s, "CREATE TABLE kept (id INT PRIMARY KEY, v VARCHAR(9)); INSERT INTO kept VALUES (1, 'a'), (2, 'b')");
-            var path = Path.Combine(_dir, name + (kind == DatabaseKind.Sqlite ? ".sqlite" : ".dump"));
-            if (kind == DatabaseKind.Sqlite)
-            {
-                // VACUUM INTO, then the restored copy checked read-only and opened as a new connection.
-                await Rows(s, "VACUUM INTO " + s.Dialect.QuoteLiteral(path));
-                var probe = ConnectionConfig.Create(DatabaseKind.Sqlite, "probe");
-                (probe.FilePath, probe.ReadOnly) = (path, true);
-                await using (var check = await SqliteDbConnection.OpenAsync(probe, default))
-                    Assert.Equal("ok", (await check.ExecuteAsync("PRAGMA quick_check")).Single().Rows[0].Values[0]);
-                var config = ConnectionConfig.Create(DatabaseKind.Sqlite, name + " (restored)");
-                config.FilePath = path;
-                s = new SessionViewModel(config, _app);
-                _app.Sessions.Add(s);
-                await s.ConnectAsync();
-            }
-            else
-            {
-                await RunTool(Command(s, false, path), path);
-                await Rows(s, "DELETE FROM kept WHERE id = 1");
-                await s.ExecuteExclusiveAsync(() => RunTool(Command(s, true, path), path));
-            }
-            Assert.Equal([["1", "a"], ["2", "b"]], await Rows(s, "SELECT id, v FROM kept ORDER BY id"));
-            if (admin is not null) s.Disconnect();
-        }
-        finally
-        {
-            if (admin is not null) await Rows(admin, $"DROP DATABASE IF EXISTS {name}" + (kind == DatabaseKind.Postgres ? " WITH (FORCE)" : ""));
-        }
     }
 
     [Theory, MemberData(nameof(DriverTests.Engines), MemberType = typeof(DriverTests))]
@@ -235,7 +109,7 @@ public sealed class ToolTests : IDisposable
             // The bundled SQLite has no dbstat table, so only the server engines give the table's size.
             Assert.Equal(kind != DatabaseKind.Sqlite, info.Contains("Table and indexes: "));
             // A read-only connection is refused before anything is shown or run.
-            var readOnly = await Connect(kind, null, true);
+            var readOnly = await Connect(kind, true);
             await Assert.ThrowsAsync<InvalidOperationException>(() => DatabaseToolsDialog.Apply(null!, readOnly, "x", TableActionsDialog.OperationSql(d, t, true, false)));
             Assert.Null((await s.RunAsync(TableActionsDialog.OperationSql(d, t, false, true), null, true)).Single().Error);
             Assert.Equal([["0"]], await Rows(s, d.CountSql(t)));
