@@ -52,8 +52,10 @@ public class ConnectionTests : IDisposable
 
         var edit = Editor(_app.SelectedSession!.Config);
         edit.Config.Name = "renamed";
+        edit.Config.IsFavorite = true;
         edit.Save();
         Assert.Equal("renamed", Assert.Single(_app.Sessions).Config.Name);
+        Assert.True(Assert.Single(_store.LoadConnections()).IsFavorite);
     }
 
     [Fact]

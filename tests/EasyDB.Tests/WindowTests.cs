@@ -45,7 +45,24 @@ public class WindowTests : IDisposable
 
         app.MoveSession(app.Sessions[1], -1);
         app.MoveSession(app.Sessions[0], -1);
-        Assert.Equal(["c", "b"], new AppViewModel(_store).Sessions.Select(s => s.DisplayName));
+        var again = new AppViewModel(_store);
+        Assert.Equal(["c", "b"], again.Sessions.Select(s => s.DisplayName));
+        Assert.Equal("c", again.SelectedSession?.DisplayName);
+    }
+
+    [Fact]
+    public async Task Auto_connect_is_kept_and_connects_the_selected_session_after_its_countdown()
+    {
+        var app = AppWith("a", "b");
+        app.SelectedSession = app.Sessions[1];
+        Assert.False(app.Sessions[1].HasCountdown);
+        app.AutoConnect = true;
+
+        var b = new AppViewModel(_store).SelectedSession!;
+        Assert.Equal("Connecting in 3…", b.ConnectingText);
+        for (var i = 0; i < 50 && !b.IsConnected; i++) await Task.Delay(100);
+        Assert.True(b.IsConnected);
+        b.Disconnect();
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public sealed class ConnectionConfig
     /// <summary>The database file of a SQLite connection.</summary>
     public string FilePath { get; set; } = "";
     public string Folder { get; set; } = "";
+    public bool IsFavorite { get; set; }
     public EnvironmentColor Color { get; set; }
     /// <summary>Enforced by the server session where the engine can, and by the app elsewhere.</summary>
     public bool ReadOnly { get; set; }

@@ -32,8 +32,8 @@ public sealed partial class AppViewModel : ObservableObject
     [ObservableProperty] private int _pageSize = 10;
     [ObservableProperty] private bool _showRowNumbers = true;
     [ObservableProperty] private int _editorFontSize = 13;
+    [ObservableProperty] private bool _autoConnect;
 
-    public bool AutoConnect { get; set; }
     public string? DraftPassword { get; set; }
 
     public AppViewModel(LocalStore store)
@@ -62,6 +62,7 @@ public sealed partial class AppViewModel : ObservableObject
         // Editor font size is kept within 10 to 24, default 13.
         _editorFontSize = int.TryParse(store.Setting("editorFontSize"), out var ef) && ef is >= 10 and <= 24 ? ef : 13;
         _showRowNumbers = store.Setting("showRowNumbers") != "0";
+        _autoConnect = store.Setting("autoConnect") == "1";
 
         foreach (var cfg in store.LoadConnections())
             Sessions.Add(new SessionViewModel(cfg, this));
@@ -90,7 +91,8 @@ public sealed partial class AppViewModel : ObservableObject
         if (SelectedSession == session || SelectedSession is null) SelectedSession = Sessions.FirstOrDefault();
     }
 
-    /// <summary>Moves a connection up or down the list and stores the new order.</summary>
+    /// <summary>Moves a connection up or down the list, stores the new order and keeps the moved
+    /// connection selected (the rail's list drops its selection when its item moves).</summary>
     public void MoveSession(SessionViewModel session, int by)
     {
         var from = Sessions.IndexOf(session);
@@ -98,6 +100,7 @@ public sealed partial class AppViewModel : ObservableObject
         if (from < 0 || from == to) return;
         Sessions.Move(from, to);
         Store.SaveOrder(Sessions.Select(s => s.Id));
+        SelectedSession = session;
     }
 
     public void Log(string text, bool isError = false)
@@ -130,4 +133,5 @@ public sealed partial class AppViewModel : ObservableObject
     partial void OnPageSizeChanged(int value) => Store.SetSetting("pageSize", value.ToString());
     partial void OnShowRowNumbersChanged(bool value) => Store.SetSetting("showRowNumbers", value ? "1" : "0");
     partial void OnEditorFontSizeChanged(int value) => Store.SetSetting("editorFontSize", value.ToString());
+    partial void OnAutoConnectChanged(bool value) => Store.SetSetting("autoConnect", value ? "1" : "0");
 }

@@ -61,6 +61,10 @@ public sealed partial class SessionViewModel : ObservableObject
         ? (Config.User.Length > 0 ? Config.User + "@" : "") + Config.Host + "/" + Config.Database
         : Path.GetFileName(Config.FilePath);
 
+    /// <summary>What the rail puts before the name and server: a star for a favourite and the
+    /// folder, e.g. "★ Reports · ".</summary>
+    public string RailNote => (Config.IsFavorite ? "★ " : "") + (Config.Folder.Length > 0 ? Config.Folder + " · " : "");
+
     public SqlDialect Dialect => EasyDB.Core.Model.Dialect.For(Config.Kind);
 
     public bool IsConnected => State == SessionState.Connected;
@@ -138,6 +142,7 @@ public sealed partial class SessionViewModel : ObservableObject
         OnPropertyChanged(nameof(StatusLine));
         OnPropertyChanged(nameof(DisplayName));
         OnPropertyChanged(nameof(ServerText));
+        OnPropertyChanged(nameof(RailNote));
         OnPropertyChanged(nameof(Dialect));
     }
 

@@ -232,8 +232,10 @@ public partial class MainWindow : Window
 
         TitleBar.PointerPressed += (_, e) =>
         {
+            // Only a first press drags: a drag hands the pointer to the window manager, so the
+            // second press of a double-click is left to the DoubleTapped handler below.
             if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed &&
-                e.Source is not Button)
+                e.Source is not Button && e.ClickCount == 1)
             {
                 BeginMoveDrag(e);
             }

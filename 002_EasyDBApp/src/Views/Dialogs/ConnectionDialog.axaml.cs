@@ -155,6 +155,8 @@ public partial class ConnectionDialog : UserControl
         ColourBox.ItemTemplate = EnvironmentTemplate;
         form.Children.Add(Row("Environment", ColourBox));
 
+        form.Children.Add(RowCheckBox("Favourite", "Config.IsFavorite"));
+
         // Server fields
         ServerFields = Register(names, "ServerFields", new StackPanel());
         ServerFields.Bind(IsVisibleProperty, new Binding("IsServer"));

@@ -40,6 +40,8 @@ public static class SettingsDialog
             check.IsCheckedChanged += (_, _) => changed(check.IsChecked == true);
             panel.Children.Add(check);
         }
+        Section("Connections");
+        Check("Connect to the selected connection automatically", app.AutoConnect, v => app.AutoConnect = v);
         Section("Queries");
         Number("Default rows per table page", app.PageSize, 1, 5000, 10, v => app.PageSize = v);
         Check("Warn before DELETE/UPDATE without WHERE, DROP or TRUNCATE", app.WarnDestructive, v => app.WarnDestructive = v);
