@@ -196,10 +196,15 @@ public sealed class TableTabTests : IDisposable
         await tab.Filters.ApplyAsync();
         Assert.Empty(tab.Rows);
 
-        // Truncate, then drop, as the tree's menu runs them: the collection empties, then leaves the tree.
+        // Truncate, then drop, as the tree's menu runs them: the emptied collection's open tab
+        // still adds a document, then the collection leaves the tree.
         var people = tab.TableRef!.Value;
         Assert.Null((await session.RunAsync(TableActionsDialog.OperationSql(session.Dialect, people, false, false), null, true)).Single().Error);
-        Assert.Equal("0", (await session.RunAsync(session.Dialect.CountSql(people))).Single().Rows[0].Values[0]);
+        await session.RefreshTablePagesAsync();
+        await tab.Filters.ClearAsync();
+        tab.OnCellEdited(tab.AddRow(), 0, "7");
+        Assert.True(await tab.ApplyAsync(tab.ApplySql(), keepUndo: false), tab.Error?.Message);
+        Assert.Equal(["7"], Ids(tab));
         Assert.Null((await session.RunAsync(TableActionsDialog.OperationSql(session.Dialect, people, true, false), null, true)).Single().Error);
         Assert.Empty(session.FlatTables);
         session.Disconnect();

@@ -269,6 +269,8 @@ public sealed partial class TabViewModel : ObservableObject
                 ?? throw new DatabaseException(new DatabaseError("The database returned no result."));
             if (cts.IsCancellationRequested) return;
             if (result.Error is { } error) throw new DatabaseException(error);
+            // A MongoDB find that returns no document has no fields, so the page takes the tab's columns.
+            if (result.Columns.Count == 0) result = result with { Columns = ColumnsInfo.Select((c, i) => new ColumnMeta(i, c.Name, c.Type)).ToList() };
             var names = result.Columns.Select(c => c.Name).ToList();
             var keys = Identifier.Columns.Select(c => names.IndexOf(c)).ToArray();
             _keyIndexes = keys.Contains(-1) ? null : keys;

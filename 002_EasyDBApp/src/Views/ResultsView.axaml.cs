@@ -96,11 +96,12 @@ public sealed class ResultPane : UserControl
         }
         else
         {
-            // Row height follows the application setting through a binding on the inherited data
-            // context, so changing it later resizes existing grids.
+            // Row height follows the application setting through a binding on the results view's
+            // tab, so changing it later resizes existing grids.
             var grid = new ResultGrid
             {
-                [!DataGrid.RowHeightProperty] = new Avalonia.Data.Binding("Session.App.RowHeight")
+                [!DataGrid.RowHeightProperty] = new Avalonia.Data.Binding("DataContext.Session.App.RowHeight")
+                    { RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(ResultsView) } }
             };
             // Results are read-only: no key columns are passed and editing is off.
             grid.SetColumns(result.Columns, new HashSet<string>(), editable: false, result.Rows);
