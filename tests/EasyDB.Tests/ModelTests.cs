@@ -16,17 +16,24 @@ public class ModelTests
                 new Filter { Column = "name", Op = FilterOp.Contains, Value = "50%" },
                 new Filter { Column = "age", Op = FilterOp.Gte, Value = "18" }),
             Group(Conjunction.And,
-                new Filter { Column = "id", Op = FilterOp.InList, Value = "1, 2" },
+                new Filter { Column = "id", Op = FilterOp.InList, Value = "1, b" },
                 new Filter { Column = "skipped", Op = FilterOp.Eq, Value = "" },
                 new Filter { Column = "gone", Op = FilterOp.IsNull, Enabled = false }),
         };
-        Assert.Equal("((\"name\"::text ILIKE E'%50\\\\%%' ESCAPE E'\\\\' OR \"age\" >= '18') AND (\"id\" IN ('1', '2'))) AND (x > 1)",
+        Assert.Equal("((\"name\"::text ILIKE E'%50\\\\%%' ESCAPE E'\\\\' OR \"age\" >= '18') AND (\"id\" IN ('1', 'b'))) AND (x > 1)",
             FilterSql.WhereClause(groups, Conjunction.And, "x > 1", SqlDialect.Postgres));
-        Assert.Equal("(`name` LIKE '%50\\\\%%' ESCAPE '\\\\' OR `age` >= '18') OR (`id` IN ('1', '2'))",
+        Assert.Equal("(`name` LIKE '%50\\\\%%' ESCAPE '\\\\' OR `age` >= '18') OR (`id` IN ('1', 'b'))",
             FilterSql.WhereClause(groups, Conjunction.Or, "", SqlDialect.Mysql));
-        Assert.Equal("{\"$and\":[{\"$or\":[{\"name\":{\"$regex\":\"50%\",\"$options\":\"i\"}},{\"age\":{\"$gte\":18}}]},{\"id\":{\"$in\":[1,2]}}]}",
+        Assert.Equal("{\"$and\":[{\"$or\":[{\"name\":{\"$regex\":\"50%\",\"$options\":\"i\"}},{\"age\":{\"$gte\":18}}]},{\"id\":{\"$in\":[1,\"b\"]}}]}",
             FilterSql.WhereClause(groups, Conjunction.And, "", SqlDialect.Mongo));
         Assert.Null(FilterSql.WhereClause([], Conjunction.And, " ", SqlDialect.Sqlite));
+    }
+
+    [Fact]
+    public void Json_export_writes_numbers_and_a_non_finite_one_as_text()
+    {
+        Assert.Equal("[{\"f\":1.5},{\"f\":\"NaN\"}]",
+            Exporters.Text(ExportFormat.Json, [new(0, "f", "float8")], [new(0, ["1.5"]), new(1, ["NaN"])], null, SqlDialect.Postgres, true));
     }
 
     [Fact]

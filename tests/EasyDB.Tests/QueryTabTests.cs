@@ -69,11 +69,13 @@ public class QueryTabTests : IAsyncLifetime
     [Fact]
     public async Task A_parameter_is_asked_for_and_substituted()
     {
-        var tab = await Tab(DatabaseKind.Sqlite, $"SELECT v FROM {_t} WHERE id = :id OR id = ${{id}}");
+        var tab = await Tab(DatabaseKind.Sqlite, $"SELECT v FROM {_t} WHERE id=:id OR id = ${{id}}");
         tab.AskParameter = name => Task.FromResult<string?>(name == "id" ? "2" : null);
         await tab.RunScriptAsync();
-        Assert.Equal($"SELECT v FROM {_t} WHERE id = 2 OR id = 2", tab.Result!.Statement);
+        Assert.Equal($"SELECT v FROM {_t} WHERE id=2 OR id = 2", tab.Result!.Statement);
         Assert.Equal("b", tab.Result.Rows.Single().Values[0]);
+        tab.FormatSql();
+        Assert.Equal($"SELECT v\nFROM {_t}\nWHERE id = :id\n  OR id = ${{id}}", tab.Sql);
     }
 
     [Theory, MemberData(nameof(DriverTests.Engines), MemberType = typeof(DriverTests))]
@@ -93,6 +95,20 @@ public class QueryTabTests : IAsyncLifetime
         await session.EndTransactionAsync(rollback: true);
         Assert.False(session.InTransaction);
         Assert.Equal(2, (await session.RunAsync($"SELECT id FROM {_t}")).Single().Rows.Count);
+    }
+
+    [Fact]
+    public async Task A_lost_connection_ends_the_transaction_typed_as_BEGIN()
+    {
+        var tab = await Tab(DatabaseKind.Postgres, "BEGIN");
+        await tab.RunScriptAsync();
+        var session = tab.Session;
+        Assert.True(session.InTransaction);
+        await session.NewQueryTab("SELECT pg_terminate_backend(pg_backend_pid())").RunScriptAsync();
+        Assert.Equal(SessionState.Failed, session.State);
+        await session.ConnectAsync();
+        Assert.True(session.IsConnected, session.Failure);
+        Assert.False(session.InTransaction);
     }
 
     [Theory, MemberData(nameof(DriverTests.Engines), MemberType = typeof(DriverTests))]

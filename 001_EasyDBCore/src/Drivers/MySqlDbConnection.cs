@@ -176,8 +176,8 @@ public sealed class MySqlDbConnection : DbConnectionBase
             // The primary key is rendered without a name or USING clause; other indexes fall back
             // to BTREE when the type is null.
             string definition = name == "PRIMARY"
-                ? "PRIMARY KEY (" + string.Join(", ", cols) + ")"
-                : $"{(unique ? "UNIQUE " : "")}INDEX {name} ({string.Join(", ", cols)}) USING {x.Values[3] ?? "BTREE"}";
+                ? "PRIMARY KEY (" + string.Join(", ", cols.Select(c => Dialect.QuoteIdentifier(c))) + ")"
+                : $"{(unique ? "UNIQUE " : "")}INDEX {Dialect.QuoteIdentifier(name)} ({string.Join(", ", cols.Select(c => Dialect.QuoteIdentifier(c)))}) USING {x.Values[3] ?? "BTREE"}";
             return new IndexInfo(name, cols, unique, name == "PRIMARY", definition);
         }).ToList();
     }

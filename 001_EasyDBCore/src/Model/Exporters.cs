@@ -82,9 +82,9 @@ public static class Exporters
         if (!type.Contains('[') && NumericTypeHints.Any(type.Contains))
         {
             // Integers are tried first so large whole numbers keep full precision; fractions fall
-            // back to double.
+            // back to double. NaN and the infinities have no JSON number, so they stay text.
             if (long.TryParse(v, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var i)) return i;
-            if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
+            if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) && double.IsFinite(d)) return d;
         }
         if (type.StartsWith("json", StringComparison.Ordinal))
             try { return JsonNode.Parse(v); } catch (JsonException) { /* leave as text */ }

@@ -47,7 +47,7 @@ public static class FilterOps
             FilterOp.Lte => Wrapped("$lte", literal),
             FilterOp.IsNull => "{" + key + ":null}",
             FilterOp.NotNull => Wrapped("$ne", "null"),
-            FilterOp.InList => Wrapped("$in", "[" + string.Join(",", value.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(MongoValue)) + "]"),
+            FilterOp.InList => Wrapped("$in", "[" + string.Join(",", value.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => MongoValue(v.Trim()))) + "]"),
             _ => "{" + key + ":{\"$regex\":" + Dialect.JsonString(op == FilterOp.Like ? value : (op == FilterOp.StartsWith ? "^" : "") + Regex.Escape(value)) + ",\"$options\":\"i\"}}",
         };
     }
@@ -72,7 +72,7 @@ public static class FilterOps
             FilterOp.Lte => Col() + " <= " + Dialect.QuoteLiteral(dialect, value),
             FilterOp.Contains => $"{txt} {like} {Dialect.QuoteLiteral(dialect, "%" + Esc(value) + "%")} ESCAPE {Dialect.QuoteLiteral(dialect, "\\")}",
             FilterOp.StartsWith => $"{txt} {like} {Dialect.QuoteLiteral(dialect, Esc(value) + "%")} ESCAPE {Dialect.QuoteLiteral(dialect, "\\")}",
-            FilterOp.Like => $"{Col()} {like} {Dialect.QuoteLiteral(dialect, value)}",
+            FilterOp.Like => $"{txt} {like} {Dialect.QuoteLiteral(dialect, value)}",
             FilterOp.IsNull => Col() + " IS NULL",
             FilterOp.NotNull => Col() + " IS NOT NULL",
             FilterOp.InList => Col() + " IN (" + string.Join(", ", value.Split(',', StringSplitOptions.RemoveEmptyEntries)

@@ -192,10 +192,12 @@ public static class SqlText
                 continue;
             }
 
-            // Operator run
+            // Operator run; a ':' that starts a :name parameter (not '::') begins its own token,
+            // so "id=:id" keeps the parameter.
             if (IsOp(c))
             {
-                while (i < n && IsOp(sql[i]) && !(sql[i] == '-' && At(i + 1) == '-') && !(sql[i] == '/' && At(i + 1) == '*')) i++;
+                while (i < n && IsOp(sql[i]) && !(sql[i] == '-' && At(i + 1) == '-') && !(sql[i] == '/' && At(i + 1) == '*')
+                       && !(i > start && sql[i] == ':' && sql[i - 1] != ':' && IsIdentStart(At(i + 1)))) i++;
                 if (i == start) i++; // the next step started on a comment opener; still consume one char
                 Add(Kind.Op, start, i);
                 continue;
@@ -526,10 +528,13 @@ public static class SqlText
             var t = code[i];
             var text = t.Text;
             var upper = text.ToUpperInvariant();
+            // A name written right after a parameter prefix (:name, @name, ${name}, $1) stays on it.
+            var prefixed = prev is ":" or "@" or "$" or "{" && !newlineBefore.Contains(t.Start);
 
             switch (t.Kind)
             {
-                case Kind.Keyword:
+                // A keyword after '.' or a parameter prefix is a name, handled with identifiers below.
+                case Kind.Keyword when prev != "." && !prefixed:
                     if (indent == 0)
                     {
                         // A SELECT that follows '(', a set operator or AS stays on the same line,
@@ -601,8 +606,9 @@ public static class SqlText
                     prev = "";
                     break;
                 default:
-                    // Identifiers after '.' or "::" are glued, so a.b and x::int stay intact.
-                    Put(text, prev != "." && prev != "::" && (sb.Length == 0 || sb[^1] != '.'));
+                    // Identifiers after '.', "::" or a parameter prefix are glued, so a.b, x::int,
+                    // :name, @name, ${name} and $1 stay intact.
+                    Put(text, prev != "." && prev != "::" && !prefixed && (sb.Length == 0 || sb[^1] != '.'));
                     prev = upper;
                     break;
             }

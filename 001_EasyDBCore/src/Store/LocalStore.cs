@@ -191,7 +191,7 @@ public sealed class LocalStore : IDisposable
         sql += $" ORDER BY id DESC LIMIT {limit}";
         return Query(sql, r => new HistoryEntry(
             r.GetInt64(0), r.IsDBNull(1) ? null : Guid.Parse(r.GetString(1)), r.GetString(2),
-            DateTimeOffset.FromUnixTimeMilliseconds((long)(r.GetDouble(3) * 1000)),
+            DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Round(r.GetDouble(3) * 1000)),
             r.GetInt32(4), r.GetInt32(5) == 1, r.IsDBNull(6) ? null : r.GetString(6),
             r.IsDBNull(7) ? null : r.GetInt32(7)), args.ToArray());
     }

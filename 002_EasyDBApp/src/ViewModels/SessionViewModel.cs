@@ -228,6 +228,11 @@ public sealed partial class SessionViewModel : ObservableObject
             State = SessionState.Failed;
             Failure = ex.Message;
             Log(ex.Message, isError: true);
+            // A failure after the open (a database that cannot be selected, say) releases the
+            // connection, so a retry does not leave it behind.
+            var opened = _opened;
+            _opened = null;
+            _ = opened?.DisposeAsync();
         }
     }
 
@@ -379,6 +384,8 @@ public sealed partial class SessionViewModel : ObservableObject
         }
         Failure = error.Message;
         State = SessionState.Failed;
+        // The server ended any open transaction with the connection.
+        InTransaction = false;
         var opened = _opened;
         _opened = null;
         _ = opened?.DisposeAsync();

@@ -120,7 +120,11 @@ public partial class QueryTabView : Avalonia.Controls.UserControl
         // Bind runs on every DataContextChanged; the reference check stops a repeat for the same
         // tab from adding a second PropertyChanged handler.
         if (Tab is not { } t || ReferenceEquals(_bound, t)) return;
-        if (_bound is not null) _bound.PropertyChanged -= OnTabChanged;
+        if (_bound is not null)
+        {
+            _bound.PropertyChanged -= OnTabChanged;
+            _bound.Results.CollectionChanged -= OnResultsChanged;
+        }
         _bound = t;
         t.PropertyChanged += OnTabChanged;
         // The run path asks through these, so the pad's double-click asks the same questions.
@@ -128,10 +132,8 @@ public partial class QueryTabView : Avalonia.Controls.UserControl
         t.AskParameter = name => PromptDialog.ShowAsync(owner(), "Value of " + name, "Written into the SQL as typed: quote text values");
         t.ConfirmUnsafe = sql => ConfirmSqlDialog.ShowAsync(owner()!, "Run destructive statement?",
             "This drops or truncates a table, or deletes or updates rows without a WHERE.", sql, true);
-        // This handler is never removed, so a tab that was bound earlier still resizes the results
-        // row when its own results change.
-        t.Results.CollectionChanged += (_, _) =>
-            QueryLayout.RowDefinitions[2].Height = t.Results.Count == 0 ? new Avalonia.Controls.GridLength(84) : new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star);
+        // Released again above when another tab is bound, so only this tab's results size the row.
+        t.Results.CollectionChanged += OnResultsChanged;
         // The results row is 84 pixels while there are no results and takes the remaining space
         // once any exist.
         QueryLayout.RowDefinitions[2].Height = t.Results.Count == 0 ? new Avalonia.Controls.GridLength(84) : new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star);
@@ -140,6 +142,9 @@ public partial class QueryTabView : Avalonia.Controls.UserControl
         _syncing = true;
         try { Editor.Text = t.Sql; } finally { _syncing = false; }
     }
+
+    private void OnResultsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) =>
+        QueryLayout.RowDefinitions[2].Height = _bound!.Results.Count == 0 ? new Avalonia.Controls.GridLength(84) : new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star);
 
     private void OnTabChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {

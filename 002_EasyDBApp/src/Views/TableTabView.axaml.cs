@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
@@ -28,6 +29,13 @@ public partial class TableTabView : UserControl
         InitializeComponent();
         DataContextChanged += (_, _) => Bind();
         AttachedToVisualTree += (_, _) => ApplyRowNumbers();
+        // The app's handler is released while the view is off screen, so a closed tab's view is
+        // not kept alive by it; attaching again subscribes anew.
+        DetachedFromVisualTree += (_, _) =>
+        {
+            if (_appForRowNumbers is { } app) app.PropertyChanged -= OnAppChanged;
+            _appForRowNumbers = null;
+        };
 
         GridControl.HeaderClicked += col => Tab?.ToggleSortAsync(col);
         GridControl.CellEdited += (row, i, v) => Tab?.OnCellEdited(row, i, v);
@@ -119,17 +127,13 @@ public partial class TableTabView : UserControl
     private void ApplyRowNumbers()
     {
         if (Tab?.Session.App is not { } app) return;
-        // The handler is attached once per AppViewModel instance; without the reference check,
-        // each attach to the visual tree would add another handler and apply the settings again
+        // The handler is attached once per AppViewModel instance until the view detaches; without
+        // the reference check, each bind would add another handler and apply the settings again
         // for every earlier subscription.
         if (!ReferenceEquals(_appForRowNumbers, app))
         {
             _appForRowNumbers = app;
-            app.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName is nameof(AppViewModel.ShowRowNumbers) or nameof(AppViewModel.RowHeight))
-                    ApplyRowNumbers();
-            };
+            app.PropertyChanged += OnAppChanged;
         }
         // Called on attach, on bind and on every ShowRowNumbers or RowHeight change, so it must
         // stay idempotent: it only overwrites the two grid properties.
@@ -139,11 +143,25 @@ public partial class TableTabView : UserControl
             : DataGridHeadersVisibility.Column;
     }
 
+    private void OnAppChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(AppViewModel.ShowRowNumbers) or nameof(AppViewModel.RowHeight))
+            ApplyRowNumbers();
+    }
+
     private void Bind()
     {
         // DataContextChanged can fire again with the same view model; returning early keeps the
-        // event subscriptions below from being added twice.
+        // event subscriptions below from being added twice. A different tab takes them over from
+        // the one bound before, so the earlier tab no longer writes into this grid.
         if (Tab is not { } t || _bound == t) return;
+        if (_bound is { } old)
+        {
+            old.CommitEditRequested -= CommitFocusedEdits;
+            old.PropertyChanged -= OnTabChanged;
+            old.RowsReplaced -= OnRowsReplaced;
+            old.GridRefreshRequested -= GridControl.RefreshRows;
+        }
         _bound = t;
         t.CommitEditRequested += CommitFocusedEdits;
         ApplyRowNumbers();
@@ -155,20 +173,8 @@ public partial class TableTabView : UserControl
         // selection change will trigger it.
         if (t.Segment != "data")
             t.LoadStructureAsync();
-        t.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(TabViewModel.Segment))
-                SegmentBox.SelectedItem = SegmentBox.Items.OfType<ListBoxItem>().FirstOrDefault(i => (string?)i.Tag == t.Segment)
-                                          ?? SegmentBox.Items[0];
-        };
-        // Columns are rebuilt before ItemsSource is replaced so the grid never shows new rows
-        // against the old column set.
-        t.RowsReplaced += () =>
-        {
-            if (t.Result is { } result)
-                GridControl.SetColumns(result.Columns, t.HiddenColumns, t.Editable, result.Rows, t.State.ResizedColumnWidths);
-            GridControl.ItemsSource = t.Rows;
-        };
+        t.PropertyChanged += OnTabChanged;
+        t.RowsReplaced += OnRowsReplaced;
         t.GridRefreshRequested += GridControl.RefreshRows;
         // The view model may already hold a result when it is bound, and RowsReplaced will not
         // fire for it, so the grid is filled directly.
@@ -177,6 +183,25 @@ public partial class TableTabView : UserControl
             GridControl.SetColumns(res.Columns, t.HiddenColumns, t.Editable, res.Rows, t.State.ResizedColumnWidths);
             GridControl.ItemsSource = t.Rows;
         }
+    }
+
+    private void OnTabChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(TabViewModel.Segment) && _bound is { } t)
+            SegmentBox.SelectedItem = SegmentBox.Items.OfType<ListBoxItem>().FirstOrDefault(i => (string?)i.Tag == t.Segment)
+                                      ?? SegmentBox.Items[0];
+    }
+
+    /// <summary>
+    /// Columns are rebuilt before ItemsSource is replaced so the grid never shows new rows against
+    /// the old column set.
+    /// </summary>
+    private void OnRowsReplaced()
+    {
+        if (_bound is not { } t) return;
+        if (t.Result is { } result)
+            GridControl.SetColumns(result.Columns, t.HiddenColumns, t.Editable, result.Rows, t.State.ResizedColumnWidths);
+        GridControl.ItemsSource = t.Rows;
     }
 
     /// <summary>

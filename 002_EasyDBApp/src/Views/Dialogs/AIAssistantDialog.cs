@@ -38,8 +38,8 @@ public static class AIAssistantDialog
         // and finally restores the button to this value.
         bool enabled = app.Store.Setting("localAiEnabled") == "1";
         string? sql = null;
-        // One source per panel; cancelling it on detach stops a pending request from writing into
-        // controls that are no longer shown.
+        // One source at a time per panel; cancelling it on detach stops a pending request from
+        // writing into controls that are no longer shown.
         var cancellation = new CancellationTokenSource();
         var token = cancellation.Token;
         var question = new TextBox { Height = 90, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, PlaceholderText = "Ask a question, or paste SQL you want explained…" };
@@ -66,9 +66,13 @@ public static class AIAssistantDialog
         }
         var includeRows = new CheckBox { Content = "Include first 20 result rows", IsChecked = false };
         var panel = new StackPanel { Spacing = 10, MaxWidth = 560 };
-        // Cancel runs before Dispose so the in-flight request sees cancellation; the token
-        // captured earlier stays readable after disposal.
-        panel.DetachedFromVisualTree += (_, _) => { cancellation.Cancel(); cancellation.Dispose(); };
+        // Cancel runs before Dispose so the in-flight request sees cancellation; the token it was
+        // given stays readable after disposal. A new source serves the sends after a reattach.
+        panel.DetachedFromVisualTree += (_, _) =>
+        {
+            cancellation.Cancel(); cancellation.Dispose();
+            cancellation = new CancellationTokenSource(); token = cancellation.Token;
+        };
         var prompts = new WrapPanel();
         foreach (var title in new[] { "Explain SQL", "Explain Error", "Describe Rows" })
         {

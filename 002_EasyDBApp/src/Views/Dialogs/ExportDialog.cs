@@ -65,12 +65,16 @@ public static class ExportDialog
             var extension = Extensions[Selected()];
             var file = await owner.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { SuggestedFileName = $"{table?.Name ?? "result"}.{extension}", DefaultExtension = extension });
             if (file is null) return;
-            // OpenWriteAsync writes directly into the chosen file, so this dialog has no
-            // temporary-file step.
-            await using var stream = await file.OpenWriteAsync();
-            await using var writer = new StreamWriter(stream);
-            await writer.WriteAsync(Content());
-            status.Text = $"Saved {file.Name}";
+            try
+            {
+                // OpenWriteAsync writes directly into the chosen file, so this dialog has no
+                // temporary-file step.
+                await using var stream = await file.OpenWriteAsync();
+                await using var writer = new StreamWriter(stream);
+                await writer.WriteAsync(Content());
+                status.Text = $"Saved {file.Name}";
+            }
+            catch (Exception e) { status.Text = DatabaseToolsDialog.Error(e); }
         };
         var dialog = new FAContentDialog { Title = "Export", Content = content, CloseButtonText = "Close" };
         if (owner is not null)
