@@ -214,7 +214,7 @@ public sealed class PostgresDbConnection : DbConnectionBase
         // Functions and procedures carry their argument list as the detail and their signature as
         // the reference ObjectDdlAsync reads them by, so overloads stay apart. Aggregates and
         // whatever an extension installed are left out.
-        var a = await QueryAsync(
+        var routines = await QueryAsync(
             $"""
             SELECT n.nspname, p.proname, p.prokind = 'p', pg_get_function_identity_arguments(p.oid), p.oid::regprocedure::text
             FROM pg_proc p JOIN pg_namespace n ON n.oid = p.pronamespace
@@ -222,19 +222,19 @@ public sealed class PostgresDbConnection : DbConnectionBase
               AND NOT EXISTS (SELECT 1 FROM pg_depend e WHERE e.classid = 'pg_proc'::regclass AND e.objid = p.oid AND e.deptype = 'e')
             ORDER BY 1, 2, 4
             """, ct);
-        output.AddRange(a.Rows.Select(r => new DbObject(r.Values[2] == "true" ? ObjectKind.Procedure : ObjectKind.Function,
+        output.AddRange(routines.Rows.Select(r => new DbObject(r.Values[2] == "true" ? ObjectKind.Procedure : ObjectKind.Function,
             r.Values[0]!, r.Values[1]!, r.Values[3] ?? "", r.Values[4] ?? "")));
         // Triggers and indexes carry their table's name as the detail.
-        var b = await QueryAsync(
+        var triggers = await QueryAsync(
             $"""
             SELECT n.nspname, t.tgname, c.relname
             FROM pg_trigger t JOIN pg_class c ON c.oid = t.tgrelid JOIN pg_namespace n ON n.oid = c.relnamespace
             WHERE {UserSchema} AND NOT t.tgisinternal
             ORDER BY 1, 3, 2
             """, ct);
-        output.AddRange(b.Rows.Select(r => new DbObject(ObjectKind.Trigger, r.Values[0]!, r.Values[1]!, r.Values[2]!)));
+        output.AddRange(triggers.Rows.Select(r => new DbObject(ObjectKind.Trigger, r.Values[0]!, r.Values[1]!, r.Values[2]!)));
         // Indexes behind a primary key, unique or exclusion constraint come with the table's DDL.
-        var c = await QueryAsync(
+        var indexes = await QueryAsync(
             $"""
             SELECT n.nspname, ic.relname, c.relname
             FROM pg_index i JOIN pg_class ic ON ic.oid = i.indexrelid JOIN pg_class c ON c.oid = i.indrelid JOIN pg_namespace n ON n.oid = c.relnamespace
@@ -242,7 +242,7 @@ public sealed class PostgresDbConnection : DbConnectionBase
               AND NOT EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = i.indexrelid AND k.conrelid = i.indrelid AND k.contype IN ('p', 'u', 'x'))
             ORDER BY 1, 3, 2
             """, ct);
-        output.AddRange(c.Rows.Select(r => new DbObject(ObjectKind.Index, r.Values[0]!, r.Values[1]!, r.Values[2]!)));
+        output.AddRange(indexes.Rows.Select(r => new DbObject(ObjectKind.Index, r.Values[0]!, r.Values[1]!, r.Values[2]!)));
         return output;
     }
 

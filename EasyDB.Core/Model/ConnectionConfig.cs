@@ -45,8 +45,8 @@ public sealed class ConnectionConfig
     public ConnectionConfig Clone()
     {
         var copy = (ConnectionConfig)MemberwiseClone();
-        copy.Ssh = Ssh is null ? null : (SshConfig)Ssh.Copy();
-        copy.Supabase = Supabase is null ? null : (SupabaseConfig)Supabase.Copy();
+        copy.Ssh = Ssh is null ? null : Ssh.Copy();
+        copy.Supabase = Supabase is null ? null : Supabase.Copy();
         copy.Extra = new Dictionary<string, string>(Extra);
         return copy;
     }
@@ -61,7 +61,7 @@ public sealed class SshConfig
     /// <summary>Private key file for key authentication; may start with "~".</summary>
     public string KeyPath { get; set; } = "";
 
-    internal object Copy() => MemberwiseClone();
+    internal SshConfig Copy() => (SshConfig)MemberwiseClone();
 }
 
 /// <summary>A Supabase project: the host, port and user follow from its ref, region and mode.</summary>
@@ -73,7 +73,7 @@ public sealed class SupabaseConfig
     /// <summary>The pooler's host; derived from the region when empty.</summary>
     public string PoolerHost { get; set; } = "";
 
-    internal object Copy() => MemberwiseClone();
+    internal SupabaseConfig Copy() => (SupabaseConfig)MemberwiseClone();
 
     /// <summary>Fills host, port, user and database from the project ref and the connection mode.</summary>
     public void Apply(ConnectionConfig c)

@@ -52,11 +52,10 @@ public static class DatabaseTools
     {
         var sample = values.Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
         bool All(Func<string, bool> test) => sample.Count > 0 && sample.All(test);
-        const NumberStyles number = NumberStyles.Float;
         var c = CultureInfo.InvariantCulture;
         if (All(v => long.TryParse(v, NumberStyles.Integer, c, out _)))
             return d == SqlDialect.Sqlite ? "INTEGER" : "BIGINT";
-        if (All(v => decimal.TryParse(v, number, c, out _)))
+        if (All(v => decimal.TryParse(v, NumberStyles.Float, c, out _)))
             return d switch { SqlDialect.Sqlite => "REAL", SqlDialect.Mysql => "DECIMAL(38,10)", _ => "NUMERIC" };
         if (All(v => v.Equals("true", StringComparison.OrdinalIgnoreCase) || v.Equals("false", StringComparison.OrdinalIgnoreCase)))
             return "BOOLEAN";

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using EasyDB.Core.Model;
 
 namespace EasyDB.Core.Model;
 

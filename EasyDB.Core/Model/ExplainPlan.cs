@@ -58,7 +58,7 @@ public static class ExplainPlan
         static IEnumerable<PlanNode> Kids(JsonElement e) => e.TryGetProperty("Plans", out var plans) ? plans.EnumerateArray().Select(Pg).ToList() : [];
         var name = Value(e, "Node Type");
         if (e.TryGetProperty("Relation Name", out var relation)) name += " on " + relation.GetString();
-        if (e.TryGetProperty("Index Name", out var direct)) name += " using " + direct.GetString();
+        if (e.TryGetProperty("Index Name", out var index)) name += " using " + index.GetString();
         var details = new[] { "Filter", "Index Cond", "Hash Cond", "Join Filter", "Merge Cond", "Sort Key", "Group Key", "Rows Removed by Filter", "Shared Hit Blocks", "Shared Read Blocks" }
             .Where(k => e.TryGetProperty(k, out _)).Select(k => k + ": " + Value(e, k));
         // Actual values are per loop, so rows 10 with 5 loops give 50. Without ANALYZE, the

@@ -23,9 +23,9 @@ public static class FilterOps
         var text = value.Trim();
         // Infinity and NaN parse as doubles but are not valid literals, so only finite numbers
         // count.
-        var number = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var numeric) && double.IsFinite(numeric);
-        number = number || text is "true" or "false" or "null";
-        if (number) return text;
+        var literal = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var numeric) && double.IsFinite(numeric);
+        literal = literal || text is "true" or "false" or "null";
+        if (literal) return text;
         if (text.StartsWith('{') || text.StartsWith('[') || text.StartsWith("ObjectId(") || text.StartsWith("ISODate(")) return text;
         // The untrimmed value is quoted, so " abc " keeps its spaces once it is treated as text.
         return Dialect.JsonString(value);

@@ -23,11 +23,11 @@ public static class FilterSql
             .Where(s => s != null).Cast<string>().ToList(), conjunction);
         // A blank custom filter adds nothing; otherwise it is AND'ed with the row filters, or
         // stands alone when no row survived.
-        var flex = raw.Trim();
-        if (flex.Length == 0) return groupDocs;
+        var custom = raw.Trim();
+        if (custom.Length == 0) return groupDocs;
         // Combine with two parts always wraps them, e.g. {"a":1} and {"b":2} become
         // {"$and":[{"a":1},{"b":2}]}.
-        return groupDocs == null ? flex : Combine([groupDocs, flex], Conjunction.And);
+        return groupDocs == null ? custom : Combine([groupDocs, custom], Conjunction.And);
     }
 
     /// <summary>The query's WHERE condition, or <c>null</c> when nothing filters it. The enabled
@@ -56,13 +56,13 @@ public static class FilterSql
             if (conds.Count > 0) parts.Add("(" + string.Join(' ' + Word(g.Conjunction) + ' ', conds) + ")");
         }
         var conditions = string.Join(' ' + Word(conjunction) + ' ', parts);
-        var flex = raw.Trim();
+        var custom = raw.Trim();
         // With several groups joined by OR, the whole set is wrapped before AND'ing the fragment,
         // since AND binds tighter than OR: "(A) OR (B)" plus F gives "((A) OR (B)) AND (F)".
-        if (flex.Length > 0)
-            conditions = conditions.Length == 0 ? "(" + flex + ")"
-                       : parts.Count > 1        ? $"({conditions}) AND ({flex})"
-                                                : conditions + " AND (" + flex + ")";
+        if (custom.Length > 0)
+            conditions = conditions.Length == 0 ? "(" + custom + ")"
+                       : parts.Count > 1        ? $"({conditions}) AND ({custom})"
+                                                : conditions + " AND (" + custom + ")";
         // An empty result becomes null so callers can omit WHERE entirely.
         return conditions.Length == 0 ? null : conditions;
     }

@@ -140,12 +140,12 @@ public static class SqlText
             // Dollar quoting: $$...$$ or $tag$...$tag$
             if (c == '$' && (At(i + 1) == '$' || IsIdentStart(At(i + 1))))
             {
-                var inCursor = i + 1;
-                while (inCursor < n && IsIdentChar(sql[inCursor]) && sql[inCursor] != '$') inCursor++;
-                if (At(inCursor) == '$')
+                var tagEnd = i + 1;
+                while (tagEnd < n && IsIdentChar(sql[tagEnd]) && sql[tagEnd] != '$') tagEnd++;
+                if (At(tagEnd) == '$')
                 {
-                    var tag = sql[start..(inCursor + 1)];
-                    i = inCursor + 1;
+                    var tag = sql[start..(tagEnd + 1)];
+                    i = tagEnd + 1;
                     var closed = false;
                     while (i + tag.Length <= n)
                     {
@@ -417,7 +417,7 @@ public static class SqlText
         var result = new Dictionary<string, string>();
         var i = 0;
         var depth = 0;
-        var exprList = false;   // JOIN / comma-separated FROM list
+        var inFromList = false;   // JOIN / comma-separated FROM list
 
         while (i < toks.Count)
         {
@@ -434,19 +434,19 @@ public static class SqlText
             {
                 // Commas continue the table list only after FROM or JOIN, not after UPDATE or
                 // INTO.
-                exprList = upper is "FROM" or "JOIN";
+                inFromList = upper is "FROM" or "JOIN";
                 i = ReadTableRef(toks, i + 1, sql, result);
                 continue;
             }
             // Commas inside parentheses belong to function arguments or subqueries, not the FROM
             // list.
-            if (exprList && depth == 0 && t.Kind == Kind.Punct && text == ",")
+            if (inFromList && depth == 0 && t.Kind == Kind.Punct && text == ",")
             {
                 i = ReadTableRef(toks, i + 1, sql, result);
                 continue;
             }
             if (t.Kind == Kind.Keyword && upper is "WHERE" or "GROUP" or "ORDER" or "LIMIT" or "UNION"
-                or "HAVING" or "VALUES" or "SELECT" or "SET" or "RETURNING") exprList = false;
+                or "HAVING" or "VALUES" or "SELECT" or "SET" or "RETURNING") inFromList = false;
             i++;
         }
         return result;
@@ -498,10 +498,10 @@ public static class SqlText
     {
         var toks = Tokens(sql);
         var code = toks.Where(t => t.Kind != Kind.Whitespace).ToList();
-        var newlineBefore = new HashSet<int>();
-        // This records the start of every token that follows any whitespace, not only newlines.
+        var spaceBefore = new HashSet<int>();
+        // This records the start of every token that follows whitespace.
         for (var k = 0; k < toks.Count; k++)
-            if (toks[k].Kind == Kind.Whitespace && k + 1 < toks.Count) newlineBefore.Add(toks[k + 1].Start);
+            if (toks[k].Kind == Kind.Whitespace && k + 1 < toks.Count) spaceBefore.Add(toks[k + 1].Start);
 
         var sb = new StringBuilder();
         var indent = 0;
@@ -529,7 +529,7 @@ public static class SqlText
             var text = t.Text;
             var upper = text.ToUpperInvariant();
             // A name written right after a parameter prefix (:name, @name, ${name}, $1) stays on it.
-            var prefixed = prev is ":" or "@" or "$" or "{" && !newlineBefore.Contains(t.Start);
+            var prefixed = prev is ":" or "@" or "$" or "{" && !spaceBefore.Contains(t.Start);
 
             switch (t.Kind)
             {
@@ -561,7 +561,7 @@ public static class SqlText
                         Put(text); sb.Append(' '); lineStart = false;
                     }
                     else if (text == "::") Put(text, false);
-                    else if (newlineBefore.Contains(t.Start)) { Put(text); }   // keep own-line operators
+                    else if (spaceBefore.Contains(t.Start)) { Put(text); }   // keep own-line operators
                     else Put(text, false);
                     prev = text;
                     break;
@@ -571,7 +571,7 @@ public static class SqlText
                         case "(":
                             // '(' is spaced after IN, AS, VALUES or EXISTS, or where the input had
                             // whitespace, but glued to a function name.
-                            Put("(", newlineBefore.Contains(t.Start) || prev is "IN" or "AS" or "VALUES" or "EXISTS");
+                            Put("(", spaceBefore.Contains(t.Start) || prev is "IN" or "AS" or "VALUES" or "EXISTS");
                             indent++;
                             break;
                         case ")":
@@ -593,7 +593,7 @@ public static class SqlText
                             // here.
                             continue;
                         default:
-                            Put(text, newlineBefore.Contains(t.Start));
+                            Put(text, spaceBefore.Contains(t.Start));
                             break;
                     }
                     prev = text;

@@ -137,8 +137,7 @@ public static class TablePlusImport
         // of these count as true.
         bool B(params string[] keys) => S(keys)?.ToLowerInvariant() is "true" or "1";
         int I(int fallback, params string[] keys) => int.TryParse(S(keys), out var v) ? v : fallback;
-        const string DriverKey = "Driver", DatabaseTypeKey = "DatabaseType";
-        var driver = S(DriverKey, DatabaseTypeKey) ?? "?";
+        var driver = S("Driver", "DatabaseType") ?? "?";
         var normalized = driver.ToLowerInvariant();
         // Substring matching maps driver variants; Cockroach and Redshift are handled as Postgres.
         // An unknown driver leaves kind null and the candidate excluded.
@@ -146,7 +145,6 @@ public static class TablePlusImport
             : normalized.Contains("mysql") || normalized.Contains("mariadb") ? DatabaseKind.Mysql
             : normalized.Contains("sqlite") ? DatabaseKind.Sqlite
             : normalized.Contains("mongo") ? DatabaseKind.Mongo : null;
-        const string DatabaseNameKey = "DatabaseName";
         // The Postgres fallback only supplies a config object for an unsupported driver, which is
         // not included. Unnamed entries get a 1-based name, e.g. index 0 becomes "TablePlus 1".
         var config = ConnectionConfig.Create(kind ?? DatabaseKind.Postgres, S("ConnectionName", "Name") ?? $"TablePlus {i + 1}");
@@ -164,8 +162,7 @@ public static class TablePlusImport
         if (kind == DatabaseKind.Sqlite) config.FilePath = S("DatabasePath", "DatabaseHost", "Path") ?? "";
         else if (kind != null)
         {
-            const string HostKey = "Host";
-            config.Host = S("DatabaseHost", HostKey) ?? "localhost";
+            config.Host = S("DatabaseHost", "Host") ?? "localhost";
             // A Mongo URI may be stored in either the password or the host field.
             var dsn = new[] { password, config.Host }.FirstOrDefault(s =>
                 s?.StartsWith("mongodb://") == true || s?.StartsWith("mongodb+srv://") == true);
@@ -186,13 +183,12 @@ public static class TablePlusImport
             }
             else
             {
-                const string SSLModeKey = "SSLMode";
                 config.Port = I(kind.Value.DefaultPort(), "DatabasePort", "Port");
-                config.Database = S(DatabaseNameKey, "Database") ?? "";
+                config.Database = S("DatabaseName", "Database") ?? "";
                 config.User = S("DatabaseUser", "User", "Username") ?? "";
                 // TLS mode 1 maps to Require and 2 to VerifyFull; a missing or unknown value maps
                 // to Prefer.
-                config.SslMode = I(0, "TLSMode", SSLModeKey) switch { 1 => SslMode.Require, 2 => SslMode.VerifyFull, _ => SslMode.Prefer };
+                config.SslMode = I(0, "TLSMode", "SSLMode") switch { 1 => SslMode.Require, 2 => SslMode.VerifyFull, _ => SslMode.Prefer };
             }
             config.SslRootCert = S("TLSRootCert", "SSLRootCert", "SSLCACert") ?? "";
             // SSH is set up only when it is enabled and a host is present; otherwise Ssh stays

@@ -20,9 +20,9 @@ public static class AppPaths
     {
         // An empty value counts as unset. The override is used as given, without an EasyDB
         // subfolder.
-        string? over = Environment.GetEnvironmentVariable("EASYDB_DATA_DIR");
+        string? overrideDir = Environment.GetEnvironmentVariable("EASYDB_DATA_DIR");
         string dir;
-        if (!string.IsNullOrEmpty(over)) dir = over;
+        if (!string.IsNullOrEmpty(overrideDir)) dir = overrideDir;
         else if (OperatingSystem.IsWindows())
             dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EasyDB");
         else if (OperatingSystem.IsMacOS())

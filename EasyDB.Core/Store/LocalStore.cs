@@ -85,8 +85,8 @@ public sealed class LocalStore : IDisposable
             using var cmd = _db.CreateCommand();
             cmd.CommandText = sql;
             foreach (var (k, v) in args) cmd.Parameters.AddWithValue(k, v ?? DBNull.Value);
-            var v2 = cmd.ExecuteScalar();
-            return v2 is DBNull ? null : v2;
+            var value = cmd.ExecuteScalar();
+            return value is DBNull ? null : value;
         }
     }
 
@@ -134,7 +134,7 @@ public sealed class LocalStore : IDisposable
         lock (_gate)
         {
             using var tx = _db.BeginTransaction();
-            void Exec2(string sql, params (string, object?)[] args)
+            void ExecInTransaction(string sql, params (string, object?)[] args)
             {
                 using var cmd = _db.CreateCommand();
                 cmd.Transaction = tx;
@@ -142,14 +142,14 @@ public sealed class LocalStore : IDisposable
                 foreach (var (k, v) in args) cmd.Parameters.AddWithValue(k, v ?? DBNull.Value);
                 cmd.ExecuteNonQuery();
             }
-            Exec2("DELETE FROM connections WHERE id = @id", ("@id", Id(id)));
-            Exec2("DELETE FROM workspace WHERE connection_id = @id", ("@id", Id(id)));
+            ExecInTransaction("DELETE FROM connections WHERE id = @id", ("@id", Id(id)));
+            ExecInTransaction("DELETE FROM workspace WHERE connection_id = @id", ("@id", Id(id)));
             // Secret accounts are matched case-insensitively by the "{id}/" prefix, using the
             // lowercase default Guid format, unlike the uppercase Id form used elsewhere.
-            Exec2("DELETE FROM secrets WHERE lower(account) LIKE lower(@id) || '/%'", ("@id", id.ToString()));
+            ExecInTransaction("DELETE FROM secrets WHERE lower(account) LIKE lower(@id) || '/%'", ("@id", id.ToString()));
             // The settings key uses the lowercase Guid text, so callers must build it the same
             // way.
-            Exec2("DELETE FROM settings WHERE key = @k", ("@k", $"selectedTab.{id}"));
+            ExecInTransaction("DELETE FROM settings WHERE key = @k", ("@k", $"selectedTab.{id}"));
             tx.Commit();
         }
     }
