@@ -20,7 +20,7 @@ public sealed class ErDiagram:Control{
   PointerPressed+=(_,e)=>{var p=e.GetPosition(this)/Zoom;var hit=Tables.LastOrDefault(t=>Positions.TryGetValue(t.Table,out var c)&&new Rect(c,new Size(BoxWidth,HeaderHeight)).Contains(p));if(hit==null)return;_dragged=hit.Table;_pointerStart=p;_boxStart=Positions[hit.Table];e.Pointer.Capture(this);e.Handled=true;};
   // The new position is the box's start plus the pointer's travel since the press. It is clamped
   // to at least 16 on each axis so a box can't be dragged past the top-left edge.
-  PointerMoved+=(_,e)=>{TableRef t;if(_dragged is TableRef v)t=v;else return;var p=_boxStart+(e.GetPosition(this)/Zoom-_pointerStart);Positions[t]=new Point(Math.Max(16,p.X),Math.Max(16,p.Y));Resize();InvalidateVisual();};
+  PointerMoved+=(_,e)=>{if(_dragged is not TableRef t)return;var p=_boxStart+(e.GetPosition(this)/Zoom-_pointerStart);Positions[t]=new Point(Math.Max(16,p.X),Math.Max(16,p.Y));Resize();InvalidateVisual();};
   PointerReleased+=(_,e)=>{_dragged=null;e.Pointer.Capture(null);};
   PointerCaptureLost+=(_,_)=>_dragged=null;
  }

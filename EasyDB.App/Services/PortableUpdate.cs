@@ -66,8 +66,8 @@ try {
   // Exactly one plainDB.exe may appear; SingleOrDefault throws on a second one. Its folder becomes
   // the prefix every other entry must share, so "plainDB-win-x64/plainDB.exe" gives the prefix
   // "plainDB-win-x64/".
-  var root=(zip.Entries.SingleOrDefault(e=>e.FullName.Replace('\\','/').EndsWith("/plainDB.exe",StringComparison.OrdinalIgnoreCase)||e.FullName.Equals("plainDB.exe",StringComparison.OrdinalIgnoreCase))??throw new InvalidDataException("The update archive does not contain plainDB.exe.")).FullName.Replace('\\','/');
-  var prefix=root[..^"plainDB.exe".Length];if(prefix is not ""and not "plainDB-win-x64/" and not "EasyDB-win-x64/")throw new InvalidDataException("Unexpected update archive app folder.");
+  var exePath=(zip.Entries.SingleOrDefault(e=>e.FullName.Replace('\\','/').EndsWith("/plainDB.exe",StringComparison.OrdinalIgnoreCase)||e.FullName.Equals("plainDB.exe",StringComparison.OrdinalIgnoreCase))??throw new InvalidDataException("The update archive does not contain plainDB.exe.")).FullName.Replace('\\','/');
+  var prefix=exePath[..^"plainDB.exe".Length];if(prefix is not ""and not "plainDB-win-x64/" and not "EasyDB-win-x64/")throw new InvalidDataException("Unexpected update archive app folder.");
   var paths=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   long expanded=0;
   Directory.CreateDirectory(destination);

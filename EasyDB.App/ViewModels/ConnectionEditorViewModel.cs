@@ -312,18 +312,18 @@ public sealed partial class ConnectionEditorViewModel : ObservableObject
     partial void OnSshAuthModeChanged(SshAuth value) => Ssh.Auth = value;
 
     /// <summary>The values already typed, for a test that runs before they are stored.</summary>
-    private sealed class TransientSecrets(Guid id, string db, string ssh, string pass) : ISecretStore
+    private sealed class TransientSecrets(Guid id, string dbPassword, string sshPassword, string sshPassphrase) : ISecretStore
     {
         /// <summary>
         /// Answers only for this connection's Id. Any other account, or an empty field, gives null.
         /// Set ignores writes, so a test never stores anything in the keychain.
         /// </summary>
         public string? Get(string account) =>
-            account == SecretAccount.DbPassword(id) ? Nz(db) :
-            account == SecretAccount.SshPassword(id) ? Nz(ssh) :
-            account == SecretAccount.SshPassphrase(id) ? Nz(pass) : null;
+            account == SecretAccount.DbPassword(id) ? NullIfEmpty(dbPassword) :
+            account == SecretAccount.SshPassword(id) ? NullIfEmpty(sshPassword) :
+            account == SecretAccount.SshPassphrase(id) ? NullIfEmpty(sshPassphrase) : null;
         public void Set(string account, string? value) { }
 
-        private static string? Nz(string s) => s.Length > 0 ? s : null;
+        private static string? NullIfEmpty(string s) => s.Length > 0 ? s : null;
     }
 }

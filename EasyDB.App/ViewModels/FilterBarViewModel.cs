@@ -14,8 +14,8 @@ public sealed partial class FilterBarViewModel : ObservableObject
 {
     private readonly TabViewModel _tab;
 
-    /// <summary>The tab this filter bar belongs to. Internal and additive: lets the persisted
-    /// tab-state blob reconstruct the tab's filters view.</summary>
+    /// <summary>The tab this filter bar belongs to; the filter bar hands it to the group-query
+    /// dialog.</summary>
     internal TabViewModel Tab => _tab;
 
     /// <summary>
@@ -44,7 +44,7 @@ public sealed partial class FilterBarViewModel : ObservableObject
     public FilterBarViewModel(TabViewModel tab)
     {
         _tab = tab;
-        // Shape change: a tab holding several groups from the older two level model cannot be
+        // A tab holding several groups from the older two level model cannot be
         // shown as combining conditions, so fold it into one editable SQL fragment.
         if (tab.State.FilterGroups.Count > 1)
         {
@@ -69,7 +69,7 @@ public sealed partial class FilterBarViewModel : ObservableObject
     public void RefreshColumns()
     {
         ColumnNames = _tab.ColumnsInfo.Select(c => c.Name).ToList();
-        OnPropertyChanged("CanGroup");
+        OnPropertyChanged(nameof(CanGroup));
         foreach (var filter in Groups.SelectMany(g => g.Filters)) filter.NotifyColumnOptions();
     }
 

@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
-using System.Data;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -25,13 +23,13 @@ public sealed partial class SessionViewModel : ObservableObject
     private readonly SemaphoreSlim _operationGate = new(1, 1);
 
     /// <summary>Whether a transaction is open on this connection.</summary>
-    [ObservablePropertyAttribute] private bool _inTransaction;
+    [ObservableProperty] private bool _inTransaction;
 
     /// <summary>Whether this session is autocommitting.</summary>
-    [ObservablePropertyAttribute] private bool _autoCommit = true;
+    [ObservableProperty] private bool _autoCommit = true;
 
     /// <summary>True while pending changes are being applied or discarded.</summary>
-    [ObservablePropertyAttribute] private bool _changingRows;
+    [ObservableProperty] private bool _changingRows;
 
     public ObservableCollection<SchemaInfo> Schemas { get; } = new();
     public ObservableCollection<TabViewModel> Tabs { get; } = new();
@@ -42,11 +40,11 @@ public sealed partial class SessionViewModel : ObservableObject
     /// <summary>Ordered, bounded history of reversible row operations for this session.</summary>
     public List<RowUndoEntry> RowUndoHistory { get; } = new();
 
-    [ObservablePropertyAttribute, NotifyPropertyChangedFor(nameof(IsConnected), nameof(IsConnecting), nameof(ConnectingText), nameof(StatusLine))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsConnected), nameof(IsConnecting), nameof(ConnectingText), nameof(StatusLine))]
     private SessionState _state;
-    [ObservablePropertyAttribute, NotifyPropertyChangedFor(nameof(ConnectingText))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ConnectingText))]
     private string? _failure;
-    [ObservablePropertyAttribute] private HostKeyPrompt? _hostKeyPrompt;
+    [ObservableProperty] private HostKeyPrompt? _hostKeyPrompt;
 
     public AppViewModel App { get; }
     public ConnectionConfig Config { get; set; }
@@ -113,8 +111,8 @@ public sealed partial class SessionViewModel : ObservableObject
     /// <summary>True while rows are changed, the database is switched or a tab runs a statement.</summary>
     public bool HasActiveWork => ChangingRows || SwitchingDatabase || Tabs.Any(t => t.Running);
 
-    [ObservablePropertyAttribute] private bool _schemaLoading;
-    [ObservablePropertyAttribute, NotifyPropertyChangedFor(nameof(StatusLine))]
+    [ObservableProperty] private bool _schemaLoading;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusLine))]
     private TabViewModel? _selectedTab;
 
     private OpenedConnection? _opened;
@@ -547,16 +545,16 @@ public sealed partial class SessionViewModel : ObservableObject
     {
         // A snapshot of the list is taken because reloading can change Tabs. The active cell edit
         // is committed first, so a half-typed value counts as pending and its tab is left alone.
-        foreach (var table in Tabs.Where(t => t.IsTable).ToList())
+        foreach (var tab in Tabs.Where(t => t.IsTable).ToList())
         {
-            table.CommitActiveEdit();
-            if (!table.HasPending)
+            tab.CommitActiveEdit();
+            if (!tab.HasPending)
             {
-                table.HasLoaded = false;
+                tab.HasLoaded = false;
                 // A tab that is already loading reloads when it finishes. Unselected tabs only
                 // lose HasLoaded and reload when next shown.
-                if (table.Loading) table.RefreshAfterLoad = true;
-                else if (table == SelectedTab) await table.ReloadAsync();
+                if (tab.Loading) tab.RefreshAfterLoad = true;
+                else if (tab == SelectedTab) await tab.ReloadAsync();
             }
         }
     }
@@ -761,10 +759,10 @@ public sealed partial class SessionViewModel : ObservableObject
 
     public bool HasDatabase => !UsesDatabasePicker || SelectedDatabase is not null;
 
-    [ObservablePropertyAttribute, NotifyPropertyChangedFor(nameof(DatabaseLabel), nameof(HasDatabase), nameof(StatusLine))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(DatabaseLabel), nameof(HasDatabase), nameof(StatusLine))]
     private string? _selectedDatabase;
-    [ObservablePropertyAttribute] private bool _databasePickerRequested;
-    [ObservablePropertyAttribute] private bool _switchingDatabase;
+    [ObservableProperty] private bool _databasePickerRequested;
+    [ObservableProperty] private bool _switchingDatabase;
     public string DatabaseLabel => SelectedDatabase ?? "Open database…";
     /// <summary>
     /// The schema assumed for names without one: the browsed database, otherwise
@@ -829,7 +827,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     // ---- Auto-connect countdown -------------------------------------------
 
-    [ObservablePropertyAttribute, NotifyPropertyChangedFor(nameof(ConnectingText), nameof(HasCountdown))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ConnectingText), nameof(HasCountdown))]
     private int _connectCountdown;
     public bool HasCountdown => ConnectCountdown > 0;
 
@@ -1014,8 +1012,8 @@ public sealed partial class SessionViewModel : ObservableObject
         // On an error, or when the result has an unexpected shape, the raw result is shown
         // unchanged.
         if (result?.Error is not null) return raw;
-        var cell = result?.Columns.FirstOrDefault(c => c.Name == "inprog")?.Index;
-        if (cell is not int idx) return raw;
+        var column = result?.Columns.FirstOrDefault(c => c.Name == "inprog")?.Index;
+        if (column is not int idx) return raw;
         if (result!.Rows.FirstOrDefault()?.Values[idx] is not { } document) return raw;
         // The "inprog" cell is expected to hold a JSON array with one object per operation. Each
         // becomes a row, and a missing field becomes a null cell.
@@ -1265,7 +1263,7 @@ public sealed partial class SessionViewModel : ObservableObject
         ? Schemas.Where(s => s.Name == SelectedDatabase)
         : Schemas;
 
-    [ObservablePropertyAttribute, NotifyPropertyChangedFor(nameof(BrowsedObjects), nameof(HasObjects))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(BrowsedObjects), nameof(HasObjects))]
     private string _treeFilter = "";
 
     public ObservableCollection<SchemaNode> TreeNodes { get; } = new();
@@ -1329,7 +1327,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     private IEnumerable<TableNode> AllNodes() => FlatTables.Concat(TreeNodes.SelectMany(n => n.Tables));
 
-    [ObservablePropertyAttribute] private TableNode? _selectedTableNode;
+    [ObservableProperty] private TableNode? _selectedTableNode;
     private bool _syncingSelection;
 
     public void SyncSelectionFromTab()

@@ -46,7 +46,7 @@ public static class Converters
     public static readonly FuncValueConverter<EnvironmentColor, IBrush> EnvironmentBrush =
         new(c => c switch
         {
-            EnvironmentColor.Green  => (IBrush?)Green,
+            EnvironmentColor.Green  => Green,
             EnvironmentColor.Yellow => Yellow,
             EnvironmentColor.Red    => Red,
             EnvironmentColor.Blue   => Blue,

@@ -70,15 +70,15 @@ public partial class BottomPane : UserControl
     private async Task SignalAsync(bool terminate)
     {
         if (Pane?.CurrentSession is not { } session || _activity is null) return;
-        var id = _activity.Columns.FirstOrDefault(c => c.Name is "pid" or "opid");
-        if (id is null || ActivityGrid.SelectedRows.FirstOrDefault() is not { } row)
+        var idColumn = _activity.Columns.FirstOrDefault(c => c.Name is "pid" or "opid");
+        if (idColumn is null || ActivityGrid.SelectedRows.FirstOrDefault() is not { } row)
         {
             ActivityStatus.Text = "Select a session first.";
             return;
         }
         try
         {
-            await session.SignalServerAsync(row.Cells[id.Index] ?? "", terminate);
+            await session.SignalServerAsync(row.Cells[idColumn.Index] ?? "", terminate);
             await LoadActivityAsync();
         }
         catch (Exception ex) { ActivityStatus.Text = ex.Message; }

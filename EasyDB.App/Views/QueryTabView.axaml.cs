@@ -35,8 +35,8 @@ public partial class QueryTabView : Avalonia.Controls.UserControl
 
         QueriesButton.Click += (_, _) => QueriesRequested?.Invoke(this, EventArgs.Empty);
         ExplainButton.Click += (_, _) => Tab?.ExplainAsync(Editor.CaretOffset);
-        CommitButton.Click += async (_, _) => { if (Tab is { } c) await c.Session.EndTransactionAsync(false); };
-        RollbackButton.Click += async (_, _) => { if (Tab is { } r) await r.Session.EndTransactionAsync(true); };
+        CommitButton.Click += async (_, _) => { if (Tab is { } tab) await tab.Session.EndTransactionAsync(false); };
+        RollbackButton.Click += async (_, _) => { if (Tab is { } tab) await tab.Session.EndTransactionAsync(true); };
 
         RunButton.Click += (_, _) => RunCurrent();
         RunSelectionScriptItem.Click += (_, _) => RunSelectionOrScript();

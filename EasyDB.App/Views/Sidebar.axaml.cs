@@ -15,12 +15,12 @@ public partial class Sidebar : UserControl
     public Sidebar()
     {
         InitializeComponent();
-        Rail.EditRequested += async c =>
+        Rail.EditRequested += async config =>
         {
             var owner = TopLevel.GetTopLevel(this) as Window;
             // The dialog needs an owning window, so editing is skipped while detached.
             if (owner == null) return;
-            try { await Dialogs.ConnectionDialog.ShowAsync(owner, App, c); }
+            try { await Dialogs.ConnectionDialog.ShowAsync(owner, App, config); }
             catch (System.Exception ex) { App.Log("Connection editor failed: " + ex.Message, isError: true); }
         };
     }

@@ -114,7 +114,7 @@ public partial class TableTabView : UserControl
                 await ExportDialog.ShowTableAsync(win, tab);
         };
 
-        // Thanks to the pre-applied state this already happens in SelectTableAsync; this is the fallback
+        // Selecting the tab already loads its page (TabViewModel.ActivatedAsync); this is the fallback
         // for tabs whose connection arrived late.
         AttachedToVisualTree += (_, _) =>
         {
@@ -167,7 +167,7 @@ public partial class TableTabView : UserControl
         ApplyRowNumbers();
 
         // Falls back to the first item (Data) when the stored segment matches no tag.
-        SegmentBox.SelectedItem = SegmentBox.Items.OfType<ListBoxItem>().FirstOrDefault(i => (string?)i.Tag == t.Segment)
+        SegmentBox.SelectedItem = SegmentBox.Items.OfType<ListBoxItem>().FirstOrDefault(item => (string?)item.Tag == t.Segment)
                                   ?? SegmentBox.Items[0];
         // A tab restored on a non-data segment needs its structure loaded now, because no
         // selection change will trigger it.
@@ -188,7 +188,7 @@ public partial class TableTabView : UserControl
     private void OnTabChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(TabViewModel.Segment) && _bound is { } t)
-            SegmentBox.SelectedItem = SegmentBox.Items.OfType<ListBoxItem>().FirstOrDefault(i => (string?)i.Tag == t.Segment)
+            SegmentBox.SelectedItem = SegmentBox.Items.OfType<ListBoxItem>().FirstOrDefault(item => (string?)item.Tag == t.Segment)
                                       ?? SegmentBox.Items[0];
     }
 

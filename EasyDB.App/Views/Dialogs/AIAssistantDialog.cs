@@ -58,11 +58,11 @@ public static class AIAssistantDialog
         var send = new Button { Content = "Send to Local Model", IsEnabled = enabled };
         var copy = new Button { Content = "Copy Answer", IsEnabled = false };
         var insert = new Button { Content = "Open SQL in New Tab", IsEnabled = false };
-        var stack = new WrapPanel { Orientation = Orientation.Horizontal };
+        var buttons = new WrapPanel { Orientation = Orientation.Horizontal };
         foreach (var button in new[] { send, copy, insert })
         {
             button.Margin = new Thickness(0, 0, 8, 0);
-            stack.Children.Add(button);
+            buttons.Children.Add(button);
         }
         var includeRows = new CheckBox { Content = "Include first 20 result rows", IsChecked = false };
         var panel = new StackPanel { Spacing = 10, MaxWidth = 560 };
@@ -101,7 +101,7 @@ public static class AIAssistantDialog
         panel.Children.Add(new TextBlock { Text = "Answer — review SQL before running it" });
         panel.Children.Add(answer);
         panel.Children.Add(includeRows);
-        panel.Children.Add(stack);
+        panel.Children.Add(buttons);
         panel.Children.Add(new TextBlock
         {
             Text = "Requests use the schema shown above and your request. Result rows are shared only when you enable the checkbox; SQL and errors require an explicit action. Suggestions never run automatically.",
@@ -120,7 +120,7 @@ public static class AIAssistantDialog
                 // Settings after the panel opened still reaches AskAsync.
                 answer.Text = await LocalAiAssistant.AskAsync(
                     app.Store.Setting("localAiEnabled") == "1",
-                    app.Store.Setting("localAiEndpoint") ?? "http://127.0.0.1:11434/v1/chat/completions",
+                    app.Store.Setting("localAiEndpoint") ?? LocalAiAssistant.DefaultEndpoint,
                     app.Store.Setting("localAiModel") ?? "",
                     session?.Config.Kind.Title() ?? "SQL",
                     schema.Text ?? "",

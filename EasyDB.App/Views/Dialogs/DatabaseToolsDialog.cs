@@ -251,14 +251,14 @@ public static class DatabaseToolsDialog
                     // A PostgreSQL restore from a ".sql" file runs psql. Any other extension goes
                     // to pg_restore, which reads the custom-format ".dump" files that backups here
                     // produce.
-                    bool postgresSql = restore && Path.GetExtension(path)
+                    bool sqlScript = restore && Path.GetExtension(path)
                         .Equals(".sql", StringComparison.OrdinalIgnoreCase);
                     // MySQL-family tools are searched with the MariaDB name first.
                     // FindDatabaseTool tries each name across every directory before moving on, so
                     // a mariadb binary anywhere wins over mysql.
                     var tool = pg
                         ? FindDatabaseTool(restore
-                            ? postgresSql ? "psql" : "pg_restore"
+                            ? sqlScript ? "psql" : "pg_restore"
                             : "pg_dump")
                         : mongo
                             ? FindDatabaseTool(restore
@@ -306,18 +306,18 @@ public static class DatabaseToolsDialog
                         Arg("-h", session.ToolHost, "-p",
                             session.ToolPort.ToString(), "-U", config.User,
                             "-d", database);
-                        if (restore && !postgresSql) Arg("--no-owner");
+                        if (restore && !sqlScript) Arg("--no-owner");
                         // psql gets "-v ON_ERROR_STOP=1 --single-transaction -f path". pg_restore
                         // gets "--exit-on-error --single-transaction --clean --if-exists path".
                         // Either way the first error stops the run and rolls back.
                         if (restore)
-                            Arg(postgresSql ? "-v" : "--exit-on-error",
-                                postgresSql
+                            Arg(sqlScript ? "-v" : "--exit-on-error",
+                                sqlScript
                                     ? "ON_ERROR_STOP=1"
                                     : "--single-transaction",
-                                postgresSql
+                                sqlScript
                                     ? "--single-transaction" : "--clean",
-                                postgresSql ? "-f" : "--if-exists", path);
+                                sqlScript ? "-f" : "--if-exists", path);
                         else
                         {
                             // pg_dump writes straight to the partial file with --file, and the
@@ -331,46 +331,46 @@ public static class DatabaseToolsDialog
                     {
                         // The URI is built from a clone, so the session's own config keeps its CA
                         // path, host, port and srv option.
-                        var connection = config.Clone();
-                        connection.Database = database;
+                        var uriConfig = config.Clone();
+                        uriConfig.Database = database;
                         // The command-line tools take the CA file as a URI option.
-                        if (connection.SslRootCert.Length > 0)
+                        if (uriConfig.SslRootCert.Length > 0)
                         {
-                            connection.Extra["tlsCAFile"] =
-                                connection.SslRootCert;
-                            connection.SslRootCert = "";
+                            uriConfig.Extra["tlsCAFile"] =
+                                uriConfig.SslRootCert;
+                            uriConfig.SslRootCert = "";
                         }
                         // SRV URIs cannot share a custom-port SSH local
                         // endpoint. Use a direct URI only for the SSH proxy.
                         if (config.Ssh is not null)
                         {
-                            connection.Host = session.ToolHost;
-                            connection.Port = session.ToolPort;
-                            connection.Extra.Remove("srv");
+                            uriConfig.Host = session.ToolHost;
+                            uriConfig.Port = session.ToolPort;
+                            uriConfig.Extra.Remove("srv");
                         }
                         // Passing credential material on the command line
                         // would be visible in process listings.
-                        var configuration = Path.Combine(
+                        var configPath = Path.Combine(
                             Path.GetTempPath(),
                             "easydb-mongo-" + Guid.NewGuid().ToString("N") + ".yml");
                         // CreateNew refuses an existing file with the same name. DeleteOnClose
                         // removes the credentials file when the stream is disposed in finally.
                         // FileShare.Read lets the tool read the file while this stream stays open
                         // for the whole run.
-                        file = new FileStream(configuration,
+                        file = new FileStream(configPath,
                             FileMode.CreateNew, FileAccess.ReadWrite,
                             FileShare.Read | FileShare.Delete, 4096,
                             FileOptions.DeleteOnClose);
                         // On Unix, restrict the credentials file to owner read and write before
                         // the URI is written into it.
                         if (!OperatingSystem.IsWindows())
-                            File.SetUnixFileMode(configuration,
+                            File.SetUnixFileMode(configPath,
                                 UnixFileMode.UserRead | UnixFileMode.UserWrite);
                         // The URI is written as a JSON string, which is also a valid double-quoted
                         // YAML scalar. That keeps characters in the password from breaking the
                         // config line.
                         var uri = Dialect.JsonString(
-                            ConnectionString.Render(connection, password));
+                            ConnectionString.Render(uriConfig, password));
                         var serializedConfiguration = Encoding.UTF8
                             .GetBytes($"uri: {uri}\n");
                         await file.WriteAsync(serializedConfiguration, cts.Token);
@@ -379,7 +379,7 @@ public static class DatabaseToolsDialog
                         // a partial file that is moved into place afterwards.
                         temporary = restore ? null :
                             path + "." + Guid.NewGuid().ToString("N") + ".partial";
-                        Arg("--config=" + configuration,
+                        Arg("--config=" + configPath,
                             "--archive=" + (temporary ?? path), "--gzip");
                         if (restore) Arg("--drop");
                     }
@@ -629,15 +629,15 @@ public static class DatabaseToolsDialog
         const double typicalTaskbar = 48;
         var screen = owner.Screens.ScreenFromWindow(owner);
         var scale = screen?.Scaling ?? owner.RenderScaling;
-        const double guarantee = 320;
+        const double widthFloor = 320;
         // Floors of 320 wide and 300 high keep the dialog usable on very small working areas, even
         // if it then exceeds the screen.
-        var maximumWidth = Math.Max(guarantee,
+        var maximumWidth = Math.Max(widthFloor,
             (screen?.WorkingArea.Width / scale ?? width + 32) - 32);
         var maximumHeight = Math.Max(300,
             (screen?.WorkingArea.Height / scale ?? height + typicalTaskbar)
             - typicalTaskbar);
-        var window = new Window
+        return new Window
         {
             Title = title,
             Width = Math.Min(width, maximumWidth),
@@ -651,7 +651,6 @@ public static class DatabaseToolsDialog
                 : new ScrollViewer { Content = content },
             ShowInTaskbar = false,
         };
-        return window;
     }
 
     internal static StackPanel Form() => new()
@@ -821,8 +820,8 @@ public static class DatabaseToolsDialog
         var fileLabel = Label("Choose UTF-8 CSV or TSV data.");
         var header = new CheckBox { Content = "First row is a header", IsChecked = true };
         var addId = new CheckBox { Content = "Add id primary key", IsVisible = table is null };
-        var empty = new CheckBox { Content = "Empty values become NULL", IsChecked = true };
-        var fileOptions = Row(header, empty, addId);
+        var emptyAsNull = new CheckBox { Content = "Empty values become NULL", IsChecked = true };
+        var fileOptions = Row(header, emptyAsNull, addId);
         fileOptions.IsVisible = false;
         var mode = new ComboBox
         {
@@ -970,7 +969,7 @@ public static class DatabaseToolsDialog
                 var value = r[m.Source];
                 // With the option checked, an empty field becomes SQL NULL instead of an empty
                 // string.
-                if (empty.IsChecked == true && value.Length == 0) return null;
+                if (emptyAsNull.IsChecked == true && value.Length == 0) return null;
                 // For MySQL BOOLEAN columns, true and false in any case become 1 and 0. Other
                 // values pass through unchanged.
                 return session.Dialect == SqlDialect.Mysql
@@ -1115,7 +1114,7 @@ public static class DatabaseToolsDialog
         public string Type { get; set; } = "TEXT";
     }
 
-    internal static DataGrid DesignGrid(object source, params (string Name, bool Bool)[] fields)
+    internal static DataGrid DesignGrid(object source, params (string Name, bool IsCheckBox)[] fields)
     {
         var grid = new DataGrid
         {
@@ -1126,7 +1125,7 @@ public static class DatabaseToolsDialog
         };
         foreach (var field in fields)
         {
-            grid.Columns.Add(field.Bool
+            grid.Columns.Add(field.IsCheckBox
                 ? new DataGridCheckBoxColumn
                 {
                     Header = field.Name,
@@ -1388,7 +1387,7 @@ public static class DatabaseToolsDialog
         await window.ShowDialog(owner);
     }
 
-    internal static void SavePng(Avalonia.Controls.Control control, string path)
+    internal static void SavePng(Control control, string path)
     {
         var size = control.Bounds.Size;
         // A control that has not been laid out has zero size and would render an empty image.

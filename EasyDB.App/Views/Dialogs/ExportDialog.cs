@@ -15,7 +15,7 @@ public static class ExportDialog
 {
     /// <summary>
     /// Exports a result already in memory. The table and dialect are passed to the formatter,
-    /// presumably for formats such as SQL that need them.
+    /// for formats such as SQL that need them.
     /// </summary>
     public static async Task ShowAsync(Window? owner, QueryResult result, TableRef? table, SqlDialect dialect)
     {

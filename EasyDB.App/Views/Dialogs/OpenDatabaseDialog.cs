@@ -17,9 +17,9 @@ public static class OpenDatabaseDialog
         var list = new ListBox { MinHeight = 240, MaxHeight = 320, SelectionMode = SelectionMode.Single };
         var error = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, IsVisible = false };
 
-        void refresh()
+        void Refresh()
         {
-            var currentDatabase = list.SelectedItem as string;
+            var picked = list.SelectedItem as string;
             var databases = session.Schemas.Select(s => s.Name)
                 .Where(n => n.Contains(search.Text ?? "", StringComparison.OrdinalIgnoreCase))
                 .Order(StringComparer.OrdinalIgnoreCase)
@@ -29,13 +29,13 @@ public static class OpenDatabaseDialog
             // Keeps the user's pick if the filter still shows it, else falls back to the session's
             // current database, else the first match. Null when nothing matches, which disables
             // Open.
-            list.SelectedItem = databases.Contains(currentDatabase ?? "") ? currentDatabase
+            list.SelectedItem = databases.Contains(picked ?? "") ? picked
                 : databases.Contains(session.SelectedDatabase ?? "") ? session.SelectedDatabase
                 : databases.FirstOrDefault();
         }
 
-        refresh();
-        search.TextChanged += (_, _) => refresh();
+        Refresh();
+        search.TextChanged += (_, _) => Refresh();
 
         var dialog = new FAContentDialog
         {

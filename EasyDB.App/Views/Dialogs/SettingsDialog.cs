@@ -59,7 +59,7 @@ public static class SettingsDialog
         Section("Local AI assistant");
         // The flag is stored as "1" or "0"; a missing setting reads as disabled.
         Check("Enable the local assistant", app.Store.Setting("localAiEnabled") == "1", v => app.Store.SetSetting("localAiEnabled", v ? "1" : "0"));
-        var endpoint = new TextBox { Text = app.Store.Setting("localAiEndpoint") ?? "http://127.0.0.1:11434/v1/chat/completions", PlaceholderText = "Local chat-completions endpoint" };
+        var endpoint = new TextBox { Text = app.Store.Setting("localAiEndpoint") ?? LocalAiAssistant.DefaultEndpoint, PlaceholderText = "Local chat-completions endpoint" };
         var model = new TextBox { Text = app.Store.Setting("localAiModel") ?? "", PlaceholderText = "Installed model name" };
         AutomationProperties.SetName(endpoint, "Local AI endpoint");
         AutomationProperties.SetName(model, "Installed model name");

@@ -92,7 +92,7 @@ public static class TableActionsDialog
         var lines = new System.Collections.Generic.List<string> { table.DisplayName };
         try { lines.Add("Rows: " + (await Scalar(Dialect.CountSql(session.Dialect, table, null)) ?? "Unavailable")); } catch (System.Exception ex) { lines.Add("Rows unavailable: " + ex.Message); }
         var dialect = session.Dialect;
-        var qualified = Dialect.QuoteLiteral(dialect, table.Name);
+        var nameLiteral = Dialect.QuoteLiteral(dialect, table.Name);
         // Without a schema on the table, the connection's database name is used as the schema
         // filter.
         var schemaLiteral = Dialect.QuoteLiteral(dialect, table.Schema ?? session.Config.Database);
@@ -101,8 +101,8 @@ public static class TableActionsDialog
         var objectSql = dialect == SqlDialect.Postgres
             ? "SELECT pg_total_relation_size(" + Dialect.QuoteLiteral(dialect, Dialect.Qualified(dialect, table)) + "::regclass)"
             : dialect == SqlDialect.Sqlite
-            ? $"SELECT sum(pgsize) FROM dbstat WHERE name = {qualified} OR name IN (SELECT name FROM sqlite_schema WHERE tbl_name = {qualified})"
-            : "SELECT data_length + index_length FROM information_schema.tables WHERE table_schema = " + schemaLiteral + " AND table_name = " + qualified;
+            ? $"SELECT sum(pgsize) FROM dbstat WHERE name = {nameLiteral} OR name IN (SELECT name FROM sqlite_schema WHERE tbl_name = {nameLiteral})"
+            : "SELECT data_length + index_length FROM information_schema.tables WHERE table_schema = " + schemaLiteral + " AND table_name = " + nameLiteral;
         var databaseSql = dialect switch
         {
             SqlDialect.Postgres => "SELECT pg_database_size(current_database())",

@@ -30,7 +30,7 @@ public sealed class ResultChart : Control
         IBrush bg = dark ? new SolidColorBrush(Color.Parse("#202020")) : Brushes.White;
         var ink = dark ? Brushes.White : Brushes.Black;
         // A null pen draws the fill with no outline.
-        context.DrawRectangle(bg, null!, new Rect(Bounds.Size));
+        context.DrawRectangle(bg, null, new Rect(Bounds.Size));
         var result = Result;
         if (result is null || YColumns.Count == 0) { Text("Choose numeric Y columns to draw a chart.", 24, 24); return; }
         // At most 2000 rows are plotted.
@@ -49,7 +49,7 @@ public sealed class ResultChart : Control
         // 1, so ceil(13/3) = 5 rows.
         int columns = Math.Max(1, (int)((Bounds.Width - 48) / 160)), legendItems = Math.Min(names.Length, 12), legendRows = (int)Math.Ceiling((double)(legendItems + (names.Length > 12 ? 1 : 0)) / columns);
         double bottom = Bounds.Height - legendRows * 24;
-        for (int i = 0; i < legendItems; i++) { var name = names[i]; context.DrawRectangle(Colors[i % Colors.Length], null!, new Rect(24 + i % columns * 160, bottom + i / columns * 24, 10, 10)); Text(name.Length > 20 ? name[..20] + "…" : name, 40 + i % columns * 160, bottom + i / columns * 24 - 3); }
+        for (int i = 0; i < legendItems; i++) { var name = names[i]; context.DrawRectangle(Colors[i % Colors.Length], null, new Rect(24 + i % columns * 160, bottom + i / columns * 24, 10, 10)); Text(name.Length > 20 ? name[..20] + "…" : name, 40 + i % columns * 160, bottom + i / columns * 24 - 3); }
         if (names.Length > 12) Text($"{names.Length - 12} more", 24 + 12 % columns * 160, bottom + 12 / columns * 24 - 3);
 
         if (Kind == ChartKind.Pie)
@@ -64,19 +64,19 @@ public sealed class ResultChart : Control
                 var sweep = pieSeries[i].Value / sum * Math.PI * 2;
                 // A slice holding the whole total would be an arc whose start and end points are
                 // the same, so it is drawn as a full circle instead.
-                if (sweep >= Math.PI * 2 - 1e-5) context.DrawEllipse(Colors[i % Colors.Length], null!, center, radius, radius);
+                if (sweep >= Math.PI * 2 - 1e-5) context.DrawEllipse(Colors[i % Colors.Length], null, center, radius, radius);
                 else
                 {
                     var a = center + new Vector(Math.Cos(start) * radius, Math.Sin(start) * radius);
                     var b = center + new Vector(Math.Cos(start + sweep) * radius, Math.Sin(start + sweep) * radius);
                     var geo = new StreamGeometry(); using (var ctx = geo.Open()) { ctx.BeginFigure(center, true); ctx.LineTo(a); ctx.ArcTo(b, new Size(radius, radius), 0, sweep > Math.PI, SweepDirection.Clockwise); ctx.EndFigure(true); }
-                    context.DrawGeometry(Colors[i % Colors.Length], null!, geo);
+                    context.DrawGeometry(Colors[i % Colors.Length], null, geo);
                 }
                 start += sweep;
             }
             // Painting the background over the center turns the pie into a ring for the total
             // label.
-            context.DrawEllipse(bg, null!, center, radius * .5, radius * .5);
+            context.DrawEllipse(bg, null, center, radius * .5, radius * .5);
             Text($"Total {sum:G5}", center.X - 45, center.Y - 8);
             return;
         }
@@ -114,7 +114,7 @@ public sealed class ResultChart : Control
                     foreach (var p in points) gc.LineTo(new Point(X(p.Index), Y(p.Y!.Value)), true);
                     gc.LineTo(new Point(X(points[^1].Index), Y(0)), true); gc.EndFigure(true);
                 }
-                using (context.PushOpacity(.35)) context.DrawGeometry(brush, null!, g);
+                using (context.PushOpacity(.35)) context.DrawGeometry(brush, null, g);
             }
             foreach (var p in points)
             {
@@ -125,9 +125,9 @@ public sealed class ResultChart : Control
                     // Bars for one row fill the middle 80% of its slot. They start 0.4 of a slot
                     // left of center, and each series shifts right by one bar width.
                     var x = pt.X - plot.Width / Math.Max(1, rows.Length) * .4 + series * width;
-                    context.DrawRectangle(brush, null!, new Rect(x, Math.Min(Y(0), pt.Y), width, Math.Max(.5, Math.Abs(pt.Y - Y(0)))));
+                    context.DrawRectangle(brush, null, new Rect(x, Math.Min(Y(0), pt.Y), width, Math.Max(.5, Math.Abs(pt.Y - Y(0)))));
                 }
-                else if (Kind == ChartKind.Scatter) context.DrawEllipse(brush, null!, pt, 3, 3);
+                else if (Kind == ChartKind.Scatter) context.DrawEllipse(brush, null, pt, 3, 3);
                 else if (previous is { } prev) context.DrawLine(line, prev, pt);
                 previous = pt;
             }

@@ -5,14 +5,14 @@ using EasyDB.Core.Model;
 
 namespace EasyDB.App.ViewModels;
 
-public sealed record LogLine(DateTimeOffset At, string Text, Boolean IsError);
+public sealed record LogLine(DateTimeOffset At, string Text, bool IsError);
 
-public sealed record HostKeyPrompt(String Host, Int32 Port, String Fingerprint);
+public sealed record HostKeyPrompt(string Host, int Port, string Fingerprint);
 
 /// <summary>A row's values captured before an edit, or the values to restore on undo.
 /// Positionally `Values[i]` aligns with the undo entry's `Columns[i]`, and <c>Key</c>
 /// identifies the row.</summary>
-public sealed record RowSnapshot(RowKey Key, String?[] Values);
+public sealed record RowSnapshot(RowKey Key, string?[] Values);
 
 /// <summary>One row that changed: its values before the save and after it. A missing
 /// <c>Before</c> means the row was inserted; a missing <c>After</c> means it was deleted.</summary>
@@ -24,13 +24,13 @@ public sealed record RowChange(RowSnapshot Before, RowSnapshot After);
 public sealed record RowUndoEntry(
     TableRef Table,
     RowIdentifier Identifier,
-    List<String> Columns,
-    String Definition,
+    List<string> Columns,
+    string Definition,
     // Chronological (saved/committed) order; `Sql` below walks it in reverse.
     List<RowChange> Changes)
 {
     /// <summary>The `x = ... AND y = ...` predicate matching the row a key identifies.</summary>
-    public static String Predicate(RowIdentifier identifier, RowKey key, SqlDialect dialect) => String.Join(
+    public static string Predicate(RowIdentifier identifier, RowKey key, SqlDialect dialect) => string.Join(
         " AND ",
         identifier.Columns.Zip(key.Values, (name, value) => identifier.Kind == RowIdentifierKind.Ctid
             ? "ctid = " + Dialect.QuoteLiteral(dialect, value!) + "::tid"
@@ -39,7 +39,7 @@ public sealed record RowUndoEntry(
                 : Dialect.QuoteIdentifier(dialect, name) + " = " + Dialect.QuoteLiteral(dialect, value)));
 
     /// <summary>The SQL that <i>undoes <c>change</c></i>.</summary>
-    public String Sql(SqlDialect dialect, RowChange change)
+    public string Sql(SqlDialect dialect, RowChange change)
     {
         var target = Dialect.Qualified(dialect, Table);
         // Quoted in Columns order so names[i] lines up with each snapshot's Values[i].
@@ -59,7 +59,7 @@ public sealed record RowUndoEntry(
             // script still has one statement slot per change.
             return setClauses.Count == 0
                 ? "-- Row values were unchanged"
-                : $"UPDATE{orAbort} {target} SET {String.Join(", ", setClauses)} WHERE {Predicate(Identifier, after.Key, dialect)}";
+                : $"UPDATE{orAbort} {target} SET {string.Join(", ", setClauses)} WHERE {Predicate(Identifier, after.Key, dialect)}";
         }
         else if (change is { After: { } removedAfter })
         {
@@ -76,14 +76,14 @@ public sealed record RowUndoEntry(
             // or regenerating them.
             var overriding = dialect == SqlDialect.Postgres ? " OVERRIDING SYSTEM VALUE" : "";
             var values = inserted.Values.Select(v => Literal(dialect, v));
-            return $"INSERT{orAbort} INTO {target} ({String.Join(", ", names)}){overriding} VALUES ({String.Join(", ", values)})";
+            return $"INSERT{orAbort} INTO {target} ({string.Join(", ", names)}){overriding} VALUES ({string.Join(", ", values)})";
         }
     }
 
     /// <summary>Snapshot values are already SQL literals (quote_nullable / quote), so they go in as they are.</summary>
-    private static String Literal(SqlDialect dialect, String? value) => value ?? "NULL";
+    private static string Literal(SqlDialect dialect, string? value) => value ?? "NULL";
 
     /// <summary>The undo statements for every change in this entry, most recently saved first.</summary>
-    public String Sql(SqlDialect dialect) => String.Join(";\n",
+    public string Sql(SqlDialect dialect) => string.Join(";\n",
         Changes.AsEnumerable().Reverse().Select(change => Sql(dialect, change))) + ";";
 }
