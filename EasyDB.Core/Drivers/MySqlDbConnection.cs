@@ -211,16 +211,16 @@ public sealed class MySqlDbConnection : DbConnectionBase
         var output = new List<DbObject>();
         const string userSchema = "NOT IN ('information_schema','performance_schema','mysql','sys')";
         var routines = await QueryAsync("SELECT routine_schema, routine_name, routine_type " +
-                                 "FROM information_schema.routines WHERE routine_schema " + userSchema + " ORDER BY 1, 2", ct);
+                                        "FROM information_schema.routines WHERE routine_schema " + userSchema + " ORDER BY 1, 2", ct);
         // routine_type is FUNCTION or PROCEDURE.
         output.AddRange(routines.Rows.Select(r => new DbObject(r.Values[2] == "PROCEDURE" ? ObjectKind.Procedure : ObjectKind.Function,
             r.Values[0]!, r.Values[1]!, "", "")));
         var triggers = await QueryAsync("SELECT trigger_schema, trigger_name, event_object_table " +
-                                 "FROM information_schema.triggers WHERE trigger_schema " + userSchema + " ORDER BY 1, 3, 2", ct);
+                                        "FROM information_schema.triggers WHERE trigger_schema " + userSchema + " ORDER BY 1, 3, 2", ct);
         // The trigger's table goes into the fourth field; a null table becomes an empty string.
         output.AddRange(triggers.Rows.Select(r => new DbObject(ObjectKind.Trigger, r.Values[0]!, r.Values[1]!, r.Values[2] ?? "", "")));
         var events = await QueryAsync("SELECT event_schema, event_name, status " +
-                                 "FROM information_schema.events ORDER BY 1, 2", ct);
+                                      "FROM information_schema.events ORDER BY 1, 2", ct);
         // For events the fourth field carries the status instead.
         output.AddRange(events.Rows.Select(r => new DbObject(ObjectKind.Event, r.Values[0]!, r.Values[1]!, r.Values[2] ?? "", "")));
         return output;
